@@ -1,0 +1,17 @@
+namespace ChestNetwork.Core.Filling;
+
+/// <summary>
+/// Where refuelling runs, by who owns the machine it must act on.
+/// </summary>
+public static class RefuelRoutes
+{
+    /// <summary>
+    /// ownerConnected only matters when the server does not own the machine, and dedicated only
+    /// when it does.
+    /// </summary>
+    public static RefuelRoute Of(bool ownedByServer, bool dedicated, bool ownerConnected) =>
+        // A machine owned elsewhere is handed to its owner, if that owner is connected.
+        !ownedByServer ? !ownerConnected ? RefuelRoute.None : RefuelRoute.HandOver
+        : dedicated ? RefuelRoute.None          // a dedicated server does not refuel itself,
+        : RefuelRoute.Direct;                   // so this applies on a host and for singleplayer only
+}

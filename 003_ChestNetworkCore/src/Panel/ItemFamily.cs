@@ -1,0 +1,6 @@
+using ChestNetwork.Core.State;
+
+namespace ChestNetwork.Core.Panel;
+
+// One item family entry, carrying its role.
+public sealed record ItemFamily(string Id, FamilyRole Role);
