@@ -6,6 +6,7 @@ using ChestNetwork.Core.Armor;
 using ChestNetwork.Core.Deposit;
 using ChestNetwork.Core.Filling;
 using ChestNetwork.Core.Internal;
+using ChestNetwork.Core.Panel;
 
 namespace ChestNetwork.Core
 {
@@ -69,6 +70,36 @@ namespace ChestNetwork.Core
             }
 
             return ValidateWithdrawals(withdrawals, inventory, containers);
+        }
+
+        /// <summary>
+        /// Confirms a panel take still finds its units in the chests, or its piece in the slot it
+        /// names.
+        /// </summary>
+        public ValidationResult ValidateTake(PanelTakePlan plan, IReadOnlyList<ContainerSnapshot> current)
+        {
+            if (plan == null)
+            {
+                throw new ArgumentNullException(nameof(plan));
+            }
+
+            var piece = plan.Piece;
+            if (piece == null)
+            {
+                // Units are taken from chests only, so no inventory is counted.
+                return ValidateWithdrawals(plan.Withdrawals, Array.Empty<ItemStack>(), current);
+            }
+
+            // A piece in an unusable chest gets only the container issue.
+            var checks = new ContainerChecks(_usability, current);
+            if (checks.Use(piece.Chest) != null && PanelTake.PieceAt(current, plan.Item, piece) == null)
+            {
+                checks.Issues.Add(new ValidationIssue(
+                    ValidationIssueKind.InsufficientQuantity, piece.Chest, plan.Item.ItemId,
+                    plan.Item.Quality, 1, 0, piece.Slot));
+            }
+
+            return new ValidationResult(checks.Issues);
         }
 
         private ValidationResult ValidateWithdrawals(
@@ -477,11 +508,11 @@ namespace ChestNetwork.Core
             _config = ModConfig.Validate(config);
         }
 
-        public ResourceCount Count(IEnumerable<ItemStack> inventory, IEnumerable<ContainerSnapshot> containers)
+        public ResourceCount Count(IEnumerable<ItemStack>? inventory = null, IEnumerable<ContainerSnapshot>? chests = null)
         {
             var byKey = Stock.TallyInventory(inventory, _config);
             // Each container id is counted once even if it is listed more than once.
-            foreach (var container in Deduplication.ById(containers, c => c.Id))
+            foreach (var container in Deduplication.ById(chests, c => c.Id))
             {
                 foreach (var counted in Stock.TallyContainer(container))
                 {

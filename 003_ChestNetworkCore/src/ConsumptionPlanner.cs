@@ -11,32 +11,36 @@ public sealed class ConsumptionPlanner
     private readonly ModConfig _config;
     // Whether the draw keeps one unit of an item back in the containers it draws from.
     private readonly bool _keepOnePerContainer;
+    // Whether only the containers that are open (in use) are drawn from.
+    private readonly bool _openChestOnly;
 
     /// <summary>Creates a planner against a validated configuration.</summary>
     /// <param name="config">The effective configuration, or <see langword="null"/> for defaults.</param>
     /// <param name="keepOnePerContainer">
     /// Whether the draw keeps one unit of an item back in the containers it draws from.
     /// </param>
-    public ConsumptionPlanner(ModConfig? config = null, bool keepOnePerContainer = false)
+    /// <param name="openChestOnly">Whether only the containers that are open are drawn from.</param>
+    public ConsumptionPlanner(ModConfig? config = null, bool keepOnePerContainer = false, bool openChestOnly = false)
     {
         // The configuration is validated once, here, so that Plan can read the QualityMatching
         // setting without checking it again.
         _config = ModConfig.Validate(config);
         _keepOnePerContainer = keepOnePerContainer;
+        _openChestOnly = openChestOnly;
     }
 
     /// <summary>
     /// Plans one consumption against a snapshot of both pools.
     /// </summary>
     /// <param name="requirements">What the consumer needs.</param>
-    /// <param name="inventory">The player's stacks, drawn from first.</param>
-    /// <param name="containers">
+    /// <param name="inventory">The player's stacks, drawn from first; none when null.</param>
+    /// <param name="sources">
     /// The network, in the order the caller wants it drawn: index 0 reached before index 1.
     /// </param>
     public PlanResult Plan(
         IEnumerable<Requirement> requirements,
-        IEnumerable<ItemStack> inventory,
-        IEnumerable<ContainerSnapshot> containers)
+        IEnumerable<ItemStack>? inventory = null,
+        IEnumerable<ContainerSnapshot>? sources = null)
     {
         var requested = new List<Requirement>();
         var invalid = new List<Requirement>();
@@ -81,12 +85,13 @@ public sealed class ConsumptionPlanner
 
         // This runs after the empty-demand return, so a request for nothing never walks the
         // container list at all.
-        var uniqueContainers = Deduplication.ById(containers, c => c.Id);
+        var uniqueContainers = Deduplication.ById(
+            _openChestOnly ? sources?.Where(c => c != null && c.IsInUse) : sources, c => c.Id);
 
         // Source index 0 is the inventory. Indices 1..N are containers, laid out in the order
         // the caller supplied them; each container is tallied the first time it is reached.
-        var sources = new SourceStock[uniqueContainers.Count + 1];
-        sources[0] = new SourceStock(containerId: null, Stock.TallyInventory(inventory, _config));
+        var stocks = new SourceStock[uniqueContainers.Count + 1];
+        stocks[0] = new SourceStock(containerId: null, Stock.TallyInventory(inventory, _config));
 
         // Withdrawals are keyed on source, item and quality, so two demands that draw the same
         // grade of an item from the same source coalesce into one entry instead of two.
@@ -115,7 +120,7 @@ public sealed class ConsumptionPlanner
             // records Required 10 and Available 7.
             long shortfall = demand.Amount - SourceDraw.Draw(
                 demand.Amount,
-                sources.Length,
+                stocks.Length,
                 CreateSource,
                 demand.ItemId,
                 _keepOnePerContainer,
@@ -134,7 +139,7 @@ public sealed class ConsumptionPlanner
             {
                 // The cell is taken by reference so that the ??= writes the new stock back into
                 // the array. A copy would be tallied again on every demand.
-                ref var cell = ref sources[index];
+                ref var cell = ref stocks[index];
                 return cell ??= new SourceStock(
                     uniqueContainers[index - 1].Id,
                     Stock.TallyContainer(uniqueContainers[index - 1]));
@@ -149,10 +154,10 @@ public sealed class ConsumptionPlanner
             return PlanResult.Insufficient(shortages);
         }
 
-        // Taken holds nonzero entries only for sources that were actually drawn from. The sources
+        // Taken holds nonzero entries only for sources that were actually drawn from. The stocks
         // array may contain null cells for containers that were never reached, but ToWithdrawals
         // only indexes the keys it holds.
-        return PlanResult.Success(new ConsumptionPlan(ToWithdrawals(taken, sources)));
+        return PlanResult.Success(new ConsumptionPlan(ToWithdrawals(taken, stocks)));
     }
 
     // Identity of one demand under the configured rule. Under Ignore the quality is not part

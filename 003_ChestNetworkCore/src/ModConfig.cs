@@ -44,7 +44,8 @@ public sealed record ModConfig
     /// </summary>
     public bool InclusiveBoundaries { get; init; } = true;
 
-    public IReadOnlyCollection<string> AllowedStationTypes { get; init; } = Array.Empty<string>();
+    /// <summary>Null admits every station type.</summary>
+    public IReadOnlyCollection<string>? AllowedStationTypes { get; init; }
 
     /// <summary>
     /// By default, cart and ship containers are left out of the network unless a host supplies a
@@ -59,5 +60,14 @@ public sealed record ModConfig
 
     public bool AutoRefuel { get; init; } = true;
 
-    public FillSettings AutoRefuelSettings { get; init; } = FillSettings.Default;
+    // Settable, since the codec assigns these after a `with`.
+    public FillSettings AutoRefuelSettings { get; set; } = FillSettings.Default;
+
+    public bool ServerKeepsChests { get; set; }
+
+    /// <summary>Units of each item a chest keeps back from the network.</summary>
+    public int ChestReserve { get; set; }
+
+    /// <summary>How long, in milliseconds, a chest opening waits for reclaims; the gate's own 5 s.</summary>
+    public int OpeningSafetyDelay { get; set; } = 5000;
 }

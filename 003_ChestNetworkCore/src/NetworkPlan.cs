@@ -31,6 +31,15 @@ namespace ChestNetwork.Core
         bool IsEmpty { get; }
     }
 
+    /// <summary>A plan that draws items out of containers.</summary>
+    public interface IWithdrawingPlan
+    {
+        IReadOnlyList<Withdrawal> Withdrawals { get; }
+
+        /// <summary>The withdrawals the first use needs, which chest credit must cover at least.</summary>
+        IReadOnlyList<Withdrawal> FirstUse { get; }
+    }
+
     /// <summary>A plan that also names the targets it touches.</summary>
     public interface ITargetingPlan : INetworkPlan
     {

@@ -161,7 +161,7 @@ public sealed record DebtFile(WorldIdentity World, uint SaveNumber,
         // and only a file of this world by save number.
         if (file.World != world) return Nothing(DebtFileStatus.OtherWorld);
         return file.SaveNumber == saveNumber
-            ? new DebtFileRead(DebtFileStatus.Read, file.Debts)
+            ? new DebtFileRead(DebtFileStatus.Applied, file.Debts)
             : Nothing(DebtFileStatus.OtherSave);
     }
 

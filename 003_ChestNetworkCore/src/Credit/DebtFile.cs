@@ -30,3 +30,14 @@ public sealed record SavedDebt(long PlayerId, ItemKey Item, long Units,
 }
 
 public sealed record DebtFileRead(DebtFileStatus Status, IReadOnlyList<SavedDebt> Debts);
+
+/// <summary>What a read made of a debts file; only <see cref="Applied"/> carries debts.</summary>
+public enum DebtFileStatus
+{
+    Missing,
+    Unreadable,
+    OtherVersion,
+    OtherWorld,
+    OtherSave,
+    Applied,
+}

@@ -4,6 +4,15 @@ using System.Linq;
 
 namespace ChestNetwork.Core.Credit;
 
+/// <summary>What <see cref="OpeningGate.Request"/> makes of an opening.</summary>
+public enum OpeningDecision
+{
+    Open,
+    Hold,
+    Pending,
+    Forbid,
+}
+
 public sealed record DueOpening(PendingOpening Opening, bool Answered, double Waited);
 
 /// <summary>Holds chest openings that wait for an awaited event, at most until
@@ -38,13 +47,13 @@ public sealed class OpeningGate
             // The same requester keeps waiting; anyone else is refused while the chest waits.
             return previous.Requester == requester
                 ? OpeningDecision.Pending
-                : OpeningDecision.Refuse;
+                : OpeningDecision.Forbid;
         }
 
         // Unawaited chests open at once and are never recorded.
         if (!awaited) return OpeningDecision.Open;
         _pending.Add(chest, new PendingOpening(chest, requester, playerId, now));
-        return OpeningDecision.Wait;
+        return OpeningDecision.Hold;
     }
 
     /// <summary>Once the safety delay has elapsed, an opening is always due.

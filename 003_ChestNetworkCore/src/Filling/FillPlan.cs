@@ -1,5 +1,4 @@
 using ChestNetwork.Core.Internal;
-using ChestNetwork.Core.Withdrawing;
 
 namespace ChestNetwork.Core.Filling;
 

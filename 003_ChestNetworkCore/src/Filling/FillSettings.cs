@@ -1,5 +1,3 @@
-using ChestNetwork.Core.Requesting;
-
 namespace ChestNetwork.Core.Filling;
 
 /// <summary>

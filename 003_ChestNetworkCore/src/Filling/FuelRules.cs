@@ -1,5 +1,11 @@
 namespace ChestNetwork.Core.Filling;
 
+public enum FuelRoomKind
+{
+    Fire,
+    Stored,
+}
+
 /// <summary>
 /// What a fuel-using machine is allowed to take. A fire keeps its maximum as a float,
 /// while a stored furnace keeps an integer and takes whole units only.

@@ -100,7 +100,7 @@ public sealed class MachineFillPlanner
         // Duplicate snapshots would otherwise count the same stock twice.
         foreach (var container in Internal.Deduplication.ById(containers, c => c.Id))
             sources.Add(new Internal.SourceStock(container.Id, Internal.Stock.TallyContainer(container)));
-        if (_settings.InventoryUse != InventoryUse.Off)
+        if (_settings.InventoryUse != InventoryUse.Never)
         {
             var rider = new Internal.SourceStock(null, Internal.Stock.TallyInventory(inventory, _config));
             // Index 0 puts the inventory before every container, and Count puts it after them.

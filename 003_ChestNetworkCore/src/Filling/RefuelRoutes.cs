@@ -1,5 +1,12 @@
 namespace ChestNetwork.Core.Filling;
 
+public enum RefuelRoute
+{
+    Nothing,
+    HandOver,
+    Host,
+}
+
 /// <summary>
 /// Where refuelling runs, by who owns the machine it must act on.
 /// </summary>
@@ -11,7 +18,7 @@ public static class RefuelRoutes
     /// </summary>
     public static RefuelRoute Of(bool ownedByServer, bool dedicated, bool ownerConnected) =>
         // A machine owned elsewhere is handed to its owner, if that owner is connected.
-        !ownedByServer ? !ownerConnected ? RefuelRoute.None : RefuelRoute.HandOver
-        : dedicated ? RefuelRoute.None          // a dedicated server does not refuel itself,
-        : RefuelRoute.Direct;                   // so this applies on a host and for singleplayer only
+        !ownedByServer ? !ownerConnected ? RefuelRoute.Nothing : RefuelRoute.HandOver
+        : dedicated ? RefuelRoute.Nothing       // a dedicated server does not refuel itself,
+        : RefuelRoute.Host;                     // so this applies on a host and for singleplayer only
 }

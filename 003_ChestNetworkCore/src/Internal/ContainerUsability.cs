@@ -1,5 +1,3 @@
-using ChestNetwork.Core.Withdrawing;
-
 namespace ChestNetwork.Core.Internal;
 
 /// <summary>

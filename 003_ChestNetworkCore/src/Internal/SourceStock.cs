@@ -1,5 +1,3 @@
-using ChestNetwork.Core.Selection;
-
 namespace ChestNetwork.Core.Internal;
 
 /// <summary>

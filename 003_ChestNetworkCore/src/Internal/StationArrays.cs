@@ -1,6 +1,3 @@
-using ChestNetwork.Core.Selection;
-using ChestNetwork.Core.WorkStations;
-
 namespace ChestNetwork.Core.Internal;
 
 /// <summary>

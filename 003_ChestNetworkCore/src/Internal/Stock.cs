@@ -1,7 +1,3 @@
-using ChestNetwork.Core.Recipes;
-using ChestNetwork.Core.Reporting;
-using ChestNetwork.Core.Requesting;
-
 namespace ChestNetwork.Core.Internal;
 
 /// <summary>

@@ -2,6 +2,25 @@ using System;
 
 namespace ChestNetwork.Core.Keeping;
 
+public enum KeepAction
+{
+	Vanilla,
+	Keep,
+	ReturnToServer,
+}
+
+/// <summary>
+/// Who holds a chest, as the host sees it: NotOwned when no client holds it (the host does),
+/// None when nobody connected does, ClientInArea when a client near it does.
+/// </summary>
+public enum OwnerState
+{
+	NotOwned,
+	None,
+	ClientInArea,
+	RemotePeer,
+}
+
 /// <summary>
 /// Pure decisions behind keeping world chests loaded and adopting loose ones
 /// near players, free of game and network types.

@@ -4,6 +4,14 @@ using System.Linq;
 
 namespace ChestNetwork.Core.Keeping;
 
+public enum ReviewAction
+{
+	Keep,
+	Unpin,
+	Forget,
+	Return,
+}
+
 /// <summary>
 /// What the host can see about a pinned chest this frame: whether the chest
 /// object exists, and the ownership facts `Decide` needs.
@@ -93,7 +101,7 @@ public sealed class PinnedChests
 		}
 		// This shares ChestKeeping's rule, so both paths agree on which owners cause a return.
 		if (ChestKeeping.Decide(true, state.Owner) == KeepAction.ReturnToServer)
-			return ReviewAction.ReturnToServer;
+			return ReviewAction.Return;
 		// Past the return above, the owner is NotOwned or ClientInArea, so a client-held chest
 		// always stays.
 		return state.Owner != OwnerState.NotOwned || state.NearPlayer || state.Engaged

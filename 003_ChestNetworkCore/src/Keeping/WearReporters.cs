@@ -3,6 +3,15 @@ using System.Collections.Generic;
 
 namespace ChestNetwork.Core.Keeping;
 
+public enum WearVerdict
+{
+	Apply,
+	NotNear,
+	NotReporter,
+	TooSoon,
+	Owned,
+}
+
 /// <summary>
 /// Who reports each kept chest's wear, per server: the first sender keeps the
 /// seat while it is near the chest, and another near sender takes over once it
@@ -40,7 +49,7 @@ public sealed class WearReporters
 			return WearVerdict.TooSoon;
 		}
 		_chests[chest] = (sender, now);
-		return WearVerdict.Accepted;
+		return WearVerdict.Apply;
 	}
 
 	public void Forget(ObjectId chest) => _chests.Remove(chest);

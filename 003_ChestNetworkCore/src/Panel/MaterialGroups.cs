@@ -1,5 +1,19 @@
 namespace ChestNetwork.Core.Panel;
 
+/// <summary>The material groups; the order is the order their rows are shown in.</summary>
+public enum MaterialGroup
+{
+    Treasures,
+    SmelterFuel,
+    Metals,
+    Construction,
+    Seeds,
+    Cooking,
+    Loot,
+    Components,
+    Other,
+}
+
 /// <summary>The rows the material groups are shown in.</summary>
 public static class MaterialGroups
 {

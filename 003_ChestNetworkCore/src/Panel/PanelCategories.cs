@@ -3,6 +3,22 @@ using System.Collections.Generic;
 
 namespace ChestNetwork.Core.Panel;
 
+/// <summary>The panel's sections, in the order they are shown.</summary>
+public enum PanelCategory
+{
+    Materials,
+    ToPrepare,
+    Food,
+    MeadsAndPotions,
+    Ammo,
+    Weapons,
+    Armor,
+    Tools,
+    Trophies,
+    Fish,
+    Misc,
+}
+
 public static class PanelCategories
 {
     // The game's own ItemType names.

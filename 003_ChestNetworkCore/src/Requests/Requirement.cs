@@ -1,4 +1,4 @@
-namespace ChestNetwork.Core.Requests;
+namespace ChestNetwork.Core;
 
 /// <summary>
 /// One thing the player needs a number of: an item, optionally narrowed to one

@@ -4,6 +4,14 @@ using System.Numerics;
 
 namespace ChestNetwork.Core.Serving;
 
+/// <summary>A chest's privacy setting, in the game's own order.</summary>
+public enum ChestPrivacy
+{
+    Private,
+    Group,
+    Public,
+}
+
 // Who may read a chest.
 public static class ChestAccess
 {
