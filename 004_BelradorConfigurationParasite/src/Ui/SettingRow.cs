@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using BepInEx.Configuration;
-using Belrador.ConfigurationParasite.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

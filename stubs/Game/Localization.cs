@@ -1,0 +1,62 @@
+// Stand-in for the game's Localization: the words of the chosen language, looked up by token.
+// SetupLanguage starts the language over from the game's own words (the stand-in ships English
+// ones: the key names); AddWord adds or replaces one; Localize replaces every $token in a text and
+// shows an unknown token as [token].
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+
+public class Localization
+{
+    private static readonly Dictionary<string, string> s_gameWords = new()
+    {
+        ["button_space"] = "Space",
+        ["button_lshift"] = "Left Shift",
+        ["button_rshift"] = "Right Shift",
+        ["button_lctrl"] = "Left Ctrl",
+        ["button_rctrl"] = "Right Ctrl",
+        ["button_lalt"] = "Left Alt",
+        ["button_ralt"] = "Right Alt",
+        ["button_mouse0"] = "Left Mouse Button",
+        ["button_mouse1"] = "Right Mouse Button",
+        ["button_mouse2"] = "Middle Mouse Button",
+    };
+
+    private static readonly Regex s_token = new(@"\$([A-Za-z0-9_]+)");
+
+    /// <summary>Null until the game first asks for its localization.</summary>
+    public static Localization m_instance;
+
+    private readonly Dictionary<string, string> m_words = new();
+    private string m_language = "English";
+
+    /// <summary>Made on first use, in English.</summary>
+    public static Localization instance
+    {
+        get
+        {
+            if (m_instance == null)
+            {
+                m_instance = new Localization();
+                m_instance.SetupLanguage("English");
+            }
+            return m_instance;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupLanguage(string language)
+    {
+        m_language = language;
+        m_words.Clear();
+        foreach (var word in s_gameWords) AddWord(word.Key, word.Value);
+    }
+
+    public string GetSelectedLanguage() => m_language;
+
+    /// <summary>The key has no leading $.</summary>
+    public void AddWord(string key, string text) => m_words[key] = text;
+
+    public string Localize(string text) =>
+        s_token.Replace(text, match => m_words.TryGetValue(match.Groups[1].Value, out var word) ? word : "[" + match.Groups[1].Value + "]");
+}

@@ -1,0 +1,75 @@
+// Stand-in for the game's ZInput: which engine key code is which Input System control, the game's
+// own names for some controls, and the key and gamepad state read through the Input System.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+
+public static class ZInput
+{
+    /// <summary>Key code to keyboard control name.</summary>
+    public static readonly Dictionary<KeyCode, string> s_keyCodeToKeyMap = KeyMap();
+
+    /// <summary>Key code to mouse control name.</summary>
+    public static readonly Dictionary<KeyCode, string> s_keyCodeToMouseButtonMap = new()
+    {
+        [KeyCode.Mouse0] = "leftButton",
+        [KeyCode.Mouse1] = "rightButton",
+        [KeyCode.Mouse2] = "middleButton",
+        [KeyCode.Mouse3] = "backButton",
+        [KeyCode.Mouse4] = "forwardButton",
+    };
+
+    /// <summary>Control name to the token of the game's own name for it.</summary>
+    public static readonly Dictionary<string, string> s_keyLocalizationMap = new()
+    {
+        ["space"] = "$button_space",
+        ["leftShift"] = "$button_lshift",
+        ["rightShift"] = "$button_rshift",
+        ["leftCtrl"] = "$button_lctrl",
+        ["rightCtrl"] = "$button_rctrl",
+        ["leftAlt"] = "$button_lalt",
+        ["rightAlt"] = "$button_ralt",
+        ["leftButton"] = "$button_mouse0",
+        ["rightButton"] = "$button_mouse1",
+        ["middleButton"] = "$button_mouse2",
+    };
+
+    public static bool IsGamepadActive() => Gamepad.current != null;
+
+    /// <summary>A gamepad is in use and no keyboard key is held.</summary>
+    public static bool IsExclusiveGamepadActive() => IsGamepadActive() && !Keyboard.current.allControls.Any(key => key.isPressed);
+
+    public static bool GetKeyDown(KeyCode key) => Control(key)?.wasPressedThisFrame == true;
+
+    public static bool GetKey(KeyCode key) => Control(key)?.isPressed == true;
+
+    /// <summary>"&lt;Keyboard&gt;/a" for A; a key in neither map gives "" or, unless asked for "",
+    /// the key code's name under the keyboard.</summary>
+    public static string KeyCodeToPath(KeyCode key, bool emptyIfUnknown)
+    {
+        if (s_keyCodeToKeyMap.TryGetValue(key, out var control)) return "<Keyboard>/" + control;
+        if (s_keyCodeToMouseButtonMap.TryGetValue(key, out control)) return "<Mouse>/" + control;
+        return emptyIfUnknown ? string.Empty : "<Keyboard>/" + key;
+    }
+
+    private static ButtonControl Control(KeyCode key) => InputSystem.FindControl(KeyCodeToPath(key, true)) as ButtonControl;
+
+    private static Dictionary<KeyCode, string> KeyMap()
+    {
+        var map = new Dictionary<KeyCode, string>
+        {
+            [KeyCode.Backspace] = "backspace", [KeyCode.Tab] = "tab", [KeyCode.Return] = "enter", [KeyCode.Escape] = "escape",
+            [KeyCode.Space] = "space", [KeyCode.Delete] = "delete", [KeyCode.Insert] = "insert", [KeyCode.Home] = "home",
+            [KeyCode.End] = "end", [KeyCode.PageUp] = "pageUp", [KeyCode.PageDown] = "pageDown",
+            [KeyCode.UpArrow] = "upArrow", [KeyCode.DownArrow] = "downArrow", [KeyCode.LeftArrow] = "leftArrow", [KeyCode.RightArrow] = "rightArrow",
+            [KeyCode.LeftShift] = "leftShift", [KeyCode.RightShift] = "rightShift", [KeyCode.LeftControl] = "leftCtrl",
+            [KeyCode.RightControl] = "rightCtrl", [KeyCode.LeftAlt] = "leftAlt", [KeyCode.RightAlt] = "rightAlt",
+        };
+        for (var key = KeyCode.A; key <= KeyCode.Z; key++) map[key] = key.ToString().ToLowerInvariant();
+        for (var key = KeyCode.Alpha0; key <= KeyCode.Alpha9; key++) map[key] = "digit" + (key - KeyCode.Alpha0);
+        for (var key = KeyCode.F1; key <= KeyCode.F12; key++) map[key] = key.ToString().ToLowerInvariant();
+        return map;
+    }
+}
