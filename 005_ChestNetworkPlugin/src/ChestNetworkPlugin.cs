@@ -18,6 +18,7 @@ namespace ChestNetwork.Plugin;
 public sealed class ChestNetworkPlugin : BaseUnityPlugin
 {
     public const string Guid = "teldavik.chestnetwork";
+    public const string PluginGuid = Guid;
     public const string Name = "ChestNetwork";
     public const string Version = "1.0.2";
 

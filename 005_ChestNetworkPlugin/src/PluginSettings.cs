@@ -374,7 +374,7 @@ internal sealed class PluginSettings
                 MaxPerAction = _autoRefuelMaxPerAction.Value <= 0 ? null : _autoRefuelMaxPerAction.Value,
                 ForbiddenItems = ListValue.Split(_autoRefuelForbiddenItems.Value)
             },
-            QualityMatching = QualityMatching.Quality
+            QualityMatching = QualityMatching.AtLeast
         };
     }
 }

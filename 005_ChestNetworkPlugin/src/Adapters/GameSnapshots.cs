@@ -11,7 +11,7 @@ namespace ChestNetwork.Plugin.Adapters;
 /// </summary>
 internal static class GameSnapshots
 {
-    public static System.Numerics.Vector3 ToNumerics(Vector3 v) => new(v.x, v.y, v.z);
+    public static System.Numerics.Vector3 ToNumerics(this Vector3 v) => new(v.x, v.y, v.z);
 
     /// <summary>
     /// Every placed crafting station as the planner sees it: its instance id,

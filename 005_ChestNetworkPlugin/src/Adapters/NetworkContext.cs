@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ChestNetwork.Core;
+using ChestNetwork.Core.Credit;
 using ChestNetwork.Plugin.Net;
 using ChestNetwork.Plugin.Ownership;
 using UnityEngine;
@@ -31,10 +32,11 @@ internal sealed class NetworkContext
 
     private NetworkContext(Player player, StationNetwork network, float capturedAt, int frame,
         IReadOnlyList<ContainerSnapshot> selected, Dictionary<string, ContainerRegistry.Entry> entriesById,
-        ResourceCount containerStock, bool committable)
+        ResourceCount containerStock, bool committable, ActionCredit? credit = null)
     {
         Player = player;
         IsCommittable = committable;
+        Credit = credit;
         Network = network;
         CapturedAt = capturedAt;
         Frame = frame;
@@ -42,6 +44,12 @@ internal sealed class NetworkContext
         EntriesById = entriesById;
         ContainerStock = containerStock;
     }
+
+    /// <summary>A locked view is the committable one: what it holds may be spent.</summary>
+    public bool IsLocked => IsCommittable;
+
+    /// <summary>The action credit this view stands on; null for a view of the chests themselves.</summary>
+    public ActionCredit? Credit { get; }
 
     public Player Player { get; }
 
@@ -123,6 +131,18 @@ internal sealed class NetworkContext
         return EntriesById[containerId].Container.GetInventory();
     }
 
+    /// <summary>
+    /// The item in one slot of a chest of this capture, slots counted row by row as the snapshots
+    /// count them; null when the chest is not in the capture or the slot is empty.
+    /// </summary>
+    public ItemDrop.ItemData? ItemAt(string chest, int slot)
+    {
+        if (!EntriesById.TryGetValue(chest, out ContainerRegistry.Entry entry) || !entry.Container) return null;
+        Inventory inventory = entry.Container.GetInventory();
+        Vector2i cell = GameSnapshots.GridPosOf(slot, inventory.GetWidth());
+        return inventory.GetItemAt(cell.x, cell.y);
+    }
+
     public void Withdraw(IEnumerable<Withdrawal> withdrawals)
     {
         // Equipped items are spared only when the config forbids them and the withdrawal comes
@@ -143,6 +163,8 @@ internal sealed class NetworkContext
     /// </summary>
     public List<ContainerSnapshot> Reread(IEnumerable<string> containerIds)
     {
+        // A credited view rereads what its credit holds now, never the chests behind it.
+        if (Credit != null) return Credit.Sources.Where(source => containerIds.Contains(source.Id)).ToList();
         long playerId = Player.GetPlayerID();
         Container opened = GameSnapshots.OpenedByLocalPlayer();
         var snapshots = new List<ContainerSnapshot>();
@@ -167,11 +189,24 @@ internal sealed class NetworkContext
     /// station: its radius is measured from the station, so reach and openability
     /// must be too, not from wherever the player happens to stand.
     /// </summary>
-    public static NetworkContext At(Player player, Vector3 origin, bool committable)
+    public static NetworkContext At(Player player, Vector3 origin, bool committable = false)
     {
         // Not cached: neither static field is read or written, so every call pays for a full
         // capture.
         return Capture(player, origin, committable);
+    }
+
+    /// <summary>
+    /// The view an action's credit gives, anchored at <paramref name="origin"/>: the network
+    /// resolved there, with the credit's sources (its wallet, and the chests of the pieces it
+    /// holds) standing in for the chests. The locked one is the view the action commits from.
+    /// </summary>
+    public static NetworkContext Credited(Player player, Vector3 origin, ActionCredit credit, bool locked)
+    {
+        NetworkContext chests = Capture(player, origin, committable: false);
+        IReadOnlyList<ContainerSnapshot> sources = credit.Sources;
+        return new NetworkContext(player, chests.Network, chests.CapturedAt, chests.Frame, sources, chests.EntriesById,
+            new ResourceCounter(NetworkSession.Config).Count(null, sources), locked, credit);
     }
 
     private static ContainerSnapshot Snapshot(ContainerRegistry.Entry entry, long playerId, Container opened,

@@ -76,7 +76,7 @@ namespace ChestNetwork.Plugin.Armor
         {
             // Returns no plan once the stand holds gear, so a fill never mixes with what is
             // already there.
-            _dressedSince = !_view.StillIn(ArmorStandMode.Empty);
+            _dressedSince = !_view.StillIn(ArmorStandMode.Fill);
             if (_dressedSince) return null;
 
             var managed = _view.ManagedSlots();
@@ -233,7 +233,7 @@ namespace ChestNetwork.Plugin.Armor
         protected override IEnumerable<string> Apply(Player player, StandPanelOpening plan, NetworkContext context)
         {
             player.Message(MessageHud.MessageType.Center,
-                _view.StillIn(ArmorStandMode.Empty) ? "$chestnetwork_armor_nothing" : "$chestnetwork_armor_busy");
+                _view.StillIn(ArmorStandMode.Fill) ? "$chestnetwork_armor_nothing" : "$chestnetwork_armor_busy");
             return System.Array.Empty<string>();
         }
     }

@@ -64,7 +64,7 @@ namespace ChestNetwork.Plugin.Armor
             var stand = StandOf(sw);
             if (stand == null) return false;
 
-            if (ArmorStandView.HasAccess(stand, showMessage: true))
+            if (ArmorStandView.HasAccess(stand, flash: true))
                 new ArmorPanelOpenAction(player, stand).Start();
             return true;
         }
@@ -73,7 +73,7 @@ namespace ChestNetwork.Plugin.Armor
         static internal string Hover(Player player, Switch sw, string text)
         {
             var stand = StandOf(sw);
-            if (stand == null || !ArmorStandView.HasAccess(stand, showMessage: false)) return null;
+            if (stand == null || !ArmorStandView.HasAccess(stand, flash: false)) return null;
 
             // Where the hover has no take line, the open line is appended instead of replaced.
             var left = Interaction.AltInteraction.Line("$KEY_Use", "$piece_itemstand_take");
@@ -201,7 +201,7 @@ namespace ChestNetwork.Plugin.Armor
             if (stand < 0 || !Writable()) return;
 
             // The stand is left untouched when the rules find no room for the piece.
-            if (StandPanelRules.Detach(Free(player)).Move == PanelMove.Unreachable)
+            if (StandPanelRules.Detach(Free(player)).Move == PanelMove.InventoryFull)
             {
                 player.Message(MessageHud.MessageType.Center, InventoryFull);
                 return;
@@ -244,9 +244,9 @@ namespace ChestNetwork.Plugin.Armor
                 case PanelMove.Swap: Swap(player, decision.Slot, item, item.m_gridPos); break;
                 // SlotOf gives -1 for an item that is not one of this panel's copies; Detach then
                 // only refreshes.
-                case PanelMove.Detach: Detach(player, SlotOf(item), pos); break;
-                case PanelMove.TakeAll: Detach(player, SlotOf(item)); break;
-                case PanelMove.Unreachable: player.Message(MessageHud.MessageType.Center, InventoryFull); break;
+                case PanelMove.DetachHere: Detach(player, SlotOf(item), pos); break;
+                case PanelMove.DetachAnywhere: Detach(player, SlotOf(item)); break;
+                case PanelMove.InventoryFull: player.Message(MessageHud.MessageType.Center, InventoryFull); break;
                 default: return;
             }
         }

@@ -21,12 +21,12 @@ namespace ChestNetwork.Plugin.Armor
         static readonly Dictionary<StandPlace, string> Labels = new Dictionary<StandPlace, string>
         {
             { StandPlace.Helmet, "$chestnetwork_slot_helmet" },
-            { StandPlace.Cape, "$chestnetwork_slot_cape" },
+            { StandPlace.Shoulder, "$chestnetwork_slot_cape" },
             { StandPlace.Chest, "$chestnetwork_slot_chest" },
-            { StandPlace.Shoulder, "$item_utility" },
+            { StandPlace.Utility, "$item_utility" },
             { StandPlace.Legs, "$chestnetwork_slot_legs" },
-            { StandPlace.RightHand, "$chestnetwork_slot_hand_right" },
-            { StandPlace.LeftHand, "$chestnetwork_slot_hand_left" },
+            { StandPlace.HandRight, "$chestnetwork_slot_hand_right" },
+            { StandPlace.HandLeft, "$chestnetwork_slot_hand_left" },
             { StandPlace.BackRight, "$chestnetwork_slot_back_right" },
             { StandPlace.BackLeft, "$chestnetwork_slot_back_left" },
         };
@@ -53,7 +53,7 @@ namespace ChestNetwork.Plugin.Armor
         const float LabelHeight = 18f;
         const float Margin = 12f;
 
-        static internal void Opened(InventoryGui gui) { ContainerPanelLook.Opened(gui, keepWeight: false); }
+        static internal void Opened(InventoryGui gui) { ContainerPanelLook.Opened(gui, hideTakeAll: false); }
         static internal void Closed(InventoryGui gui) { ContainerPanelLook.Closed(gui); }
 
         static internal void Decorate(InventoryGui gui, ArmorStand stand, StandPanelLayout layout, Inventory contents)
@@ -106,7 +106,7 @@ namespace ChestNetwork.Plugin.Armor
             // A shield wins when it is the only type or the slot is the left hand. Back slots
             // prefer a two-handed weapon, then a one-handed weapon, then the first listed type. No
             // types gives no icon.
-            var kind = types.Contains(ItemDrop.ItemData.ItemType.Shield) && (types.Count == 1 || place == StandPlace.LeftHand) ? ItemDrop.ItemData.ItemType.Shield :
+            var kind = types.Contains(ItemDrop.ItemData.ItemType.Shield) && (types.Count == 1 || place == StandPlace.HandLeft) ? ItemDrop.ItemData.ItemType.Shield :
                 onBack && types.Contains(ItemDrop.ItemData.ItemType.TwoHandedWeapon) ? ItemDrop.ItemData.ItemType.TwoHandedWeapon :
                 types.Contains(ItemDrop.ItemData.ItemType.OneHandedWeapon) ? ItemDrop.ItemData.ItemType.OneHandedWeapon :
                 types.Count > 0 ? types[0] : (ItemDrop.ItemData.ItemType?)null;

@@ -51,7 +51,7 @@ internal sealed class ArmorSwapAction(
     {
         // If the stand's managed slots no longer match Hold mode, nothing is planned and
         // ReportNothing shows the busy message.
-        _emptiedSince = !view.StillIn(ArmorStandMode.Hold);
+        _emptiedSince = !view.StillIn(ArmorStandMode.Swap);
         if (_emptiedSince)
             return null;
 
@@ -66,7 +66,7 @@ internal sealed class ArmorSwapAction(
 
             // Stand pieces carry the stand's id and their stand slot index. Worn pieces below
             // carry no owner, and their armor slot serves as the index.
-            var piece = ArmorPieces.Of(item, ownerId: view.Id, armorStandSlotIndex: entry.Value);
+            var piece = ArmorPieces.Of(item, view.Id, entry.Value);
             if (piece != null)
                 stand[entry.Key] = piece;
         }
@@ -117,7 +117,7 @@ internal sealed class ArmorSwapAction(
     {
         // Every invalid result is reported to the player as a full inventory.
         player.Message(MessageHud.MessageType.Center, InventoryFull);
-        return InvalidReaction.LogNothingMoved;
+        return InvalidReaction.Abort;
     }
 
     protected override IEnumerable<string> Apply(

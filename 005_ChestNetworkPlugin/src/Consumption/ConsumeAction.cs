@@ -65,7 +65,7 @@ namespace ChestNetwork.Plugin.Consumption
         {
             // Any stale plan is rebuilt from scratch from the current inventory instead of being
             // reported as a failure.
-            return InvalidReaction.RestartFromInventory;
+            return InvalidReaction.RetryOnFreshView;
         }
 
         protected override void ReportNothing(Player player, ConsumptionPlan plan)

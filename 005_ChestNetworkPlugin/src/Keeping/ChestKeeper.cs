@@ -23,7 +23,7 @@ namespace ChestNetwork.Plugin.Keeping
 
         /// <summary>
         /// Chests whose instantiation failed. They count as done, so KeepInstances doesn't retry
-        /// them every frame; Drop and Forget clear the entry so a later pin gets another try.
+        /// them every frame; Unpin and Forget clear the entry so a later pin gets another try.
         /// </summary>
         private static readonly HashSet<ObjectId> Failed = new HashSet<ObjectId>();
 
@@ -80,7 +80,7 @@ namespace ChestNetwork.Plugin.Keeping
 
             s_nextReview = Time.time + ReviewInterval;
 
-            // Return takes ownership back; Drop and Forget clear the failure and wear records so a
+            // Return takes ownership back; Unpin and Forget clear the failure and wear records so a
             // re-pinned chest starts fresh.
             foreach (var result in Pinned.Review(Enabled, delegate(ObjectId id) { return StateOf(id); }))
             {
@@ -95,7 +95,7 @@ namespace ChestNetwork.Plugin.Keeping
                         ReturnToServer(zdo);
                     }
                 }
-                else if (action == ReviewAction.Drop || action == ReviewAction.Forget)
+                else if (action == ReviewAction.Unpin || action == ReviewAction.Forget)
                 {
                     Failed.Remove(id);
                     KeptChestWear.Forget(id);
@@ -151,7 +151,7 @@ namespace ChestNetwork.Plugin.Keeping
                 {
                     // Pinned chests never enter the handoff below; their only change here is a
                     // return to the server.
-                    if (ChestKeeping.Decide(true, OwnerOf(zdo, position)) == KeepAction.Return)
+                    if (ChestKeeping.Decide(true, OwnerOf(zdo, position)) == KeepAction.ReturnToServer)
                     {
                         ReturnToServer(zdo);
                     }
@@ -337,7 +337,7 @@ namespace ChestNetwork.Plugin.Keeping
             long uid = zdo.GetOwner();
             if (uid == ZDOMan.GetSessionID())
             {
-                return OwnerState.Host;
+                return OwnerState.NotOwned;
             }
 
             // Owner 0 means no owner. An owner that is neither the host nor a connected peer also
@@ -348,7 +348,7 @@ namespace ChestNetwork.Plugin.Keeping
                 return OwnerState.None;
             }
 
-            return ZNetScene.InActiveArea(position, peer.GetRefPos()) ? OwnerState.HerePeer : OwnerState.RemotePeer;
+            return ZNetScene.InActiveArea(position, peer.GetRefPos()) ? OwnerState.ClientInArea : OwnerState.RemotePeer;
         }
 
         private static void ReturnToServer(ZDO zdo)

@@ -9,7 +9,7 @@ using ChestNetwork.Plugin.Ownership;
 using ChestNetwork.Plugin.Telemetry;
 using ChestNetwork.Telemetry;
 using UnityEngine;
-using static ChestNetworkPlugin;
+using static ChestNetwork.Plugin.ChestNetworkPlugin;
 
 namespace ChestNetwork.Plugin.Machines;
 

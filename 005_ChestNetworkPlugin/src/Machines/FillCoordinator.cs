@@ -1,6 +1,6 @@
 using ChestNetwork.Plugin.Net;
 using UnityEngine;
-using static ChestNetworkPlugin;
+using static ChestNetwork.Plugin.ChestNetworkPlugin;
 
 namespace ChestNetwork.Plugin.Machines;
 

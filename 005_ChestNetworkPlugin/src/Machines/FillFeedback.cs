@@ -18,10 +18,10 @@ internal static class FillFeedback
 
     public static void Show(Player player, Chest.FillStatus status, IReadOnlyList<Withdrawal> inserted)
     {
-        // Inserted items take precedence over the status. With nothing inserted, only NothingToAdd
+        // Inserted items take precedence over the status. With nothing inserted, only NothingAvailable
         // and AlreadyFull produce a message, and every other status shows nothing.
         string key = inserted.Count > 0 ? Added(inserted)
-            : status == Chest.FillStatus.NothingToAdd ? NothingToAdd
+            : status == Chest.FillStatus.NothingAvailable ? NothingToAdd
             : status == Chest.FillStatus.AlreadyFull ? AlreadyFull
             : null;
         if (key != null) player.Message(MessageHud.MessageType.Center, key);

@@ -33,7 +33,7 @@ internal static class ActionIntent
             }
 
             // Placing costs one set of the piece's resources.
-            return RequirementMapper.ToCore(player, piece.m_resources, amount: 1);
+            return RequirementMapper.ToCore(player, piece.m_resources, 0, -1, 1);
         }
 
         var gui = InventoryGui.instance;
@@ -55,7 +55,7 @@ internal static class ActionIntent
                 // The multi-craft amount counts only while multi-crafting is on; otherwise one
                 // craft.
                 var amount = gui.m_multiCrafting ? gui.m_multiCraftAmount : 1;
-                return RequirementMapper.ToCore(player, recipe.m_resources, quality, amount: amount);
+                return RequirementMapper.ToCore(player, recipe.m_resources, quality, -1, amount);
             }
         }
 

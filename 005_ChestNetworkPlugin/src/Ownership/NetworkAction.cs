@@ -88,7 +88,7 @@ internal abstract class NetworkAction<TPlan> : INetworkActionHost<TPlan> where T
                     _credit = credit;
                     Prepare();
                 });
-            return PrepareOutcome.Waiting;
+            return PrepareOutcome.Started;
         }
 
         return Prepare();
@@ -118,7 +118,7 @@ internal abstract class NetworkAction<TPlan> : INetworkActionHost<TPlan> where T
                 ChestNetworkMetrics.Label(state.Item2)));
         // While waiting, the credit stays held until Commit releases it; every other outcome
         // releases it here.
-        if (outcome != PrepareOutcome.Waiting) FinishCredit();
+        if (outcome != PrepareOutcome.Started) FinishCredit();
         return outcome;
     }
 
@@ -130,15 +130,15 @@ internal abstract class NetworkAction<TPlan> : INetworkActionHost<TPlan> where T
     protected virtual bool PaysWithCredit => false;
 
     protected virtual InvalidReaction OnInvalid(Player player, ValidationResult result) =>
-        InvalidReaction.Proceed;
+        InvalidReaction.RetryOnFreshView;
 
     TargetState INetworkActionHost<TPlan>.CheckTarget()
     {
-        // A reference check: no target at all counts as Ok. The next line's Unity check catches a
+        // A reference check: no target at all counts as Ready. The next line's Unity check catches a
         // target that was set but has since been destroyed.
-        if (Target is null) return TargetState.Ok;
-        if (Target == null || !Target.IsValid()) return TargetState.Lost;
-        return OwnershipCoordinator.IsCommittable(Target) ? TargetState.Ok : TargetState.Engaged;
+        if (Target is null) return TargetState.Ready;
+        if (Target == null || !Target.IsValid()) return TargetState.Gone;
+        return OwnershipCoordinator.IsCommittable(Target) ? TargetState.Ready : TargetState.Busy;
     }
 
     TPlan INetworkActionHost<TPlan>.PlanWide()

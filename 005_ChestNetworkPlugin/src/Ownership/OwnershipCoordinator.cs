@@ -124,6 +124,16 @@ internal static class OwnershipCoordinator
     public static bool IsUnavailable(ZNetView view) =>
         Tracker.StateOf(IdOf(view), Now) == OwnershipState.Unavailable;
 
+    public static bool IsUnavailable(string id) => Tracker.StateOf(id, Now) == OwnershipState.Unavailable;
+
+    /// <summary>Before our own modification: reload the inventory from the object's current data.</summary>
+    public static bool PrepareForCommit(Container container)
+    {
+        if (!IsCommittable(container.m_nview)) return false;
+        container.Load();
+        return true;
+    }
+
     /// <summary>
     /// Keeps a set this client has just given up off its own collider. Until the
     /// server answers, the client still "exists" the machines locally, and would
@@ -236,7 +246,7 @@ internal static class OwnershipCoordinator
             metrics.OwnershipServed.Add(1, ChestNetworkMetrics.Label(served)));
 
         // Every refusal sends revision 0. The client ignores the revision on refusal.
-        if (decision != GrantDecision.Granted)
+        if (decision != GrantDecision.Grant)
         {
             view.InvokeRPC(sender, ResponseRpc, false, 0u);
             ChestNetworkPlugin.Log.LogInfo($"Ownership of {Describe(view)} refused to player {playerId}: {decision}.");
@@ -385,11 +395,11 @@ internal static class OwnershipCoordinator
 
         // Only a set whose data did arrive is acquired (below); every other
         // settlement ends its dwell here.
-        if (outcome != ExpiredGrantAction.Synced) ModTelemetry.OwnershipAbandoned(id);
+        if (outcome != ExpiredGrantAction.Use) ModTelemetry.OwnershipAbandoned(id);
 
         switch (outcome)
         {
-            case ExpiredGrantAction.Synced:
+            case ExpiredGrantAction.Use:
                 // The data was there, and the handback's broadcast reaches this
                 // client like any other owner's -- a timeout only stops meaning
                 // anything once the answer to the request has been WAITED for,
@@ -401,7 +411,7 @@ internal static class OwnershipCoordinator
             // Handed back, not left disputed: the set is this client's, and
             // marking it unavailable would keep the client's own menu resolving
             // the client's own data (Log 10). The request's cooldown stands.
-            case ExpiredGrantAction.HandedBack:
+            case ExpiredGrantAction.HandBack:
                 // Ownership returns to the peer that granted it.
                 view!.GetZDO().SetOwner(grantedBy);
                 Tracker.OnDenied(id, Now);

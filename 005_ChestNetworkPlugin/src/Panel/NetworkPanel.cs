@@ -4,6 +4,7 @@ using ChestNetwork.Core;
 using ChestNetwork.Core.Credit;
 using ChestNetwork.Core.Panel;
 using ChestNetwork.Plugin.Adapters;
+using ChestNetwork.Plugin.Consumption;
 using ChestNetwork.Plugin.Interaction;
 using ChestNetwork.Plugin.Machines;
 using ChestNetwork.Plugin.Net;

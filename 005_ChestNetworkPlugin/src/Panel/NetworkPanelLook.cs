@@ -35,7 +35,7 @@ internal static class NetworkPanelLook
             [PanelCategory.Materials] = "$chestnetwork_category_materials",
             [PanelCategory.ToPrepare] = "$chestnetwork_category_to_prepare",
             [PanelCategory.Food] = "$chestnetwork_category_food",
-            [PanelCategory.Meads] = "$chestnetwork_category_meads",
+            [PanelCategory.MeadsAndPotions] = "$chestnetwork_category_meads",
             [PanelCategory.Ammo] = "$chestnetwork_category_ammo",
             [PanelCategory.Weapons] = "$chestnetwork_category_weapons",
             [PanelCategory.Armor] = "$chestnetwork_category_armor",
@@ -88,7 +88,7 @@ internal static class NetworkPanelLook
     /// The panel just opened: put it where it belongs, show the network's
     /// contents in it, and watch the layout for as long as it stays open.
     /// </summary>
-    public static void Opened(InventoryGui gui) => ContainerPanelLook.Opened(gui, windowed: true);
+    public static void Opened(InventoryGui gui) => ContainerPanelLook.Opened(gui, hideTakeAll: true);
 
     /// <summary>The panel closed: let it go back to being the game's.</summary>
     public static void Closed(InventoryGui gui)

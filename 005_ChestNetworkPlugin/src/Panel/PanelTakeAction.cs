@@ -198,4 +198,6 @@ internal sealed partial class PanelTakeAction : NetworkAction<PanelTakePlan>
         NetworkPanel.Refresh();
     }
 
+    /// <summary>The units the plan took, as one fresh item of what was asked; null for an unknown item.</summary>
+    private ItemDrop.ItemData? Units(long units) => Machines.PrefabIndex.NewItem(_item.ItemId, _item.Quality, units);
 }

@@ -86,11 +86,11 @@ internal static class ServerChests
         return new ContainerSnapshot(
             GameSnapshots.IdOf(container),
             position,
-            ContainerKind.LocalChest,
+            ContainerKind.Chest,
             GameSnapshots.Items(inventory),
             inUse,
             ChestAccess.IsAccessible(
-                container.m_privacy,
+                (ChestPrivacy)container.m_privacy,
                 zdo.GetLong(ZDOVars.s_creator, 0),
                 playerId,
                 container.m_checkGuardStone,

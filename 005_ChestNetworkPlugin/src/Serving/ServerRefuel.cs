@@ -268,7 +268,7 @@ internal static class ServerRefuel
                 Items = ChestReserve.Usable(chest.Items, config.ChestReserve),
             })
             .ToList();
-        var settings = config.AutoRefuelSettings with { InventoryUse = InventoryUse.Use };
+        var settings = config.AutoRefuelSettings with { InventoryUse = InventoryUse.First };
         // Room is taken from the current fuel level, and only the machine's own fuel item is
         // allowed.
         var plan = new MachineFillPlanner(config, settings, false).Plan(
