@@ -23,7 +23,8 @@ namespace ChestNetwork.Telemetry
 	///  - operations: `chestnetwork.consume.*`, `chestnetwork.fill`, `chestnetwork.fill_all.*`,
 	///    `chestnetwork.store.*`, `chestnetwork.armor.*`, `chestnetwork.ownership.*`,
 	///    `chestnetwork.item_return` — who acted, what it cost, how it was served, and what came
-	///    back when an insertion failed;
+	///    back when an insertion failed — and `chestnetwork.credit.*`, what the server lent from its
+	///    chests and what it still owes;
 	///  - compatibility: `chestnetwork.mods.shared_patches` per game method, and
 	///    `chestnetwork.handshake` for version checks by side and result;
 	///  - time: `chestnetwork.action.wait` for how long an action waits before it commits, and
@@ -79,6 +80,14 @@ namespace ChestNetwork.Telemetry
 		public Counter DataTimeouts { get; }
 		public Counter ItemReturns { get; }
 		public Counter Handshakes { get; }
+
+		public Counter Credits { get; }
+		public Counter CreditUnits { get; }
+		public Histogram CreditOpenWait { get; }
+		public Histogram CreditReserved { get; }
+		public Histogram CreditOpen { get; }
+		public Histogram CreditShare { get; }
+		public Histogram CreditHeld { get; }
 
 		public Histogram ResolveTime { get; }
 		public Histogram Stations { get; }
@@ -140,6 +149,26 @@ namespace ChestNetwork.Telemetry
 				"Units given back after a refused insertion, by destination.", "destination");
 			Handshakes = set.AddCounter(Prefix + "handshake", "{connection}",
 				"Version checks, by side and result.", "side", "result");
+
+			Credits = set.AddCounter(Prefix + "credit", "{event}",
+				"Credit and debt events, by side and result.", "side", "result");
+			CreditUnits = set.AddCounter(Prefix + "credit.units", "{item}",
+				"Units of the credit and debt events, by side and result.", "side", "result");
+			CreditOpenWait = set.AddHistogram(Prefix + "credit.open_wait", "ms",
+				"Delay before a chest held for a credit was opened, by how the wait ended.",
+				new long[] { 0, 100, 250, 500, 1000, 2000, 3500, 5000, 10000, 30000, 60000 }, "result");
+			CreditReserved = set.AddHistogram(Prefix + "credit.reserved", "{item}",
+				"Units reserved by live credits and owed by debts.",
+				new long[] { 0, 1, 5, 10, 25, 50, 100, 250, 500, 1000, 5000 }, "kind");
+			CreditOpen = set.AddHistogram(Prefix + "credit.open", "{credit}",
+				"Live credits and debts.",
+				new long[] { 0, 1, 2, 3, 5, 10, 20, 50, 100 }, "kind");
+			CreditShare = set.AddHistogram(Prefix + "credit.share", "%",
+				"Reserved share of the chests' stock: all items, and the busiest one.",
+				new long[] { 0, 1, 5, 10, 25, 50, 75, 90, 99, 100 }, "kind");
+			CreditHeld = set.AddHistogram(Prefix + "credit.held", "ms",
+				"Time a credit stayed live.",
+				new long[] { 100, 500, 1000, 2000, 5000, 10000, 30000, 60000, 300000, 900000 });
 
 			ResolveTime = set.AddHistogram(Prefix + "network.resolve", "us",
 				"Capture of the network view of an action.",
