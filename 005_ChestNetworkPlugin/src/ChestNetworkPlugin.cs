@@ -105,6 +105,6 @@ public sealed class ChestNetworkPlugin : BaseUnityPlugin
         ModTelemetry.Shutdown();
         // The harmony instance is null if Awake threw before creating it; the null check covers
         // that.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 }
