@@ -1,9 +1,10 @@
 // Stand-in for the mod loader's plug-in base (BepInEx): a plug-in is a MonoBehaviour whose class
 // carries BepInPlugin; its Config is the file <GUID>.cfg in Paths.ConfigPath, read when the
-// plug-in is made.
+// plug-in is made; its Logger is a log source of its name; Bootstrap.Chainloader lists it.
 using System;
 using System.IO;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx;
@@ -27,6 +28,21 @@ public static class Paths
 {
     /// <summary>The folder of the plug-ins' .cfg files; by default "config" in the working directory.</summary>
     public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "config");
+
+    /// <summary>The game's executable name; "valheim_server" on a dedicated server.</summary>
+    public static string ProcessName { get; set; } = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+}
+
+public sealed class PluginInfo
+{
+    public PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance)
+    {
+        Metadata = metadata;
+        Instance = instance;
+    }
+
+    public BepInPlugin Metadata { get; }
+    public BaseUnityPlugin Instance { get; }
 }
 
 public abstract class BaseUnityPlugin : MonoBehaviour
@@ -36,7 +52,14 @@ public abstract class BaseUnityPlugin : MonoBehaviour
         var metadata = (BepInPlugin?)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
             ?? throw new InvalidOperationException($"{GetType().Name} carries no BepInPlugin attribute.");
         Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+        Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
+        Info = new PluginInfo(metadata, this);
+        Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
     }
 
     public ConfigFile Config { get; }
+
+    public ManualLogSource Logger { get; }
+
+    public PluginInfo Info { get; }
 }

@@ -18,6 +18,8 @@ public static class GuiUtils
 
 public class UIGamePad : MonoBehaviour
 {
+    /// <summary>The key hint shown beside the control.</summary>
+    public GameObject m_hint;
 }
 
 /// <summary>Needs a ScrollRect on its object.</summary>

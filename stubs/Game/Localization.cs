@@ -1,7 +1,8 @@
 // Stand-in for the game's Localization: the words of the chosen language, looked up by token.
 // SetupLanguage starts the language over from the game's own words (the stand-in ships English
-// ones: the key names); AddWord adds or replaces one; Localize replaces every $token in a text and
-// shows an unknown token as [token].
+// ones: the key names); AddWord adds or replaces one; Localize replaces every $token in a text
+// ($KEY_Button by the key bound to the game's button) and shows an unknown token as [token], then
+// $1, $2... by the words given.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -22,7 +23,7 @@ public class Localization
         ["button_mouse2"] = "Middle Mouse Button",
     };
 
-    private static readonly Regex s_token = new(@"\$([A-Za-z0-9_]+)");
+    private static readonly Regex s_token = new(@"\$([A-Za-z_][A-Za-z0-9_]*)");
 
     /// <summary>Null until the game first asks for its localization.</summary>
     public static Localization m_instance;
@@ -57,6 +58,19 @@ public class Localization
     /// <summary>The key has no leading $.</summary>
     public void AddWord(string key, string text) => m_words[key] = text;
 
-    public string Localize(string text) =>
-        s_token.Replace(text, match => m_words.TryGetValue(match.Groups[1].Value, out var word) ? word : "[" + match.Groups[1].Value + "]");
+    public string Localize(string text) => s_token.Replace(text, match => Word(match.Groups[1].Value));
+
+    public string Localize(string text, params string[] words)
+    {
+        var localized = Localize(text);
+        for (var i = words.Length; i > 0; i--) localized = localized.Replace("$" + i, words[i - 1]);
+        return localized;
+    }
+
+    private string Word(string key)
+    {
+        if (m_words.TryGetValue(key, out var word)) return word;
+        var bound = key.StartsWith("KEY_") ? ZInput.instance.GetBoundKeyString(key.Substring(4)) : string.Empty;
+        return bound.Length > 0 ? bound : "[" + key + "]";
+    }
 }

@@ -1,13 +1,62 @@
 // Stand-in for the game's ZInput: which engine key code is which Input System control, the game's
-// own names for some controls, and the key and gamepad state read through the Input System.
+// own names for some controls, the key and gamepad state read through the Input System, and the
+// game's buttons (Use: E, AltPlace: left Shift, Inventory: Tab, Attack: the left mouse button),
+// each bound to controls of the current devices.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 
-public static class ZInput
+public class ZInput
 {
+    public class ButtonDef
+    {
+        public ButtonDef(string name, params string[] paths)
+        {
+            Name = name;
+            Paths = paths;
+        }
+
+        public string Name { get; }
+
+        /// <summary>Control paths such as "&lt;Keyboard&gt;/e".</summary>
+        public string[] Paths { get; }
+
+        /// <summary>Bound to the controls of the devices current now.</summary>
+        public InputAction ButtonAction => new(Name, Paths.Select(InputSystem.FindControl).Where(control => control != null).ToArray());
+    }
+
+    private readonly Dictionary<string, ButtonDef> m_buttons = new[]
+    {
+        new ButtonDef("Use", "<Keyboard>/e"),
+        new ButtonDef("AltPlace", "<Keyboard>/leftShift"),
+        new ButtonDef("Inventory", "<Keyboard>/tab"),
+        new ButtonDef("Attack", "<Mouse>/leftButton"),
+    }.ToDictionary(button => button.Name);
+
+    public static ZInput instance { get; } = new();
+
+    /// <summary>Null for a button the game does not have.</summary>
+    public ButtonDef GetButtonDef(string name) => m_buttons.TryGetValue(name, out var button) ? button : null;
+
+    /// <summary>The name of the first control bound to the button, or "" when none.</summary>
+    public string GetBoundKeyString(string name) =>
+        GetButtonDef(name)?.ButtonAction.controls.FirstOrDefault()?.displayName ?? string.Empty;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool GetButton(string name) => Controls(name).Any(control => control.isPressed);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool GetButtonDown(string name) => Controls(name).Any(control => control.wasPressedThisFrame);
+
+    /// <summary>The classic control scheme is the one the stand-in knows.</summary>
+    public static bool IsNonClassicFunctionality() => false;
+
+    private static IEnumerable<ButtonControl> Controls(string name) =>
+        instance.GetButtonDef(name)?.ButtonAction.controls.OfType<ButtonControl>() ?? Enumerable.Empty<ButtonControl>();
+
     /// <summary>Key code to keyboard control name.</summary>
     public static readonly Dictionary<KeyCode, string> s_keyCodeToKeyMap = KeyMap();
 

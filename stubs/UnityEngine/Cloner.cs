@@ -16,7 +16,8 @@ internal static class Cloner
 {
     private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-    public static Dictionary<Object, Object> Clone(GameObject source, Transform? parent)
+    /// <summary>The clone is placed (when asked) before its behaviours wake.</summary>
+    public static Dictionary<Object, Object> Clone(GameObject source, Transform? parent, Vector3? position = null, Quaternion? rotation = null)
     {
         var map = new Dictionary<Object, Object>();
         var root = Shell(source, map);
@@ -25,6 +26,8 @@ internal static class Cloner
         root.name = source.name + "(Clone)";
         root.transform.m_parent = parent;
         parent?.m_children.Add(root.transform);
+        if (position is { } at) root.transform.position = at;
+        if (rotation is { } turn) root.transform.rotation = turn;
         root.Refresh();
         return map;
     }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's player loop, Time and Debug. The engine runs frames by itself; here
+// Stand-in for the engine's player loop, Time, Application and Debug. The engine runs frames by itself; here
 // whoever plays the engine (a host program, a test) calls EngineLoop.Tick once per frame.
 using System;
 using System.Collections.Generic;
@@ -18,6 +18,9 @@ public static class EngineLoop
     {
         Time.frameCount++;
         Time.unscaledTime += seconds;
+        Time.deltaTime = seconds;
+        Time.timeAsDouble += seconds;
+        InputSystem.Keyboard.current.SendText();
 
         var behaviours = s_behaviours.ToArray();
         foreach (var behaviour in behaviours.Where(b => b.IsOn && !b.m_started))
@@ -58,9 +61,36 @@ public static class Time
     public static float unscaledTime { get; internal set; }
 
     public static int frameCount { get; internal set; }
+
+    /// <summary>Game time: the same as unscaledTime here (the time scale stays 1).</summary>
+    public static float time => (float)timeAsDouble;
+
+    public static double timeAsDouble { get; internal set; }
+
+    /// <summary>The length of the last frame.</summary>
+    public static float deltaTime { get; internal set; }
+}
+
+public static class Application
+{
+    public static event System.Action? quitting;
+
+    /// <summary>Raises quitting once; whoever plays the engine then stops ticking.</summary>
+    public static void Quit()
+    {
+        var handlers = quitting;
+        quitting = null;
+        handlers?.Invoke();
+    }
 }
 
 public static class Debug
 {
+    public static void Log(object message) => Console.WriteLine(message);
+
+    public static void LogWarning(object message) => Console.WriteLine(message);
+
+    public static void LogError(object message) => Console.Error.WriteLine(message);
+
     public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
 }

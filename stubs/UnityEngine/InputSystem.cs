@@ -1,7 +1,9 @@
 // Stand-in for the engine's Input System (UnityEngine.InputSystem): a keyboard and a mouse, and a
 // gamepad once one is made current, each with named button controls; FindControl looks a control up
-// by a path such as "<Keyboard>/a". Whoever plays the engine presses and releases buttons between
-// frames; a press counts as "this frame" in the frame that follows it.
+// by a path such as "<Keyboard>/a"; an InputAction bound to controls. Whoever plays the engine presses
+// and releases buttons between frames; a press counts as "this frame" in the frame that follows it,
+// and a key that types a character (a letter, a digit, space) sends it to onTextInput at the start
+// of that frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,9 +40,10 @@ namespace UnityEngine.InputSystem
 
         public abstract void MakeCurrent();
 
-        protected ButtonControl Button(string controlName, string displayName)
+        protected ButtonControl Button(string controlName, string displayName) => Add(new ButtonControl(controlName, displayName));
+
+        protected T Add<T>(T control) where T : ButtonControl
         {
-            var control = new ButtonControl(controlName, displayName);
             m_controls.Add(control);
             return control;
         }
@@ -52,18 +55,40 @@ namespace UnityEngine.InputSystem
         {
             "space", "enter", "tab", "escape", "backspace", "delete", "insert", "home", "end", "pageUp", "pageDown",
             "upArrow", "downArrow", "leftArrow", "rightArrow",
-            "leftShift", "rightShift", "leftCtrl", "rightCtrl", "leftAlt", "rightAlt",
+            "leftShift", "rightShift", "leftCtrl", "rightCtrl", "leftAlt", "rightAlt", "leftMeta", "rightMeta",
         };
+
+        private readonly List<KeyControl> m_keys = new();
+        private readonly Queue<char> m_typed = new();
 
         public Keyboard() : base("Keyboard")
         {
-            for (var c = 'a'; c <= 'z'; c++) Button(c.ToString(), char.ToUpperInvariant(c).ToString());
-            for (var d = 0; d <= 9; d++) Button("digit" + d, d.ToString());
-            for (var f = 1; f <= 12; f++) Button("f" + f, "F" + f);
-            foreach (var control in s_named) Button(control, Words(control));
+            for (var c = 'a'; c <= 'z'; c++) Key(c.ToString(), char.ToUpperInvariant(c).ToString());
+            for (var d = 0; d <= 9; d++) Key("digit" + d, d.ToString());
+            for (var f = 1; f <= 12; f++) Key("f" + f, "F" + f);
+            foreach (var control in s_named) Key(control, Words(control));
         }
 
         public static Keyboard current { get; private set; } = new();
+
+        public IReadOnlyList<KeyControl> allKeys => m_keys;
+
+        /// <summary>The characters typed, one call each, at the start of the frame after the press.</summary>
+        public event Action<char>? onTextInput;
+
+        internal void Typed(char character) => m_typed.Enqueue(character);
+
+        internal void SendText()
+        {
+            while (m_typed.Count > 0)
+            {
+                var character = m_typed.Dequeue();
+                onTextInput?.Invoke(character);
+            }
+        }
+
+        private void Key(string controlName, string displayName) =>
+            m_keys.Add(Add(new KeyControl(this, controlName, displayName, (Key)Enum.Parse(typeof(Key), controlName, true))));
 
         public override void MakeCurrent() => current = this;
 
@@ -114,6 +139,33 @@ namespace UnityEngine.InputSystem
         public override void MakeCurrent() => current = this;
     }
 
+    /// <summary>The keyboard's keys, as the Input System names them.</summary>
+    public enum Key
+    {
+        None,
+        Space, Enter, Tab, Escape, Backspace, Delete, Insert, Home, End, PageUp, PageDown,
+        UpArrow, DownArrow, LeftArrow, RightArrow,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit0, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        LeftShift, RightShift, LeftCtrl, RightCtrl, LeftAlt, RightAlt, LeftMeta, RightMeta,
+        AltGr = RightAlt,
+    }
+
+    /// <summary>A named action and the controls bound to it.</summary>
+    public sealed class InputAction
+    {
+        public InputAction(string name, params InputControl[] controls)
+        {
+            this.name = name;
+            this.controls = controls;
+        }
+
+        public string name { get; }
+
+        public IReadOnlyList<InputControl> controls { get; }
+    }
+
     public static class InputSystem
     {
         /// <summary>"&lt;Layout&gt;/control" on the current device of that layout; null when not found.</summary>
@@ -135,7 +187,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public sealed class ButtonControl : InputControl
+    public class ButtonControl : InputControl
     {
         private int m_pressFrame = -1;
 
@@ -148,7 +200,7 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasPressedThisFrame => isPressed && m_pressFrame == Time.frameCount;
 
         /// <summary>Held from now on; counts as pressed this frame in the next frame.</summary>
-        public void Press()
+        public virtual void Press()
         {
             if (isPressed) return;
             isPressed = true;
@@ -156,5 +208,29 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public void Release() => isPressed = false;
+    }
+
+    public sealed class KeyControl : ButtonControl
+    {
+        private readonly Keyboard m_keyboard;
+
+        internal KeyControl(Keyboard keyboard, string name, string displayName, Key keyCode) : base(name, displayName)
+        {
+            m_keyboard = keyboard;
+            this.keyCode = keyCode;
+        }
+
+        public Key keyCode { get; }
+
+        /// <summary>Also types the key's character, capital while a shift key is held.</summary>
+        public override void Press()
+        {
+            if (isPressed) return;
+            base.Press();
+            var shift = m_keyboard["leftShift"]!.isPressed || m_keyboard["rightShift"]!.isPressed;
+            if (keyCode >= Key.A && keyCode <= Key.Z) m_keyboard.Typed((char)((shift ? 'A' : 'a') + (keyCode - Key.A)));
+            else if (keyCode >= Key.Digit0 && keyCode <= Key.Digit9) m_keyboard.Typed((char)('0' + (keyCode - Key.Digit0)));
+            else if (keyCode == Key.Space) m_keyboard.Typed(' ');
+        }
     }
 }

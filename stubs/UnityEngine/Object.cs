@@ -19,6 +19,9 @@ public class Object
     [NonSerialized] internal bool m_destroyed;
 
     private static readonly List<Object> s_pendingDestroy = new();
+    private static int s_lastInstanceID;
+
+    [NonSerialized] private readonly int m_instanceID = ++s_lastInstanceID;
 
     public virtual string name
     {
@@ -27,6 +30,9 @@ public class Object
     }
 
     public HideFlags hideFlags { get; set; }
+
+    /// <summary>A number of its own for each object made.</summary>
+    public int GetInstanceID() => m_instanceID;
 
     public static bool operator ==(Object? a, Object? b)
     {
@@ -53,6 +59,17 @@ public class Object
         var source = original as GameObject ?? ((Component)(object)original).gameObject;
         var map = Cloner.Clone(source, parent);
         return (T)map[original];
+    }
+
+    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
+
+    public static T Instantiate<T>(T original, Transform? parent) where T : Object => Instantiate(original, parent, false);
+
+    /// <summary>The clone's root, with no parent, is put at the position and rotation.</summary>
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+    {
+        var source = original as GameObject ?? ((Component)(object)original).gameObject;
+        return (T)Cloner.Clone(source, null, position, rotation)[original];
     }
 
     /// <summary>Destroyed at the end of the current frame (see EngineLoop.Tick).</summary>

@@ -26,6 +26,15 @@ public enum TextAlignmentOptions
     TopLeft,
     Center,
     MidlineLeft,
+    Top,
+    BottomLeft,
+}
+
+public enum TextOverflowModes
+{
+    Overflow,
+    Ellipsis,
+    Truncate,
 }
 
 public enum TextWrappingModes
@@ -43,6 +52,16 @@ public abstract class TMP_Text : MaskableGraphic
     public FontStyles fontStyle { get; set; }
     public TextAlignmentOptions alignment { get; set; }
     public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+    public TextOverflowModes overflowMode { get; set; }
+
+    /// <summary>The colour's opacity.</summary>
+    public float alpha
+    {
+        get => color.a;
+        set => color = new Color(color.r, color.g, color.b, value);
+    }
+
+    public float preferredWidth => GetPreferredValues(text).x;
 
     public RectTransform rectTransform => (RectTransform)transform;
 

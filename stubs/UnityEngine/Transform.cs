@@ -1,7 +1,7 @@
 // Stand-in for the engine's Transform and RectTransform: parent, ordered children, sibling order,
 // path look-up, and points carried between local spaces. A RectTransform places itself in its
 // parent's rect from its anchors, pivot, size delta and anchored position, as the engine does.
-// Rotations are kept as values; points are moved and scaled, not rotated.
+// Rotations are kept as values (forward follows them); points are moved and scaled, not rotated.
 using System;
 using System.Collections.Generic;
 
@@ -14,6 +14,26 @@ public class Transform : Component
 
     public Quaternion localRotation { get; set; } = Quaternion.identity;
 
+    public Vector3 localPosition { get; set; }
+
+    /// <summary>Where the origin lies in the world.</summary>
+    public Vector3 position
+    {
+        get => m_parent == null ? LocalOrigin : m_parent.TransformPoint(LocalOrigin);
+        set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+    }
+
+    /// <summary>The parents' rotations are not combined: the stand-in's scenes turn roots only.</summary>
+    public Quaternion rotation
+    {
+        get => localRotation;
+        set => localRotation = value;
+    }
+
+    public Vector3 forward => localRotation * Vector3.forward;
+
+    public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
+
     public Vector3 localScale { get; set; } = Vector3.one;
 
     public Transform? parent => m_parent;
@@ -21,7 +41,7 @@ public class Transform : Component
     public int childCount => m_children.Count;
 
     /// <summary>Where this transform's origin lies in its parent's space.</summary>
-    internal virtual Vector3 LocalOrigin => Vector3.zero;
+    internal virtual Vector3 LocalOrigin => localPosition;
 
     public Transform GetChild(int index) => m_children[index];
 
@@ -79,6 +99,12 @@ public class Transform : Component
 
 public sealed class RectTransform : Transform
 {
+    public enum Axis
+    {
+        Horizontal,
+        Vertical,
+    }
+
     public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
 
     public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
@@ -121,6 +147,24 @@ public sealed class RectTransform : Transform
             var anchor = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
             return parentRect.min + Vector2.Scale(anchor, parentRect.size) + anchoredPosition;
         }
+    }
+
+    /// <summary>Makes the rect that long along the axis, its anchors kept.</summary>
+    public void SetSizeWithCurrentAnchors(Axis axis, float size)
+    {
+        var i = (int)axis;
+        var fromAnchors = i == 0 ? (anchorMax.x - anchorMin.x) * ParentRect.width : (anchorMax.y - anchorMin.y) * ParentRect.height;
+        sizeDelta = i == 0 ? new Vector2(size - fromAnchors, sizeDelta.y) : new Vector2(sizeDelta.x, size - fromAnchors);
+    }
+
+    /// <summary>Lower left, upper left, upper right, lower right, in the world.</summary>
+    public void GetWorldCorners(Vector3[] fourCorners)
+    {
+        var r = rect;
+        fourCorners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
+        fourCorners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+        fourCorners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
+        fourCorners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
     }
 
     private Rect ParentRect => parent is RectTransform rectParent ? rectParent.rect : default;

@@ -174,6 +174,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
+        public virtual Material? material { get; set; }
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -182,6 +183,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
+        public Sprite? sprite { get; set; }
     }
 
     public class RectMask2D : UIBehaviour

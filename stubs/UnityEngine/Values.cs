@@ -1,5 +1,6 @@
 // Stand-in for the engine's value types and math helpers: Vector2, Vector3, Quaternion, Rect,
-// Color, RectOffset, Mathf, TextAnchor and KeyCode; and Material, a reference to a shader asset.
+// Color, RectOffset, Mathf, TextAnchor and KeyCode; Material and Sprite, references to assets; Screen
+// and SystemInfo, the display and the machine the engine runs on.
 using System;
 using System.Globalization;
 
@@ -24,6 +25,7 @@ public struct Vector2
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
+    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
 
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
@@ -51,6 +53,20 @@ public struct Vector3
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
+    public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
+    public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
+    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+
+    public static Vector3 up => new(0f, 1f, 0f);
+    public static Vector3 forward => new(0f, 0f, 1f);
+
+    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+
+    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+
+    public override bool Equals(object? obj) => obj is Vector3 other && this == other;
+    public override int GetHashCode() => (x, y, z).GetHashCode();
 
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
@@ -71,6 +87,16 @@ public struct Quaternion
     }
 
     public static Quaternion identity => new(0f, 0f, 0f, 1f);
+
+    /// <summary>The point turned by the rotation.</summary>
+    public static Vector3 operator *(Quaternion q, Vector3 v)
+    {
+        var u = new Vector3(q.x, q.y, q.z);
+        var t = Cross(u, v) * 2f;
+        return v + t * q.w + Cross(u, t);
+    }
+
+    private static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 }
 
 public struct Rect
@@ -139,6 +165,7 @@ public static class Mathf
 {
     public static float Max(float a, float b) => Math.Max(a, b);
     public static float Min(float a, float b) => Math.Min(a, b);
+    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     /// <summary>Halves go to the even neighbour, as the engine rounds.</summary>
     public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 }
@@ -171,4 +198,31 @@ public enum KeyCode
 
 public class Material : Object
 {
+}
+
+public class Sprite : Object
+{
+}
+
+public static class Screen
+{
+    public static int width { get; set; } = 1920;
+    public static int height { get; set; } = 1080;
+}
+
+public enum OperatingSystemFamily
+{
+    Other,
+    MacOSX,
+    Windows,
+    Linux,
+}
+
+public static class SystemInfo
+{
+    public static OperatingSystemFamily operatingSystemFamily =>
+        System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? OperatingSystemFamily.Windows
+        : System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) ? OperatingSystemFamily.Linux
+        : System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX) ? OperatingSystemFamily.MacOSX
+        : OperatingSystemFamily.Other;
 }

@@ -105,7 +105,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             var clamped = Clamped(value);
             if (Equals(_value, clamped)) return;
             _value = clamped;
-            ConfigFile.OnSettingChanged();
+            ConfigFile.OnSettingChanged(this);
         }
     }
 

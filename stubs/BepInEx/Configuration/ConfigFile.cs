@@ -1,8 +1,10 @@
 // Stand-in for the mod loader's ConfigFile (BepInEx.Configuration): a .cfg file of [Section]s and
 // "Key = value" lines. It is read when made; Bind gives an entry its value from the file (or its
 // default) and saves; Save writes every entry with its description, type, default and acceptable
-// values as comments above it, and keeps the lines of the file that no entry claims.
+// values as comments above it, and keeps the lines of the file that no entry claims. A change of an
+// entry's value raises SettingChanged; the file lists its entries by definition.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -11,7 +13,14 @@ using System.Text;
 
 namespace BepInEx.Configuration;
 
-public sealed class ConfigFile
+public sealed class SettingChangedEventArgs : EventArgs
+{
+    public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
+
+    public ConfigEntryBase ChangedSetting { get; }
+}
+
+public sealed class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
 {
     private readonly BepInPlugin? _owner;
     private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new();
@@ -31,10 +40,14 @@ public sealed class ConfigFile
     /// <summary>When set, every change of a value saves the file.</summary>
     public bool SaveOnConfigSet { get; set; } = true;
 
+    public event EventHandler<SettingChangedEventArgs>? SettingChanged;
+
+    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null) =>
+        Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
+
     /// <summary>A second bind of the same section and key gives the same entry.</summary>
-    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null)
+    public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription? configDescription = null)
     {
-        var definition = new ConfigDefinition(section, key);
         if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
 
         var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
@@ -77,9 +90,17 @@ public sealed class ConfigFile
         File.WriteAllText(ConfigFilePath, text.ToString());
     }
 
-    internal void OnSettingChanged()
+    /// <summary>Forgets the entry (and a value the file held for it); false when there was none.</summary>
+    public bool Remove(ConfigDefinition key) => _entries.Remove(key) | _orphans.Remove(key);
+
+    public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.ToList().GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    internal void OnSettingChanged(ConfigEntryBase entry)
     {
         if (SaveOnConfigSet) Save();
+        SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
     }
 
     private void Read()

@@ -1,5 +1,6 @@
 // Stand-in for the mod loader's KeyboardShortcut (BepInEx.Configuration): a main key with the
-// modifier keys held with it, written in the file as "K + LeftControl" (the main key first).
+// modifier keys held with it, written in the file as "K + LeftControl" (the main key first). It is
+// down in the frame its main key goes down while its modifiers are held.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,6 +35,8 @@ public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
         }
         return keys.Count == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
     }
+
+    public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
     public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 

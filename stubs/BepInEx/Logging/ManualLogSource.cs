@@ -21,5 +21,7 @@ public sealed class ManualLogSource
 
     public void LogWarning(object data) => Write("Warning", data);
 
+    public void LogError(object data) => Write("Error", data);
+
     private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
 }
