@@ -42,7 +42,7 @@ internal static partial class Commands
     {
         var container = Host.Find(args[0]).GetComponent<Container>() ?? throw new System.ArgumentException($"{args[0]} is no chest");
         Host.ShowInventory(container.GetInventory());
-        if (container.IsInUse()) Host.Say("in use");
+        Host.Say($"owner: {Owner(container.m_nview.GetZDO().GetOwner())}{(container.IsInUse() ? ", in use" : string.Empty)}");
     }
 
     [Command("chests", "", "every chest's contents")]

@@ -37,10 +37,10 @@ internal static partial class Commands
     [Command("altuse", "", "presses AltPlace+Use (left Shift held, E)")]
     private static void AltUse(string[] args) => Host.Press("leftShift", "e");
 
-    [Command("press", "KEY[+KEY...]", "holds the keys together for one frame (Input System names: e, leftShift, leftCtrl, tab, digit1, f1, mouse/leftButton...)")]
+    [Command("press", "KEY[+KEY...]", "holds the keys together for one frame (Input System names: e, leftShift, leftCtrl, tab, digit1, f1, mouse/leftButton...)", Menu = true)]
     private static void Press(string[] args) => Host.Press(args[0].Split('+'));
 
-    [Command("type", "TEXT", "types the letters one a frame (a capital holds left Shift), e.g. `type A` with AltPlace held is Shift+a")]
+    [Command("type", "TEXT", "types the letters one a frame (a capital holds left Shift), e.g. `type A` with AltPlace held is Shift+a", Menu = true)]
     private static void Type(string[] args)
     {
         foreach (var c in string.Join(' ', args))

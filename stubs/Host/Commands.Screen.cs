@@ -10,10 +10,12 @@ namespace ChestNetwork.Host;
 
 internal static partial class Commands
 {
-    [Command("open", "CHEST", "aims at the chest and presses Use (walk near it first: it closes farther than 4 m)")]
+    [Command("open", "CHEST", "closes the inventory screen if open, aims at the chest and presses Use (walk near it first: it closes farther than 4 m)")]
     private static void Open(string[] args)
     {
-        Host.Player.m_hovering = Host.Find(args[0]);
+        var target = Host.Find(args[0]);
+        if (InventoryGui.IsVisible()) Host.Gui.Hide();
+        Host.Player.m_hovering = target;
         Host.Press("e");
         Host.Frames(1);
         Host.Say(Host.Gui.IsContainerOpen() ? $"open: {Host.Gui.m_containerName.text}" : "no chest opened");
@@ -33,8 +35,8 @@ internal static partial class Commands
         Host.Frames(1);
     }
 
-    [Command("screen", "", "the inventory screen: the container area's name, weight and cells (the open chest or the plug-in's panel), the held item")]
-    private static void Screen(string[] args)
+    [Command("panel", "", "the inventory screen: the container area's name, weight and cells (the open chest or the plug-in's panel), the held item")]
+    private static void Panel(string[] args)
     {
         var gui = Host.Gui;
         if (!InventoryGui.IsVisible())
@@ -174,12 +176,14 @@ internal static partial class Commands
         player.m_placePosition = at;
         Host.Frames(1);
         Host.Say(player.m_placeAllowed ? "the build menu allows it" : "the build menu shows it missing requirements");
-        var before = ZNetScene.instance.m_instances.Count;
+        bool There() => ZNetScene.instance.m_instances.Values.Any(v => v && Utils.GetPrefabName(v.gameObject) == prefab.name && Vector3.Distance(v.transform.position, at) < 0.01f);
+        var before = There();
         Host.Press("mouse/leftButton");
         player.m_selectedPiece = null;
-        if (ZNetScene.instance.m_instances.Count > before)
+        if (!before && There())
         {
-            Host.World.Pieces.Add(new World.Placed(name, prefab.name, at));
+            Host.Placed.Add(new World.Placed(name, prefab.name, at));
+            Host.World.Pieces.Add(Host.Placed[^1]);
             Host.Say($"placed {name}");
         }
         else Host.Say("nothing placed");

@@ -19,6 +19,9 @@ internal sealed class CommandAttribute(string name, string usage, string help) :
     public string Name { get; } = name;
     public string Usage { get; } = usage;
     public string Help { get; } = help;
+
+    /// <summary>Also on the main menu (the others need the world).</summary>
+    public bool Menu { get; set; }
 }
 
 internal static partial class Commands
@@ -39,6 +42,7 @@ internal static partial class Commands
         {
             if (!Table.TryGetValue(words[0].ToLowerInvariant(), out var command))
                 throw new ArgumentException($"unknown command '{words[0]}' (see `help`)");
+            if (!Host.InWorld && !command.about.Menu) throw new ArgumentException("on the main menu: `start` enters the world");
             command.run.Invoke(null, new object[] { words.Skip(1).ToArray() });
         }
         catch (Exception e)
@@ -62,14 +66,14 @@ internal static partial class Commands
 
     internal static int Int(string text) => int.Parse(text, CultureInfo.InvariantCulture);
 
-    [Command("help", "[COMMAND]", "lists the commands, or tells how to use one")]
+    [Command("help", "[COMMAND]", "lists the commands, or tells how to use one", Menu = true)]
     private static void Help(string[] args)
     {
         foreach (var (name, (about, _)) in Table.Where(c => args.Length == 0 || c.Key == args[0].ToLowerInvariant()))
             Host.Say($"{(name + " " + about.Usage).TrimEnd(),-38} {about.Help}");
     }
 
-    [Command("frames", "N [SECONDS]", "runs N frames of the game (each SECONDS long, 0.05 by default)")]
+    [Command("frames", "N [SECONDS]", "runs N frames of the game (each SECONDS long, 0.05 by default)", Menu = true)]
     private static void Frames(string[] args)
     {
         var n = args.Length > 0 ? Int(args[0]) : 1;
@@ -77,11 +81,26 @@ internal static partial class Commands
         Host.Say($"{n} frames; time {UnityEngine.Time.time:0.##} s, frame {UnityEngine.Time.frameCount}");
     }
 
-    [Command("wait", "SECONDS", "lets that much game time pass, frame by frame")]
+    [Command("wait", "SECONDS", "lets that much game time pass, frame by frame", Menu = true)]
     private static void Wait(string[] args) => Frames(new[] { Math.Max(1, (int)Math.Ceiling(Parse.Float(args[0]) / Host.FrameSeconds)).ToString(CultureInfo.InvariantCulture) });
 
-    [Command("quit", "", "saves, stops the server and quits the game (as at the end of the input)")]
+    [Command("quit", "", "saves, stops the server and quits the game (as at the end of the input)", Menu = true)]
     private static void Quit(string[] args) => Host.Quitting = true;
+
+    [Command("logout", "", "saves and leaves the world for the main menu (where the game asks its questions)")]
+    private static void Logout(string[] args)
+    {
+        if (!Host.InWorld) throw new ArgumentException("already on the main menu");
+        Host.Logout();
+        Host.Say("on the main menu");
+    }
+
+    [Command("start", "", "from the main menu, enters the world again (loading its save)", Menu = true)]
+    private static void StartWorld(string[] args)
+    {
+        if (Host.InWorld) throw new ArgumentException("already in the world");
+        Host.EnterWorld();
+    }
 
     [Command("save", "", "saves the world (as the game's autosave and menu do)")]
     private static void Save(string[] args)
@@ -90,7 +109,7 @@ internal static partial class Commands
         Host.Say($"saved {ZNet.m_world.GetDBPath()}");
     }
 
-    [Command("language", "NAME", "switches the game's language (English, German, French...)")]
+    [Command("language", "NAME", "switches the game's language (English, German, French...)", Menu = true)]
     private static void Language(string[] args)
     {
         Localization.instance.SetupLanguage(args[0]);
@@ -98,7 +117,7 @@ internal static partial class Commands
         Host.Say($"language {Localization.instance.GetSelectedLanguage()}");
     }
 
-    [Command("patches", "", "the game's methods the plug-ins patched with Harmony, and their patches")]
+    [Command("patches", "", "the game's methods the plug-ins patched with Harmony, and their patches", Menu = true)]
     private static void Patches(string[] args)
     {
         var methods = Harmony.GetAllPatchedMethods().OrderBy(m => m.DeclaringType?.Name).ThenBy(m => m.Name).ToList();
@@ -112,7 +131,7 @@ internal static partial class Commands
         }
     }
 
-    [Command("config", "[SECTION.KEY [VALUE]]", "the plug-in's config file; or one entry; or sets it (as a config manager does)")]
+    [Command("config", "[SECTION.KEY [VALUE]]", "the plug-in's config file; or one entry; or sets it (as a config manager does)", Menu = true)]
     private static void Config(string[] args)
     {
         var config = Host.Plugin.Config;

@@ -3,6 +3,7 @@
 // around it (the world of World.cs as a listen server with the local player on it). Frames, key
 // presses and what the player sees on screen are here; the commands are in Commands*.cs.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -24,22 +25,42 @@ internal static class Host
     public static Player Player { get; private set; }
     public static InventoryGui Gui => InventoryGui.instance;
     public static bool Quitting { get; set; }
+    public static bool InWorld => Root;
 
+    private static string s_worldFile;
+    /// <summary>Pieces placed by `place`, still known by name after `logout` and `start`.</summary>
+    public static readonly List<World.Placed> Placed = new();
+    private static FejdStartup s_menu;
     private static PopupBase s_shownPopup;
 
+    /// <summary>The game starts: the mod loader makes the plug-in, the start scene (main menu and
+    /// popups) is shown, then the world is entered, as a player choosing it and Start does.</summary>
     public static void Start(string worldFile)
     {
-        // The mod loader: the plug-in's config in ./config, made before the world so that its
+        // The mod loader: the plug-in's config in ./config; made before the world so that its
         // ZNet.Awake patches see the session start.
         Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "config");
         Utils.s_saveDataPath = Path.Combine(Directory.GetCurrentDirectory(), "saves");
         Plugin = new GameObject("BepInEx").AddComponent<ChestNetworkPlugin>();
+        Console.WriteLine($"Config {Plugin.Config.ConfigFilePath}: {Plugin.Config.Count()} entries.");
 
-        // The popup layer of the scene.
-        new GameObject("Popups").AddComponent<UnifiedPopup>();
+        // The start scene: its main menu, and the popup layer.
+        var scene = new GameObject("StartScene");
+        var mainMenu = new GameObject("MainMenu");
+        mainMenu.transform.SetParent(scene.transform, false);
+        s_menu = scene.AddComponent<FejdStartup>();
+        s_menu.m_mainMenu = mainMenu;
+        scene.AddComponent<UnifiedPopup>();
+        s_worldFile = worldFile;
+        EnterWorld();
+    }
 
-        // The game: the world root, a listen server (no dedicated flag) with the local player.
-        World = World.Read(worldFile);
+    /// <summary>The world of the file as a listen server (no dedicated flag) with the local
+    /// player on it; loaded from its save when there is one.</summary>
+    public static void EnterWorld()
+    {
+        s_menu.m_mainMenu.SetActive(false);
+        World = World.Read(s_worldFile);
         Root = new GameObject("World");
         Root.AddComponent<ZNet>().m_isServer = true;
         Root.AddComponent<ZNetScene>();
@@ -49,6 +70,7 @@ internal static class Host
         Root.AddComponent<MessageHud>();
         ZNet.instance.OpenServer(true);
         World.MakePrefabs();
+        World.Pieces.AddRange(Placed);
         Game.instance.m_playerProfile = new PlayerProfile(World.PlayerName, World.PlayerId);
         World.AddWords();
         new GameObject("Gui", typeof(RectTransform)).AddComponent<InventoryGui>();
@@ -65,7 +87,22 @@ internal static class Host
         Console.WriteLine($"World {World.Name} {(saved ? "loaded from its save" : "built")}: {World.Pieces.Count} pieces, "
                           + $"{ObjectDB.instance.m_items.Count} items, {ObjectDB.instance.m_recipes.Count} recipes; "
                           + $"{Player.GetPlayerName()} at {Parse.Of(Player.transform.position)}.");
-        Console.WriteLine($"Config {Plugin.Config.ConfigFilePath}: {Plugin.Config.Count()} entries.");
+        Frames(1);
+    }
+
+    /// <summary>Back to the main menu, as the game's Logout: the world is saved, the peers let go,
+    /// every object of the world destroyed.</summary>
+    public static void Logout()
+    {
+        ZNet.instance.Shutdown();
+        foreach (var view in ZNetScene.instance.m_instances.Values.ToArray()) Object.DestroyImmediate(view.gameObject);
+        foreach (var drop in ItemDrop.s_instances.ToArray()) Object.DestroyImmediate(drop.gameObject);
+        Object.DestroyImmediate(Player.gameObject);
+        Object.DestroyImmediate(Gui.gameObject);
+        Object.DestroyImmediate(World.Holder);
+        Object.DestroyImmediate(Root);
+        Commands.Peers.Clear();
+        s_menu.m_mainMenu.SetActive(true);
         Frames(1);
     }
 
@@ -155,9 +192,9 @@ internal static class Host
 
     public static void Stop()
     {
-        if (ZNet.instance != null) ZNet.instance.Shutdown();
+        if (InWorld) ZNet.instance.Shutdown();
         Application.Quit();
-        if (Root) Object.DestroyImmediate(Root);
+        if (InWorld) Object.DestroyImmediate(Root);
         if (Plugin) Object.DestroyImmediate(Plugin.gameObject);
     }
 }

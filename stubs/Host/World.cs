@@ -35,6 +35,9 @@ internal sealed class World
     private readonly List<Line> _lines;
     private GameObject _holder;
 
+    /// <summary>The inactive object the prefabs live under.</summary>
+    public GameObject Holder => _holder;
+
     public string Name { get; private set; } = "HostWorld";
     public long Uid { get; private set; } = 1;
     public string PlayerName { get; private set; } = "Player";
