@@ -165,10 +165,11 @@ internal static partial class Commands
         shift.Release();
     }
 
-    [Command("place", "PIECE X,Y,Z [NAME]", "chooses the piece with the hammer and places it there (left mouse button), named NAME (or PIECE2, PIECE3...)")]
+    [Command("place", "PIECE X,Y,Z [NAME]", "closes the inventory screen if open, chooses the piece with the hammer and places it there (left mouse button), named NAME (or PIECE1, PIECE2...)")]
     private static void Place(string[] args)
     {
         var player = Host.Player;
+        if (InventoryGui.IsVisible()) Host.Gui.Hide();
         var prefab = Host.World.Prefab(args[0]);
         var at = Parse.Vector(args[1]);
         var name = args.Length > 2 ? args[2] : args[0] + (Host.World.Pieces.Count(p => p.Prefab == prefab.name) + 1);
