@@ -24,7 +24,15 @@ internal static class Program
             }
         }
 
-        Host.Start(world);
+        try
+        {
+            Host.Start(world);
+        }
+        catch (Exception e) when (e is IOException or FormatException or ArgumentException)
+        {
+            Console.WriteLine($"The world could not be made from {world}: {e.Message}");
+            return 1;
+        }
         Console.WriteLine("Commands one a line (`help` lists them); the end of the input quits.");
         string line;
         while (!Host.Quitting && (line = Console.ReadLine()) != null) Commands.Run(line);

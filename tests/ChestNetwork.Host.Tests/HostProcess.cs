@@ -4,7 +4,7 @@ namespace ChestNetwork.Host.Tests;
 
 /// <summary>The host (stubs/Host) run as a child process in a fresh working directory (its config
 /// and saves are made there), a script on its standard input, its whole output read back.</summary>
-internal sealed class HostProcess
+internal sealed class HostProcess : IDisposable
 {
     private HostProcess(string folder, string output, int exitCode) => (Folder, Output, ExitCode) = (folder, output, exitCode);
 
@@ -12,6 +12,18 @@ internal sealed class HostProcess
     public string Folder { get; }
     public string Output { get; }
     public int ExitCode { get; }
+
+    /// <summary>Removes the working directory.</summary>
+    public void Dispose()
+    {
+        try
+        {
+            Directory.Delete(Folder, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
 
     /// <summary>The host built beside these tests: stubs/Host/bin/CONFIGURATION/TFM/Host.dll.</summary>
     private static string HostDll()

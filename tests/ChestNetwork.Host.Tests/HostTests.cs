@@ -7,7 +7,7 @@ public class HostTests
     [Fact]
     public void Host_LoadsThePlugin_AppliesItsPatches_WritesEveryConfigEntry_AndTicks()
     {
-        var run = HostProcess.Run("patches\nframes 600\n");
+        using var run = HostProcess.Run("patches\nframes 600\n");
 
         Assert.Contains("[Info   :ChestNetwork] ChestNetwork 1.0.2 loaded.", run.Output);
         var patched = int.Parse(Regex.Match(run.Output, @"(\d+) patched methods:").Groups[1].Value);
