@@ -37,7 +37,7 @@ internal static partial class Commands
         }
     }
 
-    [Command("chest", "NAME", "a chest's contents (as its ZDO holds them) and whether it is in use")]
+    [Command("chest", "NAME", "a chest's contents (as its ZDO holds them), its owner, whether it is in use")]
     private static void Chest(string[] args)
     {
         var container = Host.Find(args[0]).GetComponent<Container>() ?? throw new System.ArgumentException($"{args[0]} is no chest");

@@ -37,7 +37,7 @@ internal static partial class Commands
     [Command("altuse", "", "presses AltPlace+Use (left Shift held, E)")]
     private static void AltUse(string[] args) => Host.Press("leftShift", "e");
 
-    [Command("press", "KEY[+KEY...]", "holds the keys together for one frame (Input System names: e, leftShift, leftCtrl, tab, digit1, f1, mouse/leftButton...)", Menu = true)]
+    [Command("press", "KEY[+KEY...]", "holds the keys together for one frame, then lets 4 more pass (Input System names: e, leftShift, leftCtrl, tab, digit1, f1, mouse/leftButton...)", Menu = true)]
     private static void Press(string[] args) => Host.Press(args[0].Split('+'));
 
     [Command("type", "TEXT", "types the letters one a frame (a capital holds left Shift), e.g. `type A` with AltPlace held is Shift+a", Menu = true)]
