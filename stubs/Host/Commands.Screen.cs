@@ -130,7 +130,7 @@ internal static partial class Commands
             Host.Say($"  needs {row.transform.Find("res_name").GetComponent<TMP_Text>().text}: {row.transform.Find("res_amount").GetComponent<TMP_Text>().text}");
     }
 
-    [Command("craft", "ITEM [N] [upgrade]", "at the station in use: selects the item's recipe (N at once), presses Craft and waits the craft's time")]
+    [Command("craft", "ITEM [N] [upgrade] [start]", "at the station in use: selects the item's recipe (N at once), presses Craft and waits the craft's time (`start`: doesn't wait; `wait` lets it pass)")]
     private static void Craft(string[] args)
     {
         var gui = Host.Gui;
@@ -145,6 +145,7 @@ internal static partial class Commands
         gui.m_multiCraftAmount = amount;
         Host.Frames(1);
         gui.m_craftButton.onClick.Invoke();
+        if (args.Contains("start")) return;
         for (var i = 0; i < 200 && gui.m_craftTimer >= 0f && InventoryGui.IsVisible(); i++) Host.Frames(1);
         gui.m_multiCrafting = false;
         gui.m_multiCraftAmount = 1;
@@ -175,7 +176,7 @@ internal static partial class Commands
         var name = args.Length > 2 ? args[2] : args[0] + (Host.World.Pieces.Count(p => p.Prefab == prefab.name) + 1);
         player.m_selectedPiece = prefab.GetComponent<Piece>();
         player.m_placePosition = at;
-        Host.Frames(1);
+        Host.Frames(5); // the ghost stands a moment, as the player aims it (a quarter second)
         Host.Say(player.m_placeAllowed ? "the build menu allows it" : "the build menu shows it missing requirements");
         bool There() => ZNetScene.instance.m_instances.Values.Any(v => v && Utils.GetPrefabName(v.gameObject) == prefab.name && Vector3.Distance(v.transform.position, at) < 0.01f);
         var before = There();
