@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ChestNetwork.Core;
 using ChestNetwork.Core.Credit;
+using ChestNetwork.Plugin.Consumption;
 using ChestNetwork.Plugin.Net;
 using ChestNetwork.Plugin.Ownership;
 using UnityEngine;
@@ -150,6 +151,13 @@ internal sealed class NetworkContext
         bool includeEquipped = NetworkSession.Config.AllowEquippedItems;
         foreach (Withdrawal withdrawal in withdrawals)
         {
+            // What a credited view planned from its wallet is spent from the credit the action
+            // asked for; the server takes those units out of the chests when it is acknowledged.
+            if (Credit != null && withdrawal.ContainerId == ActionCredit.SourceId)
+            {
+                ActionCredits.Spend(Credit, new ItemKey(withdrawal.ItemId, withdrawal.Quality), withdrawal.Amount);
+                continue;
+            }
             InventoryOps.Remove(InventoryOf(withdrawal.ContainerId), withdrawal.ItemId, withdrawal.Quality,
                 withdrawal.Amount, includeEquipped || !withdrawal.IsFromInventory);
         }
