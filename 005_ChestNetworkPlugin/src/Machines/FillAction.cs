@@ -29,8 +29,14 @@ internal sealed class FillAction : NetworkAction<FillPlan>
     protected override bool PaysWithCredit => true;
 
     protected override FillPlan Plan(Player player, NetworkContext context, IReadOnlyList<ContainerSnapshot> sources) =>
-        new MachineFillPlanner(NetworkSession.Config, ChestNetworkPlugin.Settings.FillSettings, ChestNetworkPlugin.Settings.KeepOnePerChest)
+        new MachineFillPlanner(NetworkSession.Config, SettingsFor(context), ChestNetworkPlugin.Settings.KeepOnePerChest)
             .Plan(_slot.RemainingCapacity(), _slot.AcceptedItems(ChestNetworkPlugin.Settings.FillOrePriority), GameSnapshots.Items(player.GetInventory()), sources);
+
+    /// <summary>The fill settings for a plan over <paramref name="context"/>. A credit holds only what the chests
+    /// could spare, their reserve kept when it was asked for, so a plan over it keeps none again.</summary>
+    public static FillSettings SettingsFor(NetworkContext context) => context.Credit is null
+        ? ChestNetworkPlugin.Settings.FillSettings
+        : ChestNetworkPlugin.Settings.FillSettings with { MinimumReserve = 0 };
 
     protected override ValidationResult Validate(FillPlan plan, NetworkContext context, IReadOnlyList<ContainerSnapshot> current) =>
         new PlanValidator(NetworkSession.Config).ValidateFill(plan, GameSnapshots.Items(context.Player.GetInventory()), current);

@@ -83,7 +83,7 @@ internal sealed class FillAllAction : NetworkAction<NetworkFillPlan>
             }
         }
 
-        var plan = new NetworkFillPlanner(NetworkSession.Config, ChestNetworkPlugin.Settings.FillSettings, ChestNetworkPlugin.Settings.KeepOnePerChest)
+        var plan = new NetworkFillPlanner(NetworkSession.Config, FillAction.SettingsFor(context), ChestNetworkPlugin.Settings.KeepOnePerChest)
             .Plan(context.Network, context.Player.transform.position.ToNumerics(), targets, GameSnapshots.Items(player.GetInventory()), sources, _aimedId);
 
         // Only the first pass is the wide one.
