@@ -163,6 +163,8 @@ internal sealed class World
         drop.m_itemData.m_shared = shared;
         drop.m_itemData.m_durability = shared.m_maxDurability;
         drop.m_itemData.m_dropPrefab = prefab;
+        // What the player can wear or hold shows on the body (and on an armor stand) from its attach point.
+        if (drop.m_itemData.IsEquipable()) Child(drop, "attach");
         Prefabs[prefab.name] = prefab;
         ZNetScene.instance.m_prefabs.Add(prefab);
         ObjectDB.instance.m_items.Add(prefab);
