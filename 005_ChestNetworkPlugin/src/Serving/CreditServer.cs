@@ -428,7 +428,7 @@ namespace ChestNetwork.Plugin.Serving
         {
             /// <summary>
             /// A new ZNet means a new session, so credits, waiting openings, counters and followed
-            /// chests are all dropped.
+            /// chests, and the zones scanned for them, are all dropped.
             /// </summary>
             private static void Postfix()
             {
@@ -438,6 +438,7 @@ namespace ChestNetwork.Plugin.Serving
                 DebtUnits.Clear();
                 s_nextSample = 0f;
                 Chests.Clear();
+                ServerSnapshots.Clear();
             }
         }
 
