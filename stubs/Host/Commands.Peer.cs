@@ -18,8 +18,8 @@ internal static partial class Commands
 
     internal static Peer PeerNamed(string name) => Peers.TryGetValue(name, out var peer) ? peer : throw new ArgumentException($"no peer '{name}' (see `peer join`)");
 
-    [Command("peer", "join NAME PROTOCOL VERSION|join NAME vanilla|move NAME X,Y,Z|open NAME CHEST|leave NAME|list",
-        "a stand-in player joining with the mod's protocol and version (or without the mod), moving, opening a chest, leaving")]
+    [Command("peer", "join NAME PROTOCOL VERSION|join NAME vanilla|move NAME X,Y,Z|open NAME CHEST|close NAME CHEST|leave NAME|list",
+        "a stand-in player joining with the mod's protocol and version (or without the mod), moving, opening a chest, closing it (its plug-in hands it back), leaving")]
     private static void PeerCommand(string[] args)
     {
         switch (args[0])
@@ -33,6 +33,24 @@ internal static partial class Commands
                 var peer = PeerNamed(args[1]);
                 var zdo = Host.Find(args[2]).GetComponent<ZNetView>().GetZDO();
                 peer.Client.Invoke("RoutedRPC", ZRoutedRpc.RoutedRPCData.Of(peer.Uid, zdo.GetOwner(), zdo.m_uid, "RequestOpen", peer.PlayerId).Serialize());
+                Host.Frames(1);
+                break;
+            case "close":
+                // The peer's plug-in closes the chest and hands it back: the chest's data goes to
+                // the server with the server as its owner, no longer in use.
+                var chest = Host.Find(args[2]).GetComponent<ZNetView>().GetZDO();
+                var data = new ZPackage();
+                chest.Serialize(data);
+                var copy = new ZDO(chest.m_uid, Vector3.zero);
+                data = new ZPackage(data.GetArray());
+                data.ReadZDOID();
+                copy.Deserialize(data);
+                copy.Set(ZDOVars.s_inUse, 0);
+                copy.SetOwner(ZDOMan.GetSessionID());
+                var sent = new ZPackage();
+                sent.Write(1);
+                copy.Serialize(sent);
+                PeerNamed(args[1]).Client.Invoke("ZDOData", sent);
                 Host.Frames(1);
                 break;
             case "leave":
@@ -61,11 +79,15 @@ internal static partial class Commands
         client.Register<int>("Error", (_, status) => Host.Say($"peer {name} got Error: {(ZNet.ConnectionStatus)status}"));
         client.Register<ZPackage>("ChestNetwork_Version", (_, pkg) => Host.Say($"peer {name} got ChestNetwork_Version: protocol {pkg.ReadInt()}, version {pkg.ReadString()}, config {pkg.ReadString()}"));
         client.Register<ZPackage>("ChestNetwork_Config", (_, pkg) => Host.Say($"peer {name} got ChestNetwork_Config: {pkg.ReadString()}"));
-        client.Register<ZPackage>("ChestNetwork_Credit", (_, pkg) => Host.Say($"peer {name} got ChestNetwork_Credit ({pkg.GetArray().Length} bytes)"));
+        client.Register<ZPackage>("ChestNetwork_Credit", (_, pkg) =>
+        {
+            foreach (var message in ChestNetwork.Core.Credit.CreditCodec.Decode(pkg.ReadByteArray())) Host.Say($"peer {name} got ChestNetwork_Credit: {message}");
+        });
         client.Register<ZPackage>("RoutedRPC", (_, pkg) =>
         {
             var data = ZRoutedRpc.RoutedRPCData.Deserialize(pkg);
-            Host.Say($"peer {name} got RoutedRPC {data.m_methodName} for {data.m_targetZDO}");
+            var answer = data.m_methodName == "RPC_OpenResponse" ? (data.m_parameters.ReadBool() ? " (open)" : " (refused)") : string.Empty;
+            Host.Say($"peer {name} got RoutedRPC {data.m_methodName} for {data.m_targetZDO}{answer}");
         });
         client.Register<ZPackage>("ZDOData", (_, pkg) => Host.Say($"peer {name} got ZDOData: {pkg.ReadInt()} objects"));
         client.Register<ZPackage>("DestroyZDO", (_, pkg) => Host.Say($"peer {name} got DestroyZDO: {pkg.ReadInt()} objects"));

@@ -526,14 +526,15 @@ namespace ChestNetwork.Plugin.Serving
 
         /// <summary>
         /// Returns true when the chest's state on the desk changed. A chest counts as usable only
-        /// if its ZDO exists, its instance is loaded, this session owns it and nobody has it open.
+        /// if its ZDO exists, its instance is loaded, this session owns it and nobody has it open:
+        /// the host's own inventory screen shows a chest it opens before the game marks it in use.
         /// </summary>
         private static bool Review(string chestId, Followed followed)
         {
             var zdo = ZDOMan.instance.GetZDO(followed.Id);
             var chest = ServerChests.Instance(followed.Id);
             var unused = zdo != null && chest != null && zdo.GetOwner() == ZDOMan.GetSessionID()
-                         && zdo.GetInt(ZDOVars.s_inUse) == 0;
+                         && zdo.GetInt(ZDOVars.s_inUse) == 0 && !GameSnapshots.IsOpenHere(chest);
 
             if (!unused)
             {
