@@ -36,11 +36,13 @@ internal sealed class HostProcess : IDisposable
     }
 
     /// <summary>Runs the script (commands one a line) in a new folder, or in folder to go on with
-    /// its config and saves; world is a world file's text instead of the host's world.txt.</summary>
-    public static HostProcess Run(string script, string? world = null, string? folder = null, int seconds = 120)
+    /// its config and saves; world is a world file's text instead of the host's world.txt; env adds
+    /// variables to the host's environment.</summary>
+    public static HostProcess Run(string script, string? world = null, string? folder = null, int seconds = 120, IDictionary<string, string>? env = null)
     {
         folder ??= Directory.CreateTempSubdirectory("chestnetwork-host-").FullName;
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in env ?? new Dictionary<string, string>()) start.Environment[name] = value;
         start.ArgumentList.Add(HostDll());
         if (world != null)
         {
