@@ -29,10 +29,11 @@ public class SettingsTests
         return port;
     }
 
-    private static Dictionary<string, string> Endpoint(int port) => new()
+    /// <summary>Telemetry to that port every interval seconds.</summary>
+    private static Dictionary<string, string> Endpoint(int port, int interval = 1) => new()
     {
         ["CHESTNETWORK_TELEMETRY_ENDPOINT"] = $"http://127.0.0.1:{port}/v1/metrics",
-        ["CHESTNETWORK_TELEMETRY_INTERVAL"] = "1",
+        ["CHESTNETWORK_TELEMETRY_INTERVAL"] = interval.ToString(),
     };
 
     [Fact]
@@ -103,7 +104,9 @@ public class SettingsTests
                 if (line.Data?.StartsWith("Collector listening") == true) listening.Set();
             };
             _process.BeginOutputReadLine();
-            Assert.True(listening.Wait(TimeSpan.FromSeconds(30)), "the collector did not start");
+            if (listening.Wait(TimeSpan.FromSeconds(30))) return;
+            Dispose();
+            throw new TimeoutException("the collector did not start");
         }
 
         /// <summary>Stops it; what it printed, one entry per batch received.</summary>
@@ -124,11 +127,11 @@ public class SettingsTests
     public void Telemetry_ReachesTheCollector_OnTheIntervalAndAtQuit()
     {
         using var collector = new Collector();
-        using var run = HostProcess.Run("settings\nrow 28 on\nok\naim smelter.ore\naltuse\naim chest1\naltuse\nidle 1.5\naim fire\naltuse\n",
-            env: Endpoint(collector.Port));
+        using var run = HostProcess.Run("settings\nrow 28 on\nok\naim smelter.ore\naltuse\naim chest1\naltuse\nidle 3.5\naim fire\naltuse\n",
+            env: Endpoint(collector.Port, 3));
         var batches = collector.Batches();
 
-        Assert.Contains($"Telemetry to http://127.0.0.1:{collector.Port}/v1/metrics every 1 s", run.Output);
+        Assert.Contains($"Telemetry to http://127.0.0.1:{collector.Port}/v1/metrics every 3 s", run.Output);
         Assert.True(batches.Count >= 2, string.Join("", batches));
         Assert.All(batches, batch => Assert.Contains("from ChestNetwork/1.0.2 at /v1/metrics", batch));
         var played = string.Join("", batches.SkipLast(1));
@@ -136,7 +139,7 @@ public class SettingsTests
                      "chestnetwork.fill{machine=smelter,slot=ore", "chestnetwork.credit{side=client,result=deposit}", "role=host" })
             Assert.Contains(metric, played);
         Assert.DoesNotContain("key=telemetry.", played);
-        // The fire's fill came after the last interval: the quit sent it.
+        // The fire's fill came after the interval's batch (the quit follows within the next): the quit sent it.
         Assert.DoesNotContain("slot=fuel", played);
         Assert.Contains("slot=fuel", batches.Last());
     }
@@ -145,8 +148,8 @@ public class SettingsTests
     public void Telemetry_TurnedOff_SendsNothingMore_AndDropsWhatWasUnsent()
     {
         using var collector = new Collector();
-        using var run = HostProcess.Run("config Telemetry.Enabled true\naim smelter.ore\naltuse\nsettings\nrow 28 off\nok\naim fire\naltuse\nidle 1.5\n",
-            env: Endpoint(collector.Port));
+        using var run = HostProcess.Run("config Telemetry.Enabled true\naim smelter.ore\naltuse\nsettings\nrow 28 off\nok\naim fire\naltuse\nidle 3.5\n",
+            env: Endpoint(collector.Port, 3));
 
         Assert.Contains("Telemetry to http://127.0.0.1:", run.Output);
         Assert.Contains("centre: +", Replies(run.Output, "altuse")[0]);
