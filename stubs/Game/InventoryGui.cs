@@ -73,6 +73,7 @@ public class InventoryGui : MonoBehaviour
 
     public bool InUpradeTab() => m_inUpgradeTab;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;

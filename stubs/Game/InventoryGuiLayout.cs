@@ -34,7 +34,8 @@ public static class InventoryGuiLayout
         gui.m_stackAllButton = Button("StackAll", gui.m_container, "$inventory_stackall", 100f, -160f);
         gui.m_container.gameObject.SetActive(false);
 
-        gui.m_crafting = Rect("Crafting", root, 400f, 0f, 500f, 700f);
+        // Beside the container with room between them, where a wider container can grow.
+        gui.m_crafting = Rect("Crafting", root, 600f, 0f, 500f, 700f);
         gui.m_tabCraft = Button("TabCraft", gui.m_crafting, "$inventory_craftbutton", -100f, 320f);
         gui.m_tabUpgrade = Button("TabUpgrade", gui.m_crafting, "$inventory_upgradebutton", 100f, 320f);
         gui.m_craftButton = Button("CraftButton", gui.m_crafting, "$inventory_craftbutton", 0f, -300f);

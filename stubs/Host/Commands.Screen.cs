@@ -57,14 +57,26 @@ internal static partial class Commands
         foreach (var text in gui.m_container.GetComponentsInChildren<TMP_Text>(false)
                      .Where(t => t.enabled && t.text.Length > 0 && t != gui.m_containerName && t != gui.m_containerWeight && !t.GetComponentInParent<InventoryElement>()))
             Host.Say($"  {text.gameObject.name}: {text.text}");
+        Host.Say("buttons: " + string.Join(", ", gui.m_container.GetComponentsInChildren<UnityEngine.UI.Button>(false).Where(b => b.gameObject.activeInHierarchy).Select(b => b.gameObject.name)));
         var cells = gui.m_containerGrid.m_elements.Where(e => e && e.gameObject.activeInHierarchy).ToList();
         Host.Say($"{cells.Count} cells:");
         var inventory = gui.m_containerGrid.GetInventory();
         foreach (var cell in cells.Where(c => c.m_used))
         {
             var item = inventory?.GetItemAt(cell.m_pos.x, cell.m_pos.y);
-            Host.Say($"  {cell.m_pos.x},{cell.m_pos.y}  {(item != null ? Localization.instance.Localize(item.m_shared.m_name) : "?")} {cell.m_amount.text}");
+            // The amount the player sees: the game's, or a plug-in's text over it (the game's hidden).
+            var amount = string.Join(" ", cell.GetComponentsInChildren<TMP_Text>(false).Where(t => t.enabled && t.alpha > 0f && t.text.Length > 0).Select(t => t.text));
+            Host.Say($"  {cell.m_pos.x},{cell.m_pos.y}  {(item != null ? Localization.instance.Localize(item.m_shared.m_name) : "?")} {amount}");
         }
+    }
+
+    [Command("button", "NAME", "clicks a button shown in the container area by its object's name (`panel` lists them), e.g. the network panel's chestnetwork_widen")]
+    private static void Button(string[] args)
+    {
+        var button = Host.Gui.m_container.GetComponentsInChildren<UnityEngine.UI.Button>(false).FirstOrDefault(b => b.gameObject.activeInHierarchy && b.gameObject.name == args[0])
+            ?? throw new ArgumentException($"no button '{args[0]}' shown (see `panel`)");
+        button.onClick.Invoke();
+        Host.Frames(1);
     }
 
     [Command("cell", "player|chest X,Y [select|move|split N|drop|right]", "acts on a cell of the player's grid or the container area: click (select, default), shift-click (move), split, drop, right-click")]

@@ -10,6 +10,7 @@ using ChestNetwork.Plugin.Machines;
 using ChestNetwork.Plugin.Net;
 using ChestNetwork.Plugin.Storage;
 using ChestNetwork.Plugin.Telemetry;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ChestNetwork.Plugin.Panel
@@ -175,6 +176,16 @@ namespace ChestNetwork.Plugin.Panel
             NetworkPanelLook.Opened(gui);
             Fit(gui);
             Rebuild(player);
+        }
+
+        /// <summary>
+        /// The inventory key shows the inventory with no container: in the network, the panel
+        /// takes the container's place (TryOpen leaves a real chest alone).
+        /// </summary>
+        [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
+        private static class OpenWithInventory
+        {
+            private static void Postfix(InventoryGui __instance) => TryOpen(__instance);
         }
 
         /// <summary>Flips the wide setting.</summary>
