@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ChestNetwork.Core;
 using ChestNetwork.Core.Credit;
 using ChestNetwork.Core.Panel;
@@ -131,7 +132,14 @@ internal sealed partial class PanelTakeAction : NetworkAction<PanelTakePlan>
         PanelTakePlan plan, NetworkContext context, IReadOnlyList<ContainerSnapshot> current)
     {
         // What is to be taken is proven over again: a chest that emptied, or a
-        // resource that stopped being reachable, refuses the whole take
+        // resource that stopped being reachable, refuses the whole take. Under credit a piece's
+        // chest reads empty (its pieces are the credit's), so the held pin stands in its slot.
+        if (plan.Piece != null && context.Credit != null && _pin != null && context.Credit.HoldsPiece(_pin))
+        {
+            current = current.Select(chest => chest.Id == _pin.Chest
+                ? chest with { Items = chest.Items.Append(new ItemStack(_item.ItemId, _item.Quality, 1, Slot: _pin.Slot)).ToList() }
+                : chest).ToList();
+        }
         return new PlanValidator(NetworkSession.Config).ValidateTake(plan, current);
     }
 
