@@ -57,7 +57,6 @@ internal static partial class Commands
         foreach (var text in gui.m_container.GetComponentsInChildren<TMP_Text>(false)
                      .Where(t => t.enabled && t.text.Length > 0 && t != gui.m_containerName && t != gui.m_containerWeight && !t.GetComponentInParent<InventoryElement>()))
             Host.Say($"  {text.gameObject.name}: {text.text}");
-        Host.Say("buttons: " + string.Join(", ", gui.m_container.GetComponentsInChildren<UnityEngine.UI.Button>(false).Where(b => b.gameObject.activeInHierarchy).Select(b => b.gameObject.name)));
         var cells = gui.m_containerGrid.m_elements.Where(e => e && e.gameObject.activeInHierarchy).ToList();
         Host.Say($"{cells.Count} cells:");
         var inventory = gui.m_containerGrid.GetInventory();
@@ -70,11 +69,11 @@ internal static partial class Commands
         }
     }
 
-    [Command("button", "NAME", "clicks a button shown in the container area by its object's name (`panel` lists them), e.g. the network panel's chestnetwork_widen")]
+    [Command("button", "NAME", "clicks a button shown in the container area by its object's name: TakeAll, StackAll, the network panel's chestnetwork_widen")]
     private static void Button(string[] args)
     {
         var button = Host.Gui.m_container.GetComponentsInChildren<UnityEngine.UI.Button>(false).FirstOrDefault(b => b.gameObject.activeInHierarchy && b.gameObject.name == args[0])
-            ?? throw new ArgumentException($"no button '{args[0]}' shown (see `panel`)");
+            ?? throw new ArgumentException($"no button '{args[0]}' shown");
         button.onClick.Invoke();
         Host.Frames(1);
     }
