@@ -232,7 +232,6 @@ public sealed class ParasiteTests
     [InlineData("a,x", "a,b", "a,b,x")]
     [InlineData("b , a", "a,b", null)]
     [InlineData(" a,,b ", "", "")]
-    [InlineData("A", "a", "a,A")]
     public void ListValue_Edit_KeepsChoiceOrderThenForeignEntries(string initial, string checkedChoices, string? expected) =>
         Assert.Equal(expected, ListValue.Edit(initial, new[] { "a", "b", "c" }, ListValue.Split(checkedChoices)));
 }

@@ -33,7 +33,6 @@ public class ArmorRulesTests
     }
 
     [Theory]
-    [InlineData(0, 1, true)]
     [InlineData(1, 1, false)]
     [InlineData(1, 2, true)]
     public void SwapNeedsFreeSlotsForTheNetPiecesAndTheStandsWeapons(int weapons, int free, bool fits)

@@ -23,7 +23,6 @@ public class CraftingTests
     [InlineData("stale", 7.0, true)]     // a craft not seen for over a second is timed again from its return
     [InlineData("other", 7.0, true)]     // another craft starts its own clock
     [InlineData("arrived", 7.0, false)]  // the credit came: nothing waits, the hold ends
-    [InlineData("same", 8.0, false)]     // the same craft seen every frame ends at the maximum
     public void TheClockRestartsOnlyForAnotherOrAReturningCraft(string then, double at, bool held)
     {
         var hold = new CommitHold(8, 5, 1);

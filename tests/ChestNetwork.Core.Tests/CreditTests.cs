@@ -6,7 +6,6 @@ namespace ChestNetwork.Core.Tests;
 
 public class CreditTests
 {
-    private static readonly ItemKey Wood = new("Wood", 1);
     private static readonly WorldIdentity World = new("North / Home", 42);
 
     [Fact]

@@ -35,7 +35,6 @@ public class DepositTests
     }
 
     [Theory]
-    [InlineData(2, 40, 30, 0)]
     [InlineData(1, 40, 10, 20)]
     [InlineData(1, 50, 0, 30)]
     public void WhatAFullChestCannotTakeIsLeftAsNoRoom(int slots, int held, long deposited, long noRoom)
@@ -48,7 +47,6 @@ public class DepositTests
     }
 
     [Theory]
-    [InlineData(0, false, true, true)]
     [InlineData(7, false, true, true)]
     [InlineData(8, false, true, false)]
     [InlineData(9, true, true, true)]

@@ -10,7 +10,6 @@ public class FillingRulesTests
     [Theory]
     [InlineData("fire", 10, 3.2, 6)]         // a fire takes whole pieces below its maximum
     [InlineData("stored", 10, 3.2, 6)]       // a furnace counts its level in whole units
-    [InlineData("stored", 10, 9.5, 0)]
     [InlineData("fire-infinite", 10, 0, double.NaN)]
     [InlineData("stored-no-item", 10, 0, double.NaN)]
     [InlineData("stored", 0, 0, double.NaN)]

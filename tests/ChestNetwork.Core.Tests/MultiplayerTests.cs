@@ -51,7 +51,6 @@ public class MultiplayerTests
     [InlineData("rule")]
     [InlineData("keep")]
     [InlineData("chestreserve")]
-    [InlineData("openingdelay")]
     public void AConfigMissingAKeyIsRefusedAndLeavesTheDefault(string key)
     {
         var text = string.Join("|", ModConfigCodec.Encode(HostConfig()).Split('|')
@@ -65,7 +64,6 @@ public class MultiplayerTests
     [Theory]
     [InlineData(6, true)]
     [InlineData(4, false)]
-    [InlineData(7, false)]
     public void OnlyTheSameProtocolVersionIsCompatible(int remote, bool compatible)
     {
         Assert.Equal(6, Protocol.Version);

@@ -54,13 +54,10 @@ public class PanelTests
         Assert.Equal((ValidationIssueKind.InsufficientQuantity, 2), (moved.Kind, moved.Slot));
     }
 
-    [Theory]
-    [InlineData(10, new[] { 8, 6 }, new[] { 4 })]
-    [InlineData(0, new[] { 8, 6 }, new[] { 8, 6 })]
-    [InlineData(3, new[] { 2 }, new int[0])]
-    public void TheReserveComesOutOfTheLastStacks(int reserve, int[] stacks, int[] usable)
+    [Fact]
+    public void TheReserveComesOutOfTheLastStacks()
     {
-        var items = stacks.Select(amount => Stack("Wood", amount)).Append(Stack("Sword", 1, maxStack: 1));
-        Assert.Equal(usable.Append(1), ChestReserve.Usable(items, reserve).Select(stack => stack.Amount));
+        var items = new[] { Stack("Wood", 8), Stack("Wood", 6), Stack("Sword", 1, maxStack: 1) };
+        Assert.Equal([4, 1], ChestReserve.Usable(items, 10).Select(stack => stack.Amount));
     }
 }

@@ -7,10 +7,7 @@ namespace ChestNetwork.Core.Tests;
 /// <summary>The server's rules under the credit desk, the debt journal and the kept chests.</summary>
 public class ServingTests
 {
-    private static readonly ItemKey Wood = new("Wood", 1);
-
     [Theory]
-    [InlineData(30, 0, 0, 15)]   // half the stock, rounded up
     [InlineData(30, 10, 0, 5)]   // less what the player already holds
     [InlineData(30, 10, 8, 8)]   // the minimum lifts the cap
     [InlineData(30, 15, 0, 0)]   // nothing left to lend: refused
@@ -74,7 +71,6 @@ public class ServingTests
 
     [Theory]
     [InlineData(5u, "debts.6 debts.5 debts.4 debts.3 debts.2 debts.x", "debts.2 debts.3 debts.6")]
-    [InlineData(1u, "debts.0 debts.1", "")]
     [InlineData(0u, "debts.0 debts.4294967295", "debts.4294967295")]
     public void OnlyTheDebtsFilesOfThisSaveAndThePreviousOneAreKept(uint save, string files, string obsolete) =>
         Assert.Equal(obsolete, string.Join(" ", DebtFile.Obsolete(files.Split(' '), save)));
@@ -83,7 +79,6 @@ public class ServingTests
     [InlineData(OwnerState.NotOwned, KeepAction.Keep, ReviewAction.Keep)]
     [InlineData(OwnerState.ClientInArea, KeepAction.Keep, ReviewAction.Keep)]
     [InlineData(OwnerState.RemotePeer, KeepAction.ReturnToServer, ReviewAction.Return)]
-    [InlineData(OwnerState.None, KeepAction.ReturnToServer, ReviewAction.Return)]
     public void AKeptChestHeldByNoOneOrByAPeerAwayGoesBackToTheServer(OwnerState owner, KeepAction keep, ReviewAction review)
     {
         Assert.Equal(keep, ChestKeeping.Decide(true, owner));

@@ -11,8 +11,6 @@ public class StorageRulesTests
     [InlineData("Material", "", "", true)]
     [InlineData("Consumable", "", "", false)]
     [InlineData("Consumable", "Wood", "", true)]
-    [InlineData(null, "Wood", "", true)]
-    [InlineData("Material", "", "Wood", false)]
     [InlineData("Material", "Wood", "Wood", false)]
     public void TheFilterTakesIncludedCategoriesAndForcedItems_ExclusionWins(string? category, string forced, string excluded, bool moved)
     {

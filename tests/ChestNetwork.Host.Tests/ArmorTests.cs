@@ -43,12 +43,7 @@ public class ArmorTests
 
         """;
 
-    private static string Run(string script, string extra = "")
-    {
-        using var run = HostProcess.Run("wait 3\n" + script, World + extra);
-        Assert.DoesNotContain("xception", run.Output);
-        return run.Output.ReplaceLineEndings("\n");
-    }
+    private static string Run(string script, string extra = "") => HostProcess.RunOnceChestsAreKept(script, World + extra);
 
     private const string Dress = "aim stand.helmet\naltuse\n";
 

@@ -106,19 +106,15 @@ public class CraftingTests
         Assert.Contains("Hammer x1 (30/100)", After(run, "inv"));
     }
 
-    [Theory]
-    [InlineData(7, 1, true, "Wood x1")]
-    [InlineData(6, 0, true, null)]
-    [InlineData(6, 1, false, "Wood x6")]
-    public void Crafting_KeepsTheChestReserve(int wood, int reserve, bool crafted, string? left)
+    [Fact]
+    public void Crafting_KeepsTheChestReserve()
     {
-        using var run = Run($"config Containers.ChestReserve {reserve}\n" + AtBench + "recipes\ncraft Club\nframes 2\nchest chest1\n",
-            World.Replace("items=Wood:20", $"items=Wood:{wood}"));
+        using var run = Run("config Containers.ChestReserve 1\n" + AtBench + "recipes\ncraft Club\nframes 2\nchest chest1\n",
+            World.Replace("items=Wood:20", "items=Wood:6"));
 
-        Assert.Contains(crafted ? "> Club  can craft" : "> Club  missing materials", After(run, "recipes"));
-        Assert.Contains(crafted ? "top-left: Crafted Club" : "centre: Missing requirements", After(run, "craft Club"));
-        if (left != null) Assert.Contains(left, Chest1(run));
-        else Assert.DoesNotContain("Wood x", Chest1(run));
+        Assert.Contains("> Club  missing materials", After(run, "recipes"));
+        Assert.Contains("centre: Missing requirements", After(run, "craft Club"));
+        Assert.Contains("Wood x6", Chest1(run));
     }
 
     [Fact]

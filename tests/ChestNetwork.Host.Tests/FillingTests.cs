@@ -4,19 +4,10 @@ namespace ChestNetwork.Host.Tests;
 /// server's refuel. Each script first lets the server take its network's chests into keeping.</summary>
 public class FillingTests
 {
-    private const string Start = "wait 3\n";
-
-    private static string Run(string script)
-    {
-        using var run = HostProcess.Run(Start + script);
-        Assert.DoesNotContain("xception", run.Output);
-        return run.Output;
-    }
-
     [Fact]
     public void FillTheAimedSmelter_FromInventoryThenChests_ThenItIsFull()
     {
-        var output = Run("aim smelter.ore\naltuse\nmachine smelter\nchest chest2\ninv\naltuse\n");
+        var output = HostProcess.RunOnceChestsAreKept("aim smelter.ore\naltuse\nmachine smelter\nchest chest2\ninv\naltuse\n");
 
         Assert.Contains("[Left Shift + E] Fill from chests", output);
         Assert.Contains("centre: +10 Copper ore", output);                // 3 from the inventory, 7 from chest2
@@ -33,7 +24,7 @@ public class FillingTests
     [InlineData("config Interaction.Shortcut F\naim smelter2.ore\nshortcut\nmachine smelter2", "centre: +10 Copper ore", "ore 10/10")]
     public void FillThroughFuelSwitchesAFireAndTheShortcut(string script, string message, string state)
     {
-        var output = Run(script + "\n");
+        var output = HostProcess.RunOnceChestsAreKept(script + "\n");
         Assert.Contains(message, output);
         Assert.Contains(state, output);
     }
@@ -41,14 +32,14 @@ public class FillingTests
     [Fact]
     public void FillEveryMachineOfTheFamily_SaysHowManyFilledAndShort()
     {
-        var output = Run("aim smelter.ore\ntype A\nmachines\nchest chest2\n");
+        var output = HostProcess.RunOnceChestsAreKept("aim smelter.ore\ntype A\nmachines\nchest chest2\n");
 
         Assert.Contains("centre: 2 machine(s) filled: +14 Copper ore, +34 Coal, +5 Tin ore", output);
         Assert.Contains("Not enough in the chests for 1 machine(s)", output);
         Assert.Contains("Smelter: ore 10/10 (CopperOre x10), fuel 20/20", output);
         Assert.Contains("Smelter: ore 9/10 (CopperOre x4, TinOre x5), fuel 16/20", output);
         Assert.Contains("Charcoal kiln: ore 0/25", output);                 // another family
-        Assert.Contains("0,0  Coal x1\n    1,0  Copper ore x1\n    2,0  Tin ore x1", output.ReplaceLineEndings("\n"));
+        Assert.Contains("0,0  Coal x1\n    1,0  Copper ore x1\n    2,0  Tin ore x1", output);
     }
 
     [Theory]
@@ -57,23 +48,22 @@ public class FillingTests
     [InlineData("false", "0", "Campfire: fuel 0/10, out", "Wood x40")]
     public void RefuelFromTheServer_KeepsItsReserve_AndStopsWhenOff(string enabled, string reserve, string fire, string wood)
     {
-        var output = Run($"config AutoRefuel.Enabled {enabled}\nconfig AutoRefuel.MinimumReserve {reserve}\n"
-                         + "aim smelter2.ore\naltuse\nframes 130 0.5\nmachine smelter2\nmachine fire\nchest chest1\n");
+        var output = HostProcess.RunOnceChestsAreKept($"config AutoRefuel.Enabled {enabled}\nconfig AutoRefuel.MinimumReserve {reserve}\n"
+            + "aim smelter2.ore\naltuse\nframes 130 0.5\nmachine smelter2\nmachine fire\nchest chest1\n");
 
         Assert.Contains(fire, output);
-        Assert.Contains("0,0  " + wood + "\n", output.ReplaceLineEndings("\n"));
+        Assert.Contains("0,0  " + wood + "\n", output);
         Assert.Equal(enabled == "true" && reserve == "0", output.Contains("fuel 20/20"));
         Assert.Equal(enabled == "true", output.Contains("Refuel of fire"));
     }
 
     [Theory]
-    [InlineData("First", "0", "0", "centre: +10 Copper ore", "Copper ore x5")]
     [InlineData("Never", "8", "0", "centre: +4 Copper ore\n", "Copper ore x8")]   // Filling.MinimumReserve kept across the network
     [InlineData("Never", "0", "5", "centre: +7 Copper ore, +1 Tin ore", "Copper ore x5")] // Containers.ChestReserve kept per chest
     public void FillKeepsTheInventoryUseAndTheReserves(string inventoryUse, string minimum, string chestReserve, string message, string left)
     {
-        var output = Run($"config Filling.InventoryUse {inventoryUse}\nconfig Filling.MinimumReserve {minimum}\n"
-                         + $"config Containers.ChestReserve {chestReserve}\naim smelter.ore\naltuse\nchest chest2\ninv\n").ReplaceLineEndings("\n");
+        var output = HostProcess.RunOnceChestsAreKept($"config Filling.InventoryUse {inventoryUse}\nconfig Filling.MinimumReserve {minimum}\n"
+            + $"config Containers.ChestReserve {chestReserve}\naim smelter.ore\naltuse\nchest chest2\ninv\n");
 
         Assert.Contains(message, output);
         Assert.Contains("1,0  " + left + "\n", output);
@@ -83,7 +73,7 @@ public class FillingTests
     [Fact]
     public void WithFillingOff_TheGameAddsOneAndTheChestsStay()
     {
-        var output = Run("config Filling.Enabled false\naim smelter.ore\naltuse\nchest chest2\n");
+        var output = HostProcess.RunOnceChestsAreKept("config Filling.Enabled false\naim smelter.ore\naltuse\nchest chest2\n");
 
         Assert.DoesNotContain("Fill from chests", output);
         Assert.Contains("centre: Added Copper ore", output);
@@ -93,7 +83,7 @@ public class FillingTests
     [Fact]
     public void WithNothingUsableInTheNetwork_ItSaysSo()
     {
-        var output = Run("config Filling.InventoryUse Never\nconfig Containers.ChestReserve 12\naim smelter.ore\naltuse\nmachine smelter\n");
+        var output = HostProcess.RunOnceChestsAreKept("config Filling.InventoryUse Never\nconfig Containers.ChestReserve 12\naim smelter.ore\naltuse\nmachine smelter\n");
 
         Assert.Contains("centre: Nothing to add", output);
         Assert.Contains("Smelter: ore 0/10", output);

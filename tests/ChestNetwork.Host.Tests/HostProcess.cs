@@ -62,4 +62,14 @@ internal sealed class HostProcess : IDisposable
         }
         return new HostProcess(folder, output.Result + errors.Result, process.ExitCode);
     }
+
+    /// <summary>Runs the script once the server has taken its network's chests into keeping (its
+    /// first ownership pass, about 2 s after the start), checks that nothing threw, and gives the
+    /// output with \n line ends.</summary>
+    public static string RunOnceChestsAreKept(string script, string? world = null)
+    {
+        using var run = Run("wait 3\n" + script, world);
+        Assert.DoesNotContain("xception", run.Output);
+        return run.Output.ReplaceLineEndings("\n");
+    }
 }

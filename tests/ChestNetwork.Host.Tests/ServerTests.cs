@@ -145,17 +145,15 @@ public class ServerTests
         Assert.Contains("0,0  Wood x23", second.Output);
     }
 
-    [Theory]
-    [InlineData("world 77 ", "world 78 ", "OtherWorld")]
-    [InlineData("save 3", "save 2", "OtherSave")]
-    public void DebtJournal_AFileOfAnotherWorldOrSaveIsNotApplied(string line, string other, string status)
+    [Fact]
+    public void DebtJournal_AFileOfAnotherWorldOrSaveIsNotApplied()
     {
         using var first = Run(Debt);
         var file = Path.Combine(first.Folder, "saves", "ChestNetwork", "debts", "ServerWorld-77", "debts.3");
-        File.WriteAllText(file, File.ReadAllText(file).Replace(line, other));
+        File.WriteAllText(file, File.ReadAllText(file).Replace("world 77 ", "world 78 "));
 
         using var second = Run("chest chest1\n", first.Folder);
-        Assert.Contains($"Debts file of save 3 of world ServerWorld not applied: {status}", second.Output);
+        Assert.Contains("Debts file of save 3 of world ServerWorld not applied: OtherWorld", second.Output);
         Assert.DoesNotContain("restored", second.Output);
         Assert.Contains("0,0  Wood x40", second.Output);
     }

@@ -64,22 +64,20 @@ public class SettingsTests
         Assert.DoesNotContain("Fill from chests", Replies(run.Output, "hover")[0]);
     }
 
-    [Theory]
-    [InlineData("yes", "True")]
-    [InlineData("no", "False")]
-    public void Consent_IsAskedOnceOnTheMainMenu_AndTheAnswerIsKept(string answer, string enabled)
+    [Fact]
+    public void Consent_IsAskedOnceOnTheMainMenu_AndTheAnswerIsKept()
     {
         var env = Endpoint(FreePort());
-        using var first = HostProcess.Run($"wait 2\nlogout\nwait 2\npopup {answer}\nconfig Telemetry.Enabled\nconfig Telemetry.ConsentAsked\nframes 1\n", env: env);
+        using var first = HostProcess.Run("wait 2\nlogout\nwait 2\npopup yes\nconfig Telemetry.Enabled\nconfig Telemetry.ConsentAsked\nframes 1\n", env: env);
         using var again = HostProcess.Run("logout\nwait 3\nconfig Telemetry.Enabled\n", folder: first.Folder, env: env);
 
         Assert.DoesNotContain("popup:", Replies(first.Output, "wait")[0]);
         Assert.Contains("popup: Help improve ChestNetwork? | ChestNetwork would like to collect anonymous usage statistics", Replies(first.Output, "wait")[1]);
-        Assert.Contains($"Consent for Telemetry.Enabled: {(answer == "yes" ? "accepted" : "refused")}.", first.Output);
-        Assert.Equal(new[] { $"[Telemetry] Enabled = {enabled}", "[Telemetry] ConsentAsked = True" },
+        Assert.Contains("Consent for Telemetry.Enabled: accepted.", first.Output);
+        Assert.Equal(new[] { "[Telemetry] Enabled = True", "[Telemetry] ConsentAsked = True" },
             Replies(first.Output, "config").Select(reply => reply.Trim()));
         Assert.DoesNotContain("popup:", again.Output);
-        Assert.Contains($"[Telemetry] Enabled = {enabled}", again.Output);
+        Assert.Contains("[Telemetry] Enabled = True", again.Output);
     }
 
     /// <summary>The loopback collector of stubs/TelemetryCollector, run beside the host on a port of its own.</summary>

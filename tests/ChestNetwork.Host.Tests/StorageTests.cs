@@ -4,8 +4,6 @@ namespace ChestNetwork.Host.Tests;
 /// script first lets the server take its network's chests into keeping.</summary>
 public class StorageTests
 {
-    private const string Start = "wait 3\n";
-
     private const string Items = """
         player Tester 1001 0,0,2
         item Wood "Wood" stack=50
@@ -54,17 +52,10 @@ public class StorageTests
         inv Coal 4 at=1,1
         """;
 
-    private static string Run(string world, string script)
-    {
-        using var run = HostProcess.Run(Start + script, world);
-        Assert.DoesNotContain("xception", run.Output);
-        return run.Output.ReplaceLineEndings("\n");
-    }
-
     [Fact]
     public void QuickStack_StoresIntoChestsHoldingTheItem_GivesBackWhatFoundNoRoom()
     {
-        var output = Run(StoreWorld, """
+        var output = HostProcess.RunOnceChestsAreKept(world: StoreWorld, script: """
             config QuickStack.ExcludedItems $item_coal
             config QuickStack.ForcedItems $item_helmetleather
             aim full
@@ -92,7 +83,7 @@ public class StorageTests
     [Fact]
     public void QuickStack_Shortcut_NothingLeftToStore_RefusedChests_AndOff()
     {
-        var output = Run(StoreWorld, """
+        var output = HostProcess.RunOnceChestsAreKept(world: StoreWorld, script: """
             config Interaction.Shortcut F
             aim chest2
             shortcut
@@ -120,7 +111,7 @@ public class StorageTests
     [Fact]
     public void NetworkPanel_OpensWithTheInventory_TakesAndStores_ClosesWithIt()
     {
-        var output = Run(PanelWorld, """
+        var output = HostProcess.RunOnceChestsAreKept(world: PanelWorld, script: """
             tab
             panel
             cell chest 1,0 move
@@ -156,7 +147,7 @@ public class StorageTests
     [Fact]
     public void NetworkPanel_Widens_NeverReplacesAChest_EmptyNetwork_NoNetwork_AndOff()
     {
-        var output = Run(PanelWorld, """
+        var output = HostProcess.RunOnceChestsAreKept(world: PanelWorld, script: """
             tab
             button chestnetwork_widen
             panel

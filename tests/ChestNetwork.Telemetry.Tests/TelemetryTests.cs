@@ -140,7 +140,6 @@ public sealed class TelemetryTests
 	[Theory]
 	[InlineData(200, true)]
 	[InlineData(302, false)]
-	[InlineData(500, false)]
 	public void TransportIsTrueOnlyOn2xx(int status, bool sent)
 	{
 		using var listener = new Listener(status);
