@@ -58,16 +58,16 @@ public class FillingTests
     }
 
     [Theory]
-    [InlineData("Never", "8", "0", "centre: +4 Copper ore\n", "Copper ore x8")]   // Filling.MinimumReserve kept across the network
-    [InlineData("Never", "0", "5", "centre: +7 Copper ore, +1 Tin ore", "Copper ore x5")] // Containers.ChestReserve kept per chest
-    public void FillKeepsTheInventoryUseAndTheReserves(string inventoryUse, string minimum, string chestReserve, string message, string left)
+    [InlineData("8", "0", "centre: +4 Copper ore\n", "Copper ore x8")]   // Filling.MinimumReserve kept across the network
+    [InlineData("0", "5", "centre: +7 Copper ore, +1 Tin ore", "Copper ore x5")] // Containers.ChestReserve kept per chest
+    public void FillKeepsTheInventoryUseAndTheReserves(string minimum, string chestReserve, string message, string left)
     {
-        var output = HostProcess.RunOnceChestsAreKept($"config Filling.InventoryUse {inventoryUse}\nconfig Filling.MinimumReserve {minimum}\n"
+        var output = HostProcess.RunOnceChestsAreKept($"config Filling.InventoryUse Never\nconfig Filling.MinimumReserve {minimum}\n"
             + $"config Containers.ChestReserve {chestReserve}\naim smelter.ore\naltuse\nchest chest2\ninv\n");
 
         Assert.Contains(message, output);
         Assert.Contains("1,0  " + left + "\n", output);
-        Assert.Equal(inventoryUse == "Never", output.Contains("3,1  Copper ore x3"));
+        Assert.Contains("3,1  Copper ore x3", output);
     }
 
     [Fact]
