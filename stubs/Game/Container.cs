@@ -12,15 +12,11 @@ using UnityEngine;
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public interface Hoverable
 {
     string GetHoverText();
-
-    string GetHoverName();
 }
 
 public class Container : MonoBehaviour, Interactable, Hoverable
@@ -107,8 +103,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     /// <summary>On the owner: refused while in use; else the asker gets the ZDO and its ownership.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestOpen(long uid, long playerID)
@@ -139,8 +133,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
         var name = m_inventory.NrOfItems() == 0 ? m_name + " ( $piece_container_empty )" : m_name;
         return Localization.instance.Localize(name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     }
-
-    public string GetHoverName() => m_name;
 
     /// <summary>Public: everyone; private (and group): its creator.</summary>
     public bool CheckAccess(long playerID) =>
@@ -215,11 +207,10 @@ public class Ship : MonoBehaviour
 
 public class Switch : MonoBehaviour, Interactable, Hoverable
 {
-    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
+    public delegate bool Callback(Switch caller, Humanoid user);
 
     public delegate string TooltipCallback();
 
-    public string m_name = string.Empty;
     public string m_hoverText = string.Empty;
     [NonSerialized] public Callback m_onUse;
     [NonSerialized] public TooltipCallback m_onHover;
@@ -228,15 +219,11 @@ public class Switch : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_onUse == null) return false;
-        return m_onUse(this, character, null);
+        return m_onUse(this, character);
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_onHover != null ? m_onHover() : Localization.instance.Localize(m_hoverText);
-
-    public string GetHoverName() => m_name;
 }
 
 public class PrivateArea : MonoBehaviour, Interactable, Hoverable
@@ -269,23 +256,13 @@ public class PrivateArea : MonoBehaviour, Interactable, Hoverable
 
     public bool HaveLocalAccess() => m_piece.IsCreator() || (Player.m_localPlayer != null && IsPermitted(Player.m_localPlayer.GetPlayerID()));
 
-    /// <summary>The permitted players are kept as "pu_id{i}" and "pu_name{i}", their count under s_permitted.</summary>
+    /// <summary>The permitted players' ids are kept as "pu_id{i}", their count under s_permitted.</summary>
     public bool IsPermitted(long playerID)
     {
         var zdo = m_nview.GetZDO();
         for (var i = 0; i < zdo.GetInt(ZDOVars.s_permitted); i++)
             if (zdo.GetLong("pu_id" + i) == playerID) return true;
         return false;
-    }
-
-    public void AddPermitted(long playerID, string playerName)
-    {
-        if (IsPermitted(playerID)) return;
-        var zdo = m_nview.GetZDO();
-        var count = zdo.GetInt(ZDOVars.s_permitted);
-        zdo.Set("pu_id" + count, playerID);
-        zdo.Set("pu_name" + count, playerName);
-        zdo.Set(ZDOVars.s_permitted, count + 1);
     }
 
     /// <summary>Its creator switches it on and off.</summary>
@@ -296,13 +273,9 @@ public class PrivateArea : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     public string GetHoverText() =>
         Localization.instance.Localize(m_name + (IsEnabled() ? " ( $piece_guardstone_active )" : " ( $piece_guardstone_inactive )")
             + (m_piece.IsCreator() ? "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_guardstone_activate" : string.Empty));
-
-    public string GetHoverName() => m_name;
 
     private void Awake()
     {

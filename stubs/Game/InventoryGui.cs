@@ -60,7 +60,6 @@ public class InventoryGui : MonoBehaviour
     [NonSerialized] public float m_craftTimer = -1f;
     [NonSerialized] public Recipe m_craftRecipe;
     [NonSerialized] public ItemDrop.ItemData m_craftUpgradeItem;
-    [NonSerialized] public int m_craftVariant;
     [NonSerialized] public bool m_multiCrafting;
     [NonSerialized] public int m_multiCraftAmount = 1;
     [NonSerialized] private bool m_visible;
@@ -328,7 +327,7 @@ public class InventoryGui : MonoBehaviour
         }
         else
         {
-            inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount * multiplier, quality, m_craftVariant, player.GetPlayerID(), player.GetPlayerName());
+            inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount * multiplier, quality, 0, player.GetPlayerID(), player.GetPlayerName());
         }
         player.ConsumeResources(recipe.m_resources, quality, -1, multiplier);
         player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + recipe.m_item.m_itemData.m_shared.m_name, recipe.m_amount * multiplier);

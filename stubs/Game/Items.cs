@@ -484,7 +484,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         /// <summary>Needed only when upgrading (at a station that upgrades).</summary>
         public bool m_upgraderResource;
 

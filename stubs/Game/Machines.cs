@@ -109,17 +109,12 @@ public class Smelter : MonoBehaviour
         zdo.Set(ZDOVars.s_queued, size - 1);
     }
 
-    private bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    private bool OnAddOre(Switch sw, Humanoid user)
     {
-        item ??= user.GetInventory().GetAllItems().Find(candidate => Conversion(candidate.m_dropPrefab) != null);
+        var item = user.GetInventory().GetAllItems().Find(candidate => Conversion(candidate.m_dropPrefab) != null);
         if (item == null)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
-            return false;
-        }
-        if (Conversion(item.m_dropPrefab) == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wontwork");
             return false;
         }
         if (GetQueueSize() >= m_maxOre)
@@ -133,14 +128,9 @@ public class Smelter : MonoBehaviour
         return true;
     }
 
-    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    private bool OnAddFuel(Switch sw, Humanoid user)
     {
         var fuelName = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuelName)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
         if (GetFuel() > m_maxFuel - 1)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
@@ -228,7 +218,7 @@ public class CookingStation : MonoBehaviour
 
     public void SetFuel(float fuel) => m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
 
-    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    private bool OnAddFuel(Switch sw, Humanoid user)
     {
         var fuelName = m_fuelItem.m_itemData.m_shared.m_name;
         if (GetFuel() > m_maxFuel - 1)
@@ -314,8 +304,6 @@ public class Fireplace : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
@@ -323,8 +311,6 @@ public class Fireplace : MonoBehaviour, Interactable, Hoverable
         var use = m_canRefill && !m_infiniteFuel ? $"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use {m_fuelItem.m_itemData.m_shared.m_name}" : string.Empty;
         return Localization.instance.Localize(m_name + fuel + use);
     }
-
-    public string GetHoverName() => m_name;
 
     private void RPC_AddFuel(long sender)
     {
@@ -376,9 +362,6 @@ public class ArmorStand : MonoBehaviour
     public EffectList m_effects = new();
 
     [NonSerialized] public ZNetView m_nview;
-    [NonSerialized] private int m_queuedSlot = -1;
-    [NonSerialized] private ItemDrop.ItemData m_queuedItem;
-    [NonSerialized] private Humanoid m_queuedUser;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -388,7 +371,7 @@ public class ArmorStand : MonoBehaviour
         foreach (var slot in m_slots)
         {
             var s = slot;
-            s.m_switch.m_onUse = UseItem;
+            s.m_switch.m_onUse = TakeOff;
             s.m_switch.m_onHover = () => Localization.instance.Localize(HaveAttachment(m_slots.IndexOf(s))
                 ? $"{m_name} ( {AttachedName(m_slots.IndexOf(s))} )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_take"
                 : $"{m_name} ( $piece_itemstand_empty )");
@@ -411,27 +394,12 @@ public class ArmorStand : MonoBehaviour
 
     public bool CanAttach(ArmorStandSlot slot, ItemDrop.ItemData item) => slot.m_supportedTypes.Contains(item.m_shared.m_itemType);
 
-    /// <summary>Use on an empty slot with an item puts it there (once this session owns the stand);
-    /// Use on a full slot takes its item off.</summary>
-    private bool UseItem(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    /// <summary>Use on a full slot takes its item off.</summary>
+    private bool TakeOff(Switch caller, Humanoid user)
     {
         var index = m_slots.FindIndex(slot => slot.m_switch == caller);
-        if (item == null)
-        {
-            if (!HaveAttachment(index)) return false;
-            DropItem(index);
-            return true;
-        }
-        if (HaveAttachment(index)) return false;
-        if (!CanAttach(m_slots[index], item))
-        {
-            user.Message(MessageHud.MessageType.Center, "$piece_itemstand_cantattach");
-            return true;
-        }
-        m_queuedSlot = index;
-        m_queuedItem = item;
-        m_queuedUser = user;
-        if (!m_nview.IsOwner()) m_nview.InvokeRPC("RPC_RequestOwn");
+        if (!HaveAttachment(index)) return false;
+        DropItem(index);
         return true;
     }
 
@@ -475,27 +443,6 @@ public class ArmorStand : MonoBehaviour
         var prefab = ObjectDB.instance.GetItemPrefab(GetAttachedItem(index));
         return prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : string.Empty;
     }
-
-    /// <summary>A queued item goes on once this session owns the stand.</summary>
-    private void Update()
-    {
-        if (m_queuedItem == null || m_nview == null || !m_nview.IsOwner()) return;
-        var item = m_queuedItem;
-        var index = m_queuedSlot;
-        m_queuedItem = null;
-        if (HaveAttachment(index) || !m_queuedUser.GetInventory().ContainsItem(item)) return;
-        var copy = item.Clone();
-        copy.m_stack = 1;
-        copy.m_equipped = false;
-        m_queuedUser.UnequipItem(item);
-        m_queuedUser.GetInventory().RemoveOneItem(item);
-        var hash = item.m_dropPrefab.name.GetStableHashCode();
-        m_nview.GetZDO().Set(s_itemKeyHashes[index], hash);
-        m_nview.GetZDO().Set(s_variantKeyHashes[index], copy.m_variant);
-        ItemDrop.SaveToZDO(copy, m_nview.GetZDO(), index);
-        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetVisualItem", index, hash, copy.m_variant);
-        m_effects.Create(transform.position, Quaternion.identity);
-    }
 }
 
 public class HitData
@@ -537,9 +484,6 @@ public class WearNTear : MonoBehaviour
 
     /// <summary>Nothing rests on a piece here, so a valid one can always be removed.</summary>
     public bool CanBeRemoved() => m_nview != null && m_nview.IsValid();
-
-    /// <summary>Asks the owner to take that damage.</summary>
-    public void Damage(HitData hit) => m_nview.InvokeRPC("RPC_Damage", hit.m_damage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, float damage)

@@ -126,8 +126,6 @@ public class Player : Humanoid
 
     public bool IsTeleporting() => m_teleporting;
 
-    public GameObject GetHoverObject() => m_hovering;
-
     public bool InPlaceMode() => m_selectedPiece != null;
 
     public Piece GetSelectedPiece() => m_selectedPiece;
@@ -321,7 +319,6 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
     public static readonly List<CraftingStation> m_allStations = new();
 
     public string m_name = "$piece_workbench";
-    public Sprite m_icon;
     public float m_rangeBuild = 20f;
     public float m_extraRangePerLevel = 4f;
     /// <summary>Upgrades items rather than crafting them.</summary>
@@ -348,11 +345,7 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
-
-    public string GetHoverName() => m_name;
 
     private void Awake() => m_allStations.Add(this);
 

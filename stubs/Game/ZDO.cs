@@ -25,8 +25,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => (UserID, ID).GetHashCode();
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 
     public override string ToString() => UserID + ":" + ID;
 }
@@ -79,7 +77,6 @@ public class ZDO
     }
 
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public int GetPrefab() => m_prefab;
@@ -104,10 +101,8 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
 
     /// <summary>Null when none is kept.</summary>
     public byte[] GetByteArray(int hash) => Get<byte[]>(hash, null);
@@ -187,13 +182,9 @@ public static class ZDOVars
 {
     public static readonly int s_inUse = "inUse".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
-    public static readonly int s_accTime = "accTime".GetStableHashCode();
     public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
-    public static readonly int s_spawnOre = "spawnOre".GetStableHashCode();
-    public static readonly int s_spawnAmount = "spawnAmount".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_support = "support".GetStableHashCode();
     public static readonly int s_snow = "snow".GetStableHashCode();
@@ -234,8 +225,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
     public override int GetHashCode() => (x, y).GetHashCode();
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }
 

@@ -24,11 +24,7 @@ public class ZPackage
         m_reader = new BinaryReader(m_stream);
     }
 
-    public int Size() => (int)m_stream.Length;
-
     public byte[] GetArray() => m_stream.ToArray();
-
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);

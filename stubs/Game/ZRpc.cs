@@ -57,11 +57,7 @@ public class ZRpc
 
     public bool IsConnected() => m_socket.IsConnected();
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, _) => f(rpc);
-
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = (rpc, pkg) => f(rpc, (T)Deserialize(typeof(T), pkg));
-
-    public void Unregister(string name) => m_functions.Remove(name);
 
     /// <summary>Runs the other end's handler of that name; nothing when closed or when it has none.</summary>
     public void Invoke(string method, params object[] parameters)

@@ -1,5 +1,5 @@
-// Stand-in for the engine's Input System (UnityEngine.InputSystem): a keyboard and a mouse, and a
-// gamepad once one is made current, each with named button controls; FindControl looks a control up
+// Stand-in for the engine's Input System (UnityEngine.InputSystem): a keyboard and a mouse (no
+// gamepad is plugged in), each with named button controls; FindControl looks a control up
 // by a path such as "<Keyboard>/a"; an InputAction bound to controls. Whoever plays the engine presses
 // and releases buttons between frames; a press counts as "this frame" in the frame that follows it,
 // and a key that types a character (a letter, a digit, space) sends it to onTextInput at the start
@@ -38,8 +38,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl? this[string controlName] =>
             m_controls.Find(control => string.Equals(control.name, controlName, StringComparison.OrdinalIgnoreCase));
 
-        public abstract void MakeCurrent();
-
         protected ButtonControl Button(string controlName, string displayName) => Add(new ButtonControl(controlName, displayName));
 
         protected T Add<T>(T control) where T : ButtonControl
@@ -69,7 +67,7 @@ namespace UnityEngine.InputSystem
             foreach (var control in s_named) Key(control, Words(control));
         }
 
-        public static Keyboard current { get; private set; } = new();
+        public static Keyboard current { get; } = new();
 
         public IReadOnlyList<KeyControl> allKeys => m_keys;
 
@@ -90,8 +88,6 @@ namespace UnityEngine.InputSystem
         private void Key(string controlName, string displayName) =>
             m_keys.Add(Add(new KeyControl(this, controlName, displayName, (Key)Enum.Parse(typeof(Key), controlName, true))));
 
-        public override void MakeCurrent() => current = this;
-
         /// <summary>"leftShift" reads "Left Shift".</summary>
         internal static string Words(string controlName) =>
             string.Concat(controlName.Select((c, i) => i == 0 ? char.ToUpperInvariant(c).ToString() : char.IsUpper(c) ? " " + c : c.ToString()));
@@ -105,27 +101,17 @@ namespace UnityEngine.InputSystem
                 Button(control, Keyboard.Words(control));
         }
 
-        public static Mouse current { get; private set; } = new();
-
-        public override void MakeCurrent() => current = this;
+        public static Mouse current { get; } = new();
     }
 
     public sealed class Gamepad : InputDevice
     {
-        public Gamepad() : base("Gamepad")
+        private Gamepad() : base("Gamepad")
         {
-            buttonSouth = Button("buttonSouth", "Button South");
-            buttonEast = Button("buttonEast", "Button East");
-            buttonNorth = Button("buttonNorth", "Button North");
-            buttonWest = Button("buttonWest", "Button West");
-            startButton = Button("start", "Start");
-            selectButton = Button("select", "Select");
-            leftShoulder = Button("leftShoulder", "Left Shoulder");
-            rightShoulder = Button("rightShoulder", "Right Shoulder");
         }
 
-        /// <summary>Null until a gamepad is made current.</summary>
-        public static Gamepad? current { get; private set; }
+        /// <summary>Null: no gamepad is plugged in.</summary>
+        public static Gamepad? current => null;
 
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
@@ -135,8 +121,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl selectButton { get; }
         public ButtonControl leftShoulder { get; }
         public ButtonControl rightShoulder { get; }
-
-        public override void MakeCurrent() => current = this;
     }
 
     /// <summary>The keyboard's keys, as the Input System names them.</summary>

@@ -61,8 +61,6 @@ public class Object
         return (T)map[original];
     }
 
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
     public static T Instantiate<T>(T original, Transform? parent) where T : Object => Instantiate(original, parent, false);
 
     /// <summary>The clone's root, with no parent, is put at the position and rotation.</summary>
