@@ -39,6 +39,45 @@ public class EffectList
     }
 }
 
+/// <summary>The fuel switch of a machine that keeps its fuel in its ZDO (Smelter, CookingStation):
+/// Use takes one unit of the fuel item from the user's inventory and asks the owner to add it.</summary>
+internal static class FuelSwitch
+{
+    public static void Wire(Switch sw, string name, ItemDrop fuelItem, int maxFuel, ZNetView view)
+    {
+        var fuelName = fuelItem.m_itemData.m_shared.m_name;
+        sw.m_onUse = (_, user) => Use(user, fuelName, maxFuel, view);
+        sw.m_onHover = () => Localization.instance.Localize(
+            $"{name} ({fuelName} {Mathf.CeilToInt(view.GetZDO().GetFloat(ZDOVars.s_fuel))}/{maxFuel})\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add {fuelName}");
+    }
+
+    /// <summary>On the owner (RPC_AddFuel): one unit more, up to the most.</summary>
+    public static void Add(Component machine, int maxFuel, EffectList effects, ZNetView view)
+    {
+        if (!view.IsOwner()) return;
+        view.GetZDO().Set(ZDOVars.s_fuel, Math.Min(maxFuel, view.GetZDO().GetFloat(ZDOVars.s_fuel) + 1f));
+        effects.Create(machine.transform.position, machine.transform.rotation);
+    }
+
+    private static bool Use(Humanoid user, string fuelName, int maxFuel, ZNetView view)
+    {
+        if (view.GetZDO().GetFloat(ZDOVars.s_fuel) > maxFuel - 1)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
+        if (!user.GetInventory().HaveItem(fuelName))
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuelName);
+            return false;
+        }
+        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuelName);
+        user.GetInventory().RemoveItem(fuelName, 1);
+        view.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+}
+
 public class Smelter : MonoBehaviour
 {
     [Serializable]
@@ -74,14 +113,9 @@ public class Smelter : MonoBehaviour
             m_addOreSwitch.m_onUse = OnAddOre;
             m_addOreSwitch.m_onHover = () => Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add");
         }
-        if (m_addWoodSwitch != null)
-        {
-            m_addWoodSwitch.m_onUse = OnAddFuel;
-            m_addWoodSwitch.m_onHover = () => Localization.instance.Localize(
-                $"{m_name} ({m_fuelItem.m_itemData.m_shared.m_name} {Mathf.CeilToInt(GetFuel())}/{m_maxFuel})\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add {m_fuelItem.m_itemData.m_shared.m_name}");
-        }
+        if (m_addWoodSwitch != null) FuelSwitch.Wire(m_addWoodSwitch, m_name, m_fuelItem, m_maxFuel, m_nview);
         m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
-        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+        m_nview.Register("RPC_AddFuel", sender => FuelSwitch.Add(this, m_maxFuel, m_fuelAddedEffects, m_nview));
     }
 
     public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
@@ -128,37 +162,11 @@ public class Smelter : MonoBehaviour
         return true;
     }
 
-    private bool OnAddFuel(Switch sw, Humanoid user)
-    {
-        var fuelName = m_fuelItem.m_itemData.m_shared.m_name;
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (!user.GetInventory().HaveItem(fuelName))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuelName);
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuelName);
-        user.GetInventory().RemoveItem(fuelName, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        return true;
-    }
-
     private void RPC_AddOre(long sender, string name)
     {
         if (!m_nview.IsOwner() || GetQueueSize() >= m_maxOre) return;
         QueueOre(name);
         m_oreAddedEffects.Create(transform.position, transform.rotation);
-    }
-
-    private void RPC_AddFuel(long sender)
-    {
-        if (!m_nview.IsOwner()) return;
-        SetFuel(Math.Min(m_maxFuel, GetFuel() + 1f));
-        m_fuelAddedEffects.Create(transform.position, transform.rotation);
     }
 
     private ItemConversion Conversion(GameObject prefab) =>
@@ -205,44 +213,13 @@ public class CookingStation : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
-        if (m_addFuelSwitch != null)
-        {
-            m_addFuelSwitch.m_onUse = OnAddFuel;
-            m_addFuelSwitch.m_onHover = () => Localization.instance.Localize(
-                $"{m_name} ({m_fuelItem.m_itemData.m_shared.m_name} {Mathf.CeilToInt(GetFuel())}/{m_maxFuel})\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add {m_fuelItem.m_itemData.m_shared.m_name}");
-        }
-        m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+        if (m_addFuelSwitch != null) FuelSwitch.Wire(m_addFuelSwitch, m_name, m_fuelItem, m_maxFuel, m_nview);
+        m_nview.Register("RPC_AddFuel", sender => FuelSwitch.Add(this, m_maxFuel, m_fuelAddedEffects, m_nview));
     }
 
     public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
 
     public void SetFuel(float fuel) => m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
-
-    private bool OnAddFuel(Switch sw, Humanoid user)
-    {
-        var fuelName = m_fuelItem.m_itemData.m_shared.m_name;
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (!user.GetInventory().HaveItem(fuelName))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuelName);
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuelName);
-        user.GetInventory().RemoveItem(fuelName, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        return true;
-    }
-
-    private void RPC_AddFuel(long sender)
-    {
-        if (!m_nview.IsOwner()) return;
-        SetFuel(Math.Min(m_maxFuel, GetFuel() + 1f));
-        m_fuelAddedEffects.Create(transform.position, transform.rotation);
-    }
 
     private void Update()
     {
