@@ -1,6 +1,7 @@
 // Stand-in for the game's GUI helpers: GuiUtils (navigation links), UIGamePad (a gamepad key hint on
 // a control), ScrollRectEnsureVisible (scrolls a scroll view to an item) and the game's dropdown
-// (GUIFramework.GuiDropdown).
+// (GUIFramework.GuiDropdown). Widgets is the stand-ins' own: what their saved screens
+// (InventoryGuiLayout, SettingsPrefab) are built of.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -37,6 +38,30 @@ public class ScrollRectEnsureVisible : MonoBehaviour
         var maskHeight = maskTransform.rect.height;
         var y = Mathf.Max(0f, Mathf.Min(content.rect.height - maskHeight, fromTop - maskHeight / 2f));
         content.anchoredPosition = new Vector2(content.anchoredPosition.x, y);
+    }
+}
+
+/// <summary>A named rect placed in its parent (at x, y, of that size), a control on one, a text.</summary>
+internal static class Widgets
+{
+    public static RectTransform Rect(string name, Transform parent, float x, float y, float width, float height)
+    {
+        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        rect.SetParent(parent, false);
+        rect.anchoredPosition = new Vector2(x, y);
+        rect.sizeDelta = new Vector2(width, height);
+        return rect;
+    }
+
+    public static T Control<T>(string name, Transform parent, float x, float y, float width, float height) where T : Component =>
+        Rect(name, parent, x, y, width, height).gameObject.AddComponent<T>();
+
+    public static TextMeshProUGUI Text(string name, Transform parent, string text, float x, float y, float width, float height, float fontSize)
+    {
+        var label = Control<TextMeshProUGUI>(name, parent, x, y, width, height);
+        label.text = text;
+        label.fontSize = fontSize;
+        return label;
     }
 }
 

@@ -4,6 +4,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static Widgets;
 
 public static class InventoryGuiLayout
 {
@@ -83,23 +84,6 @@ public static class InventoryGuiLayout
         return button;
     }
 
-    private static TextMeshProUGUI Text(string name, Transform parent, string text, float x, float y, float width, float height)
-    {
-        var label = Control<TextMeshProUGUI>(name, parent, x, y, width, height);
-        label.text = text;
-        label.fontSize = 18f;
-        return label;
-    }
-
-    private static T Control<T>(string name, Transform parent, float x, float y, float width, float height) where T : Component =>
-        Rect(name, parent, x, y, width, height).gameObject.AddComponent<T>();
-
-    private static RectTransform Rect(string name, Transform parent, float x, float y, float width, float height)
-    {
-        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-        rect.SetParent(parent, false);
-        rect.anchoredPosition = new Vector2(x, y);
-        rect.sizeDelta = new Vector2(width, height);
-        return rect;
-    }
+    private static TextMeshProUGUI Text(string name, Transform parent, string text, float x, float y, float width, float height) =>
+        Widgets.Text(name, parent, text, x, y, width, height, 18f);
 }

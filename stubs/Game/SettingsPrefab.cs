@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Valheim.SettingsGui;
+using static Widgets;
 
 public static class SettingsPrefab
 {
@@ -111,25 +112,8 @@ public static class SettingsPrefab
         return hint;
     }
 
-    private static TextMeshProUGUI Text(string name, Transform parent, string text, float x, float y, float width, float height)
-    {
-        var label = Control<TextMeshProUGUI>(name, parent, x, y, width, height);
-        label.text = text;
-        label.fontSize = 24f;
-        return label;
-    }
-
-    private static T Control<T>(string name, Transform parent, float x, float y, float width, float height) where T : Component =>
-        Rect(name, parent, x, y, width, height).gameObject.AddComponent<T>();
-
-    private static RectTransform Rect(string name, Transform parent, float x, float y, float width, float height)
-    {
-        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-        rect.SetParent(parent, false);
-        rect.anchoredPosition = new Vector2(x, y);
-        rect.sizeDelta = new Vector2(width, height);
-        return rect;
-    }
+    private static TextMeshProUGUI Text(string name, Transform parent, string text, float x, float y, float width, float height) =>
+        Widgets.Text(name, parent, text, x, y, width, height, 24f);
 
     private static RectTransform Stretch(RectTransform rect)
     {
