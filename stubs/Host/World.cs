@@ -105,20 +105,26 @@ internal sealed class World
         foreach (var line in _lines.Where(l => l.Kind == "put")) Put(line, player);
     }
 
-    /// <summary>The local player's inventory and what it wears.</summary>
+    /// <summary>The local player's inventory and what it wears. A line with at= is a stack of its
+    /// own, made as the game's add makes it (here in a one-cell inventory of its own) and put in
+    /// that cell as the game's add at a position puts it; a line without goes where the game's add
+    /// puts it, onto a stack of the same item when there is one.</summary>
     public void Equip(Player player)
     {
+        var inventory = player.GetInventory();
         foreach (var line in _lines.Where(l => l.Kind == "inv"))
         {
-            var inventory = player.GetInventory();
-            var item = inventory.AddItem(line.Word(0), int.Parse(line.Word(1), CultureInfo.InvariantCulture), line.Int("quality", 1), 0, 0L, string.Empty)
-                ?? throw new FormatException($"line {line.Number}: {line.Word(0)} is no item, or does not fit");
-            if (line.Options.ContainsKey("worn")) item.m_durability = line.Float("worn", item.m_durability);
-            if (line.Options.TryGetValue("at", out var at))
+            var count = int.Parse(line.Word(1), CultureInfo.InvariantCulture);
+            var item = line.Options.TryGetValue("at", out var at)
+                ? new Inventory(string.Empty, null, 1, 1).AddItem(line.Word(0), count, line.Int("quality", 1), 0, 0L, string.Empty)
+                : inventory.AddItem(line.Word(0), count, line.Int("quality", 1), 0, 0L, string.Empty);
+            if (item != null && at != null)
             {
                 var cell = at.Split(',').Select(int.Parse).ToArray();
-                item.m_gridPos = new Vector2i(cell[0], cell[1]);
+                if (!inventory.AddItem(item, new Vector2i(cell[0], cell[1]))) item = null;
             }
+            if (item == null) throw new FormatException($"line {line.Number}: {line.Word(0)} is no item, or does not fit");
+            if (line.Options.ContainsKey("worn")) item.m_durability = line.Float("worn", item.m_durability);
             if (line.Flag("equip")) player.EquipItem(item);
         }
     }
