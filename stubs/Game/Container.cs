@@ -122,15 +122,15 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     {
         if (Player.m_localPlayer == null) return;
         if (granted) InventoryGui.instance.Show(this);
-        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
+        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "In use");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, 0f, false))
-            return Localization.instance.Localize(m_name + "\n$piece_noaccess");
-        var name = m_inventory.NrOfItems() == 0 ? m_name + " ( $piece_container_empty )" : m_name;
+            return Localization.instance.Localize(m_name + "\nYou have no access");
+        var name = m_inventory.NrOfItems() == 0 ? m_name + " ( Empty )" : m_name;
         return Localization.instance.Localize(name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     }
 
@@ -244,7 +244,7 @@ public class PrivateArea : MonoBehaviour, Interactable, Hoverable
         {
             if (!area.IsEnabled() || Vector3.Distance(area.transform.position, point) > area.m_radius + radius) continue;
             if (area.HaveLocalAccess() && !(wardCheck && !area.m_piece.IsCreator())) continue;
-            if (flash && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+            if (flash && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "This area is protected");
             return false;
         }
         return true;
@@ -274,8 +274,8 @@ public class PrivateArea : MonoBehaviour, Interactable, Hoverable
     }
 
     public string GetHoverText() =>
-        Localization.instance.Localize(m_name + (IsEnabled() ? " ( $piece_guardstone_active )" : " ( $piece_guardstone_inactive )")
-            + (m_piece.IsCreator() ? "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_guardstone_activate" : string.Empty));
+        Localization.instance.Localize(m_name + (IsEnabled() ? " ( Active )" : " ( Inactive )")
+            + (m_piece.IsCreator() ? "\n[<color=yellow><b>$KEY_Use</b></color>] Activate" : string.Empty));
 
     private void Awake()
     {

@@ -203,7 +203,7 @@ public class InventoryGui : MonoBehaviour
         if (m_currentContainer == null || player == null) return;
         SetupDragItem(null, null, 1);
         var moved = m_currentContainer.GetInventory().StackAll(player.GetInventory());
-        player.Message(MessageHud.MessageType.Center, "$msg_stackall " + moved);
+        player.Message(MessageHud.MessageType.Center, "Stacked " + moved);
     }
 
     /// <summary>Holds amount of the item of that inventory (or nothing with a null item).</summary>
@@ -291,7 +291,7 @@ public class InventoryGui : MonoBehaviour
         var quality = (m_selectedRecipe.ItemData?.m_quality ?? 0) + 1;
         if (!player.HaveRequirements(recipe, false, quality, m_multiCrafting ? m_multiCraftAmount : 1))
         {
-            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            player.Message(MessageHud.MessageType.Center, "Missing requirements");
             return;
         }
         m_craftRecipe = recipe;
@@ -311,7 +311,7 @@ public class InventoryGui : MonoBehaviour
         if (m_craftUpgradeItem != null && !inventory.ContainsItem(m_craftUpgradeItem)) return;
         if (!player.HaveRequirements(recipe, false, quality, multiplier))
         {
-            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            player.Message(MessageHud.MessageType.Center, "Missing requirements");
             return;
         }
         if (m_craftUpgradeItem == null && !inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount * multiplier))
@@ -330,7 +330,7 @@ public class InventoryGui : MonoBehaviour
             inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount * multiplier, quality, 0, player.GetPlayerID(), player.GetPlayerName());
         }
         player.ConsumeResources(recipe.m_resources, quality, -1, multiplier);
-        player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + recipe.m_item.m_itemData.m_shared.m_name, recipe.m_amount * multiplier);
+        player.Message(MessageHud.MessageType.TopLeft, "Crafted " + recipe.m_item.m_itemData.m_shared.m_name, recipe.m_amount * multiplier);
         UpdateCraftingPanel();
     }
 
@@ -363,7 +363,7 @@ public class InventoryGui : MonoBehaviour
         item.m_durability = item.GetMaxDurability();
         var station = player.GetCurrentCraftingStation();
         station.m_repairItemDoneEffects.Create(station.transform.position, Quaternion.identity);
-        player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_repaired", item.m_shared.m_name));
+        player.Message(MessageHud.MessageType.Center, "Repaired " + item.m_shared.m_name);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -31,17 +31,17 @@ public static class InventoryGuiLayout
         gui.m_containerWeight = Text("weight_text", weight, "0", 20f, 0f, 40f, 30f);
         gui.m_containerGrid = Grid("ContainerGrid", gui.m_container, element.gameObject, 0f, -20f);
         gui.m_containerGrid.m_scrollbar = Control<Scrollbar>("Scrollbar", gui.m_container, 290f, -20f, 10f, 240f);
-        gui.m_takeAllButton = Button("TakeAll", gui.m_container, "$inventory_takeall", -100f, -160f);
-        gui.m_stackAllButton = Button("StackAll", gui.m_container, "$inventory_stackall", 100f, -160f);
+        gui.m_takeAllButton = Button("TakeAll", gui.m_container, "Take all", -100f, -160f);
+        gui.m_stackAllButton = Button("StackAll", gui.m_container, "Place stacks", 100f, -160f);
         gui.m_container.gameObject.SetActive(false);
 
         // Beside the container with room between them, where a wider container can grow.
         gui.m_crafting = Rect("Crafting", root, 600f, 0f, 500f, 700f);
-        gui.m_tabCraft = Button("TabCraft", gui.m_crafting, "$inventory_craftbutton", -100f, 320f);
-        gui.m_tabUpgrade = Button("TabUpgrade", gui.m_crafting, "$inventory_upgradebutton", 100f, 320f);
-        gui.m_craftButton = Button("CraftButton", gui.m_crafting, "$inventory_craftbutton", 0f, -300f);
+        gui.m_tabCraft = Button("TabCraft", gui.m_crafting, "Craft", -100f, 320f);
+        gui.m_tabUpgrade = Button("TabUpgrade", gui.m_crafting, "Upgrade", 100f, 320f);
+        gui.m_craftButton = Button("CraftButton", gui.m_crafting, "Craft", 0f, -300f);
         gui.m_craftButton.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
-        gui.m_repairButton = Button("RepairButton", gui.m_crafting, "$inventory_repairbutton", -200f, 320f);
+        gui.m_repairButton = Button("RepairButton", gui.m_crafting, "Repair", -200f, 320f);
         gui.m_recipeRequirementList = new GameObject[4];
         for (var i = 0; i < 4; i++)
         {
@@ -62,7 +62,7 @@ public static class InventoryGuiLayout
 
         var split = Rect("SplitDialog", root, 0f, 0f, 300f, 150f);
         gui.m_splitDialog = split.gameObject.AddComponent<SplitDialog>();
-        gui.m_splitDialog.m_okButton = Button("Ok", split, "$menu_ok", 0f, -50f);
+        gui.m_splitDialog.m_okButton = Button("Ok", split, "OK", 0f, -50f);
         split.gameObject.SetActive(false);
     }
 
@@ -78,7 +78,7 @@ public static class InventoryGuiLayout
     private static Button Button(string name, Transform parent, string label, float x, float y)
     {
         var button = Control<Button>(name, parent, x, y, 160f, 40f);
-        Text("Text", button.transform, Localization.instance.Localize(label), 0f, 0f, 160f, 40f);
+        Text("Text", button.transform, label, 0f, 0f, 160f, 40f);
         var pad = Control<UIGamePad>("gamepad", button.transform, -90f, 0f, 20f, 20f);
         pad.m_hint = Text("KeyHint", pad.transform, "X", 0f, 0f, 20f, 20f).gameObject;
         return button;

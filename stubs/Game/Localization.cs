@@ -1,28 +1,13 @@
 // Stand-in for the game's Localization: the words of the chosen language, looked up by token.
-// SetupLanguage starts the language over from the game's own words (the stand-in ships English
-// ones: the key names); AddWord adds or replaces one; Localize replaces every $token in a text
-// ($KEY_Button by the key bound to the game's button) and shows an unknown token as [token], then
-// $1, $2... by the words given.
+// SetupLanguage starts the language over with no words; AddWord adds or replaces one; Localize
+// replaces every $token in a text ($KEY_Button by the key bound to the game's button) and shows an
+// unknown token as [token], then $1, $2... by the words given.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 public class Localization
 {
-    private static readonly Dictionary<string, string> s_gameWords = new()
-    {
-        ["button_space"] = "Space",
-        ["button_lshift"] = "Left Shift",
-        ["button_rshift"] = "Right Shift",
-        ["button_lctrl"] = "Left Ctrl",
-        ["button_rctrl"] = "Right Ctrl",
-        ["button_lalt"] = "Left Alt",
-        ["button_ralt"] = "Right Alt",
-        ["button_mouse0"] = "Left Mouse Button",
-        ["button_mouse1"] = "Right Mouse Button",
-        ["button_mouse2"] = "Middle Mouse Button",
-    };
-
     private static readonly Regex s_token = new(@"\$([A-Za-z_][A-Za-z0-9_]*)");
 
     /// <summary>Null until the game first asks for its localization.</summary>
@@ -50,7 +35,6 @@ public class Localization
     {
         m_language = language;
         m_words.Clear();
-        foreach (var word in s_gameWords) AddWord(word.Key, word.Value);
     }
 
     public string GetSelectedLanguage() => m_language;

@@ -48,7 +48,7 @@ internal static class FuelSwitch
         var fuelName = fuelItem.m_itemData.m_shared.m_name;
         sw.m_onUse = (_, user) => Use(user, fuelName, maxFuel, view);
         sw.m_onHover = () => Localization.instance.Localize(
-            $"{name} ({fuelName} {Mathf.CeilToInt(view.GetZDO().GetFloat(ZDOVars.s_fuel))}/{maxFuel})\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add {fuelName}");
+            $"{name} ({fuelName} {Mathf.CeilToInt(view.GetZDO().GetFloat(ZDOVars.s_fuel))}/{maxFuel})\n[<color=yellow><b>$KEY_Use</b></color>] Add {fuelName}");
     }
 
     /// <summary>On the owner (RPC_AddFuel): one unit more, up to the most.</summary>
@@ -63,15 +63,15 @@ internal static class FuelSwitch
     {
         if (view.GetZDO().GetFloat(ZDOVars.s_fuel) > maxFuel - 1)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            user.Message(MessageHud.MessageType.Center, "It's full");
             return false;
         }
         if (!user.GetInventory().HaveItem(fuelName))
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuelName);
+            user.Message(MessageHud.MessageType.Center, "You don't have any " + fuelName);
             return false;
         }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuelName);
+        user.Message(MessageHud.MessageType.Center, "Added " + fuelName);
         user.GetInventory().RemoveItem(fuelName, 1);
         view.InvokeRPC("RPC_AddFuel");
         return true;
@@ -111,7 +111,7 @@ public class Smelter : MonoBehaviour
         if (m_addOreSwitch != null)
         {
             m_addOreSwitch.m_onUse = OnAddOre;
-            m_addOreSwitch.m_onHover = () => Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add");
+            m_addOreSwitch.m_onHover = () => Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[<color=yellow><b>$KEY_Use</b></color>] Add");
         }
         if (m_addWoodSwitch != null) FuelSwitch.Wire(m_addWoodSwitch, m_name, m_fuelItem, m_maxFuel, m_nview);
         m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
@@ -148,15 +148,15 @@ public class Smelter : MonoBehaviour
         var item = user.GetInventory().GetAllItems().Find(candidate => Conversion(candidate.m_dropPrefab) != null);
         if (item == null)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+            user.Message(MessageHud.MessageType.Center, "You have nothing that can be processed");
             return false;
         }
         if (GetQueueSize() >= m_maxOre)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            user.Message(MessageHud.MessageType.Center, "It's full");
             return false;
         }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
+        user.Message(MessageHud.MessageType.Center, "Added " + item.m_shared.m_name);
         user.GetInventory().RemoveItem(item, 1);
         m_nview.InvokeRPC("RPC_AddOre", item.m_dropPrefab.name);
         return true;
@@ -267,15 +267,15 @@ public class Fireplace : MonoBehaviour, Interactable, Hoverable
         var fuelName = m_fuelItem.m_itemData.m_shared.m_name;
         if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > m_maxFuel - 1f)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_cantaddmore " + fuelName);
+            user.Message(MessageHud.MessageType.Center, "Can't add more " + fuelName);
             return false;
         }
         if (!user.GetInventory().HaveItem(fuelName))
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_outof " + fuelName);
+            user.Message(MessageHud.MessageType.Center, "Out of " + fuelName);
             return false;
         }
-        user.Message(MessageHud.MessageType.Center, "$msg_fireadding " + fuelName);
+        user.Message(MessageHud.MessageType.Center, "Adding " + fuelName);
         user.GetInventory().RemoveItem(fuelName, 1);
         m_nview.InvokeRPC("RPC_AddFuel");
         return true;
@@ -285,7 +285,7 @@ public class Fireplace : MonoBehaviour, Interactable, Hoverable
     public string GetHoverText()
     {
         var fuel = m_infiniteFuel ? string.Empty : $" ( {m_fuelItem.m_itemData.m_shared.m_name} {Mathf.CeilToInt(m_nview.GetZDO().GetFloat(ZDOVars.s_fuel))}/{m_maxFuel} )";
-        var use = m_canRefill && !m_infiniteFuel ? $"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use {m_fuelItem.m_itemData.m_shared.m_name}" : string.Empty;
+        var use = m_canRefill && !m_infiniteFuel ? $"\n[<color=yellow><b>$KEY_Use</b></color>] Use {m_fuelItem.m_itemData.m_shared.m_name}" : string.Empty;
         return Localization.instance.Localize(m_name + fuel + use);
     }
 
@@ -351,7 +351,7 @@ public class ArmorStand : MonoBehaviour
             s.m_switch.m_onUse = TakeOff;
             s.m_switch.m_onHover = () => Localization.instance.Localize(HaveAttachment(m_slots.IndexOf(s))
                 ? $"{m_name} ( {AttachedName(m_slots.IndexOf(s))} )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_take"
-                : $"{m_name} ( $piece_itemstand_empty )");
+                : $"{m_name} ( Empty )");
         }
         m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
         m_nview.Register<int>("RPC_DropItem", RPC_DropItem);

@@ -75,7 +75,7 @@ public class Humanoid : MonoBehaviour
     {
         inventory ??= m_inventory;
         if (item.IsEquipable()) ToggleEquipped(item);
-        else if (item.m_shared.m_food > 0f && inventory.RemoveOneItem(item)) Message(MessageHud.MessageType.Center, "$msg_consumed " + item.m_shared.m_name);
+        else if (item.m_shared.m_food > 0f && inventory.RemoveOneItem(item)) Message(MessageHud.MessageType.Center, "Consumed " + item.m_shared.m_name);
     }
 }
 
@@ -209,7 +209,7 @@ public class Player : Humanoid
         var piece = m_selectedPiece;
         if (!HaveRequirements(piece, RequirementMode.CanBuild))
         {
-            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            Message(MessageHud.MessageType.Center, "Missing requirements");
             return;
         }
         var placed = Instantiate(piece.gameObject, m_placePosition, Quaternion.identity).GetComponent<Piece>();
@@ -345,7 +345,7 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
         return true;
     }
 
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Use");
 
     private void Awake() => m_allStations.Add(this);
 

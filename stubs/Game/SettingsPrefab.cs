@@ -84,17 +84,15 @@ public static class SettingsPrefab
         quality.SetValueWithoutNotify(1);
     }
 
-    /// <summary>A native setting: the control, its name hanging left of it, and its tooltip.</summary>
+    /// <summary>A native setting: the control, its name hanging left of it, and its tooltip (the
+    /// name, as its text too, on every platform).</summary>
     private static T Setting<T>(string name, Transform parent, string label, float x, float y, float width, float height) where T : Component
     {
         var control = Labelled<T>(name, parent, label, x, y, width, height);
         control.GetComponentInChildren<TMP_Text>(true).rectTransform.anchoredPosition = new Vector2(-width / 2f - 160f, 0f);
-        var token = "$settings_" + name.ToLowerInvariant();
         var tooltip = control.gameObject.AddComponent<SettingsTooltip>();
-        tooltip.SetTexts(token, token + "_tooltip");
-        tooltip.m_textIdSwitch = token + "_tooltip_switch";
-        tooltip.m_textIdPlayStation = token + "_tooltip_playstation";
-        tooltip.m_textIdXbox = token + "_tooltip_xbox";
+        tooltip.SetTexts(label, label);
+        tooltip.m_textIdSwitch = tooltip.m_textIdPlayStation = tooltip.m_textIdXbox = label;
         return control;
     }
 

@@ -70,19 +70,20 @@ public class ZInput
         [KeyCode.Mouse4] = "forwardButton",
     };
 
-    /// <summary>Control name to the token of the game's own name for it.</summary>
+    /// <summary>Control name to the game's own name for it (plain English here, which Localize
+    /// leaves as it is).</summary>
     public static readonly Dictionary<string, string> s_keyLocalizationMap = new()
     {
-        ["space"] = "$button_space",
-        ["leftShift"] = "$button_lshift",
-        ["rightShift"] = "$button_rshift",
-        ["leftCtrl"] = "$button_lctrl",
-        ["rightCtrl"] = "$button_rctrl",
-        ["leftAlt"] = "$button_lalt",
-        ["rightAlt"] = "$button_ralt",
-        ["leftButton"] = "$button_mouse0",
-        ["rightButton"] = "$button_mouse1",
-        ["middleButton"] = "$button_mouse2",
+        ["space"] = "Space",
+        ["leftShift"] = "Left Shift",
+        ["rightShift"] = "Right Shift",
+        ["leftCtrl"] = "Left Ctrl",
+        ["rightCtrl"] = "Right Ctrl",
+        ["leftAlt"] = "Left Alt",
+        ["rightAlt"] = "Right Alt",
+        ["leftButton"] = "Left Mouse Button",
+        ["rightButton"] = "Right Mouse Button",
+        ["middleButton"] = "Middle Mouse Button",
     };
 
     public static bool IsGamepadActive() => Gamepad.current != null;
