@@ -28,7 +28,7 @@ namespace ChestNetwork.Plugin.Armor
     {
         private readonly ArmorStandView _view;
         /// <summary>
-        /// Set by Plan when the stand has left Empty mode since the click. ReportNothing reads it
+        /// Set by Plan when the stand has left Fill mode since the click. ReportNothing reads it
         /// to choose its message.
         /// </summary>
         private bool _dressedSince;

@@ -49,7 +49,7 @@ internal sealed class ArmorSwapAction(
         NetworkContext context,
         IReadOnlyList<ContainerSnapshot> sources)
     {
-        // If the stand's managed slots no longer match Hold mode, nothing is planned and
+        // If the stand's managed slots no longer match Swap mode, nothing is planned and
         // ReportNothing shows the busy message.
         _emptiedSince = !view.StillIn(ArmorStandMode.Swap);
         if (_emptiedSince)

@@ -63,8 +63,8 @@ namespace ChestNetwork.Plugin.Consumption
 
         protected override InvalidReaction OnInvalid(Player player, ValidationResult result)
         {
-            // Any stale plan is rebuilt from scratch from the current inventory instead of being
-            // reported as a failure.
+            // Any stale plan is planned once more on a fresh view (the inventory and chests as they
+            // are now) instead of being reported as a failure.
             return InvalidReaction.RetryOnFreshView;
         }
 
