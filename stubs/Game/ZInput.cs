@@ -13,19 +13,17 @@ public class ZInput
 {
     public class ButtonDef
     {
+        /// <summary>paths: control paths such as "&lt;Keyboard&gt;/e".</summary>
         public ButtonDef(string name, params string[] paths)
         {
             Name = name;
-            Paths = paths;
+            ButtonAction = new InputAction(name, paths.Select(InputSystem.FindControl).Where(control => control != null).ToArray());
         }
 
         public string Name { get; }
 
-        /// <summary>Control paths such as "&lt;Keyboard&gt;/e".</summary>
-        public string[] Paths { get; }
-
-        /// <summary>Bound to the controls of the devices current now.</summary>
-        public InputAction ButtonAction => new(Name, Paths.Select(InputSystem.FindControl).Where(control => control != null).ToArray());
+        /// <summary>Bound once to the controls of the keyboard and mouse, the only devices there are.</summary>
+        public InputAction ButtonAction { get; }
     }
 
     private readonly Dictionary<string, ButtonDef> m_buttons = new[]
