@@ -1,7 +1,7 @@
 // Stand-in for the game's ZInput: which engine key code is which Input System control, the game's
-// own names for some controls, the key and gamepad state read through the Input System, and the
-// game's buttons (Use: E, AltPlace: left Shift, Inventory: Tab, Attack: the left mouse button),
-// each bound to controls of the current devices.
+// own names for some controls, the key state (as the engine's Input reads it) and the gamepad's, and
+// the game's buttons (Use: E, AltPlace: left Shift, Inventory: Tab, Attack: the left mouse button),
+// each bound to controls of the keyboard and mouse.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -89,9 +89,10 @@ public class ZInput
     /// <summary>A gamepad is in use and no keyboard key is held.</summary>
     public static bool IsExclusiveGamepadActive() => IsGamepadActive() && !Keyboard.current.allControls.Any(key => key.isPressed);
 
-    public static bool GetKeyDown(KeyCode key) => Control(key)?.wasPressedThisFrame == true;
+    /// <summary>As the engine's Input reads the key.</summary>
+    public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
 
-    public static bool GetKey(KeyCode key) => Control(key)?.isPressed == true;
+    public static bool GetKey(KeyCode key) => Input.GetKey(key);
 
     /// <summary>"&lt;Keyboard&gt;/a" for A; a key in neither map gives "" or, unless asked for "",
     /// the key code's name under the keyboard.</summary>
@@ -101,8 +102,6 @@ public class ZInput
         if (s_keyCodeToMouseButtonMap.TryGetValue(key, out control)) return "<Mouse>/" + control;
         return emptyIfUnknown ? string.Empty : "<Keyboard>/" + key;
     }
-
-    private static ButtonControl Control(KeyCode key) => InputSystem.FindControl(KeyCodeToPath(key, true)) as ButtonControl;
 
     private static Dictionary<KeyCode, string> KeyMap()
     {
