@@ -43,7 +43,6 @@ internal sealed class World
     public string PlayerName { get; private set; } = "Player";
     public long PlayerId { get; private set; } = 1;
     public Vector3 PlayerAt { get; private set; }
-    public GameObject Root { get; private set; }
 
     /// <summary>Item and piece prefabs by name.</summary>
     public readonly Dictionary<string, GameObject> Prefabs = new(StringComparer.OrdinalIgnoreCase);
