@@ -33,16 +33,9 @@ public static class Paths
     public static string ProcessName { get; set; } = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
 }
 
+/// <summary>A plug-in as the chainloader lists it.</summary>
 public sealed class PluginInfo
 {
-    public PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance)
-    {
-        Metadata = metadata;
-        Instance = instance;
-    }
-
-    public BepInPlugin Metadata { get; }
-    public BaseUnityPlugin Instance { get; }
 }
 
 public abstract class BaseUnityPlugin : MonoBehaviour
@@ -53,13 +46,10 @@ public abstract class BaseUnityPlugin : MonoBehaviour
             ?? throw new InvalidOperationException($"{GetType().Name} carries no BepInPlugin attribute.");
         Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-        Info = new PluginInfo(metadata, this);
-        Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
+        Bootstrap.Chainloader.PluginInfos[metadata.GUID] = new PluginInfo();
     }
 
     public ConfigFile Config { get; }
 
     public ManualLogSource Logger { get; }
-
-    public PluginInfo Info { get; }
 }

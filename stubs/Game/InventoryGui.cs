@@ -521,7 +521,6 @@ public class InventoryElement : MonoBehaviour
     public Image m_icon;
     public TMP_Text m_amount;
     public Image m_equiped;
-    public UITooltip m_tooltip;
     public Vector2i m_pos;
     public bool m_used;
 }

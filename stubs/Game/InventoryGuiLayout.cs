@@ -19,7 +19,6 @@ public static class InventoryGuiLayout
         cell.m_amount = Text("amount", element, string.Empty, 0f, -20f, 64f, 20f);
         cell.m_equiped = Control<Image>("equiped", element, -24f, 24f, 12f, 12f);
         Text("binding", element, string.Empty, -20f, 24f, 20f, 16f).enabled = false;
-        cell.m_tooltip = element.gameObject.AddComponent<UITooltip>();
         var tooltip = Rect("InventoryTooltip", templates, 0f, 0f, 300f, 100f).gameObject;
 
         gui.m_playerGrid = Grid("PlayerGrid", root, element.gameObject, -300f, -200f);

@@ -424,9 +424,6 @@ public class ArmorStand : MonoBehaviour
 
 public class HitData
 {
-    public float m_damage;
-
-    public HitData(float damage) => m_damage = damage;
 }
 
 public class WearNTear : MonoBehaviour
@@ -466,7 +463,7 @@ public class WearNTear : MonoBehaviour
     public void RPC_Damage(long sender, float damage)
     {
         if (!m_nview.IsOwner() || GetHealth() <= 0f) return;
-        ApplyDamage(damage, new HitData(damage));
+        ApplyDamage(damage, new HitData());
     }
 
     /// <summary>Lowers the health kept in the ZDO; at none the piece is destroyed.</summary>

@@ -56,7 +56,6 @@ public class ZDO
     public bool Created { get; set; }
 
     public uint DataRevision { get; private set; }
-    public ushort OwnerRevision { get; private set; }
 
     public bool IsValid() => !m_destroyed;
 
@@ -73,7 +72,6 @@ public class ZDO
         if (m_owner == uid) return;
         m_owner = uid;
         Owner = uid != 0L && uid == ZDOMan.GetSessionID();
-        OwnerRevision++;
     }
 
     public Vector3 GetPosition() => m_position;

@@ -17,7 +17,7 @@ public class ZInput
         public ButtonDef(string name, params string[] paths)
         {
             Name = name;
-            ButtonAction = new InputAction(name, paths.Select(InputSystem.FindControl).Where(control => control != null).ToArray());
+            ButtonAction = new InputAction(paths.Select(InputSystem.FindControl).Where(control => control != null).ToArray());
         }
 
         public string Name { get; }

@@ -11,7 +11,6 @@ public sealed class GameObject : Object
 {
     [NonSerialized] internal readonly List<Component> m_components = new();
     [NonSerialized] internal bool m_activeSelf = true;
-    [NonSerialized] internal bool m_dontDestroyOnLoad;
 
     public GameObject(string name) : this(name, Type.EmptyTypes)
     {

@@ -136,16 +136,10 @@ namespace UnityEngine.InputSystem
         AltGr = RightAlt,
     }
 
-    /// <summary>A named action and the controls bound to it.</summary>
+    /// <summary>An action and the controls bound to it.</summary>
     public sealed class InputAction
     {
-        public InputAction(string name, params InputControl[] controls)
-        {
-            this.name = name;
-            this.controls = controls;
-        }
-
-        public string name { get; }
+        public InputAction(params InputControl[] controls) => this.controls = controls;
 
         public IReadOnlyList<InputControl> controls { get; }
     }

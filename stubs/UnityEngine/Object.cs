@@ -92,11 +92,9 @@ public class Object
         }
     }
 
-    /// <summary>The stand-in has one scene that never unloads; the request is recorded on the object.</summary>
+    /// <summary>The stand-in has one scene that never unloads: every object already stays.</summary>
     public static void DontDestroyOnLoad(Object target)
     {
-        var go = target as GameObject ?? ((Component)target).gameObject;
-        go.m_dontDestroyOnLoad = true;
     }
 
     internal static void DestroyPending()

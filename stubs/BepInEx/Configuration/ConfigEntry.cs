@@ -39,10 +39,6 @@ public sealed class ConfigDescription
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-    public Type ValueType { get; }
-
     public abstract object Clamp(object value);
 
     /// <summary>The comment line written above the entry in the file.</summary>
@@ -51,7 +47,7 @@ public abstract class AcceptableValueBase
 
 public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
         if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue.");
         MinValue = minValue;
@@ -105,7 +101,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             var clamped = Clamped(value);
             if (Equals(_value, clamped)) return;
             _value = clamped;
-            ConfigFile.OnSettingChanged(this);
+            ConfigFile.OnSettingChanged();
         }
     }
 

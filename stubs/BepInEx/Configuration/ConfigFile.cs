@@ -15,9 +15,6 @@ namespace BepInEx.Configuration;
 
 public sealed class SettingChangedEventArgs : EventArgs
 {
-    public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-    public ConfigEntryBase ChangedSetting { get; }
 }
 
 public sealed class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
@@ -97,10 +94,10 @@ public sealed class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, Conf
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    internal void OnSettingChanged(ConfigEntryBase entry)
+    internal void OnSettingChanged()
     {
         if (SaveOnConfigSet) Save();
-        SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+        SettingChanged?.Invoke(this, new SettingChangedEventArgs());
     }
 
     private void Read()
