@@ -137,7 +137,8 @@ namespace ChestNetwork.Core
 
                 // A missing key leaves available at 0, so the withdrawal reports a shortfall of
                 // its full amount.
-                pool.TryGetValue(new ItemKey(withdrawal.ItemId, withdrawal.Quality), out var available);
+                var key = new ItemKey(withdrawal.ItemId, withdrawal.Quality);
+                pool.TryGetValue(key, out var available);
                 if (available < withdrawal.Amount)
                 {
                     issues.Add(new ValidationIssue(
@@ -148,6 +149,9 @@ namespace ChestNetwork.Core
                         withdrawal.Amount,
                         available));
                 }
+
+                // Later withdrawals from the same pool see only what remains.
+                pool[key] = Math.Max(0, available - withdrawal.Amount);
             }
 
             return new ValidationResult(issues);
@@ -474,8 +478,8 @@ namespace ChestNetwork.Core
                 throw new ArgumentNullException(nameof(requirement));
             }
 
-            // With no requested quality, or with exact matching, every quality of the item counts.
-            if (requirement.Quality == null || _qualityMatching == QualityMatching.Exact)
+            // With no requested quality, or with quality ignored, every quality of the item counts.
+            if (requirement.Quality == null || _qualityMatching == QualityMatching.Ignore)
             {
                 return GetTotal(requirement.ItemId);
             }
