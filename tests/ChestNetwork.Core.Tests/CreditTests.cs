@@ -38,6 +38,20 @@ public class CreditTests
         Assert.Empty(desk.Ledger.Debts);
     }
 
+    [Fact]
+    public void UsingMoreThanTheCreditTakesOnlyTheCreditAndOwesNothing()
+    {
+        var desk = new CreditDesk();
+        desk.ChestIs("A", [Stack("Wood", 10)]);
+        var line = desk.Ask(7, Wood, 4, ["A"]);
+
+        var used = desk.Acknowledge(7, line.Id, 8);
+        Assert.Equal([new Withdrawn("A", Wood, 4)], used.Withdrawals);
+        Assert.Empty(desk.Ledger.Debts);
+        Assert.Empty(desk.SettleDebts());
+        Assert.Equal(6, desk.Ledger.StockOf(Wood, "A"));
+    }
+
     [Theory]
     [InlineData(true, 1)]
     [InlineData(false, 0)]

@@ -155,8 +155,8 @@ namespace ChestNetwork.Core.Credit
             if (!_credits.TryGetValue(creditId, out var line))
                 return new ConsumeResult(Array.Empty<Withdrawn>(), amount, false, DebtCause.Unexpected);
 
-            // Never takes more than the credit has left. The rest of the request becomes part of
-            // the debt below.
+            // Never takes more than the credit has left. What is asked beyond it is neither given
+            // nor owed.
             var taken = Math.Min(amount, line.Remaining);
             var remaining = line.Remaining - taken;
 
@@ -192,10 +192,10 @@ namespace ChestNetwork.Core.Credit
                 }
             }
 
-            // Counted against the amount asked, not the amount the credit could cover, so what was
-            // asked beyond the credit is owed too. Example: Remaining 5, asked 8, and the chests
-            // give 3, so unmet is 5.
-            var unmet = amount - given.Sum(w => w.Units);
+            // Counted against what the credit could cover, not the amount asked, so only the
+            // credit's own shortfall is owed. Example: Remaining 5, asked 8, and the chests give 3,
+            // so unmet is 2.
+            var unmet = taken - given.Sum(w => w.Units);
 
             if (unmet <= 0) return new ConsumeResult(given, unmet, true, DebtCause.Unexpected);
 
