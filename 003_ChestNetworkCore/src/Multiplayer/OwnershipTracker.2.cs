@@ -146,10 +146,10 @@ public sealed class OwnershipTracker
         }
 
         // StateOf runs first so an expired entry is converted or removed before it is inspected.
-        // Entries marked unanswered are kept, so TakeUnanswered can still report them.
+        // Only entries marked unanswered are swept; a real denial keeps its full suppression.
         if (StateOf(containerId, now) == OwnershipState.Unavailable
             && _entries.TryGetValue(containerId, out Entry entry)
-            && !entry.Unanswered
+            && entry.Unanswered
             && now - entry.Since >= retryDelay)
         {
             _entries.Remove(containerId);
