@@ -1,6 +1,6 @@
 namespace ChestNetwork.Host.Tests;
 
-/// <summary>Issue 10 through the host: dressing an empty armor stand from the inventory and the
+/// <summary>Through the host: dressing an empty armor stand from the inventory and the
 /// network's chests, swapping armor with a dressed stand, and the stand's panel. Each script first
 /// lets the server take its network's chests into keeping (a piece from a chest is credited there).</summary>
 public class ArmorTests

@@ -1,6 +1,6 @@
 namespace ChestNetwork.Host.Tests;
 
-/// <summary>Issue 7 through the host: filling the aimed machine, every machine of a family, and the
+/// <summary>Through the host: filling the aimed machine, every machine of a family, and the
 /// server's refuel. Each script first lets the server take its network's chests into keeping.</summary>
 public class FillingTests
 {

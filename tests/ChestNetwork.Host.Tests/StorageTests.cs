@@ -1,6 +1,6 @@
 namespace ChestNetwork.Host.Tests;
 
-/// <summary>Issue 9 through the host: quick-stack into the network, and the network panel. Each
+/// <summary>Through the host: quick-stack into the network, and the network panel. Each
 /// script first lets the server take its network's chests into keeping.</summary>
 public class StorageTests
 {
