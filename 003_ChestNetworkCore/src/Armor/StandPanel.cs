@@ -66,7 +66,7 @@ public sealed class StandPanelLayout
         // Where each place sits. Left is the cell's column, shifted on the outer column; top is
         // the cell's row plus how far its part hangs.
         var cells = new PanelCell?[places.Count];
-        var isOccupied = new bool[places.Count];
+        var getsCell = new bool[places.Count];
         var rank = new int[places.Count];
         // A place named twice claims its home cell once; the other one falls back to the
         // general rule below.
@@ -79,7 +79,7 @@ public sealed class StandPanelLayout
             rank[slot] = PreferredOrder.Length;
             // A slot gets a cell when it has no known place, names a known place for the first
             // time, or is occupied; a repeated known place that is empty stays hidden.
-            isOccupied[slot] = places[slot] is null
+            getsCell[slot] = places[slot] is null
                 || !Home.ContainsKey(places[slot]!.Value)
                 || seen.Add(places[slot]!.Value)
                 || occupied[slot];
@@ -98,7 +98,7 @@ public sealed class StandPanelLayout
         var next = 0;
         for (var slot = 0; slot < places.Count; slot++)
         {
-            if (cells[slot] is not null || !isOccupied[slot])
+            if (cells[slot] is not null || !getsCell[slot])
             {
                 continue;
             }
