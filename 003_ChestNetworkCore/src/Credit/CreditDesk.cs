@@ -15,13 +15,13 @@ public sealed class CreditDesk
         IReadOnlyList<string> network, long minimum = 0)
     {
         // What the player already holds of this item, which the policy cap takes into account.
-        var after = Ledger.Credits.Where(c => c.PlayerId == playerId && c.Item == item).Sum(c => c.Remaining);
+        var held = Ledger.Credits.Where(c => c.PlayerId == playerId && c.Item == item).Sum(c => c.Remaining);
         // Distinct keeps a chest listed twice from counting its room twice.
         var room = network.Distinct().Sum(chest => Ledger.Assignable(item, chest));
         // Never more than asked, with the policy cap raised to the minimum: units 10, cap 3,
         // minimum 5 asks for 5.
         var granted = Ledger.Grant(playerId, item,
-            Math.Min(units, Math.Max(CreditPolicy.Default.Cap(room, after), minimum)), network);
+            Math.Min(units, Math.Max(CreditPolicy.Default.Cap(room, held), minimum)), network);
         // A grant that falls short of the minimum is handed back rather than kept.
         if (granted != null && granted.Remaining < minimum)
         {
