@@ -52,10 +52,10 @@ public sealed class CreditWallet
             // order.
             foreach (WalletCredit credit in _credits.Values.Where(c => c.Item == item).ToList())
             {
-                long k = Math.Min(left, credit.Units);
-                Take(credit, k);
-                taken.Add(new Consumed(credit.Id, item, k));
-                left -= k;
+                long units = Math.Min(left, credit.Units);
+                Take(credit, units);
+                taken.Add(new Consumed(credit.Id, item, units));
+                left -= units;
                 if (left == 0L)
                 {
                     break;
@@ -72,9 +72,9 @@ public sealed class CreditWallet
             return new Returned(creditId, asked, 0L);
         }
         // Clamped to zero up to the credit's units: asking 10 from a 4-unit credit takes 4.
-        long k = Math.Min(Math.Max(0L, asked), credit.Units);
-        Take(credit, k);
-        return new Returned(creditId, asked, k);
+        long units = Math.Min(Math.Max(0L, asked), credit.Units);
+        Take(credit, units);
+        return new Returned(creditId, asked, units);
     }
 
     public bool Release(long creditId) => _credits.Remove(creditId);
