@@ -5,25 +5,25 @@ using System.Linq;
 namespace ChestNetwork.Core.Credit;
 
 /// <summary>
-/// Authority/middle-man wire protocol (design review r3). Thin handles + lease ids; no per-stack transfer lists travel
+/// Authority/middle-man wire protocol. Thin handles + lease ids; no per-stack transfer lists travel
 /// over the wire. Immutable records so handlers only see snapshots. The Units VALUE is
-/// authoritative on the wire (review r3 #1) - OriginOpKey/Claim-Key are host-local, never serialized.
+/// authoritative on the wire - OriginOpKey/Claim-Key are host-local, never serialized.
 /// </summary>
 public abstract record CreditMessage
 {
     public sealed record Ask(ItemKey Item, long Units, long Minimum) : CreditMessage;       // client -> middle-man (toward origin)
     public sealed record Granted(ItemKey Item, long CreditId, long Units) : CreditMessage;  // origin -> middle-man -> client
-    public sealed record Acknowledge(Consumed Consumed) : CreditMessage;                    // full-only per hop (review r3 #1 "Ack which slots absorbed")
+    public sealed record Acknowledge(Consumed Consumed) : CreditMessage;                    // full-only per hop
     public sealed record Reclaim(long CreditId, long Units) : CreditMessage;                // requester -> origin, pre-commit only
     public sealed record Answer(Returned Returned) : CreditMessage;
     public sealed record Release(long CreditId) : CreditMessage;                            // requester -> origin; origin recovers leftover lease (Conservation on abandon)
 
-    // Action credits (federation-extension section 3) (review r3 #3): origin guarantees an item category at pins it picks.
+    // Action credits: origin guarantees an item category at pins it picks.
     public sealed record Reserve(long RequestId, ItemKey Item, long Units, long Minimum = 0) : CreditMessage;
     public sealed record ReservePiece(long RequestId, PiecePin Pin) : CreditMessage;
     public sealed record Reserved(long RequestId, ItemKey Item, long CreditId, long Units) : CreditMessage; // producer realizes future from CreditId
 
-    // Distributed Deposit (design §3.2): sender ships stacks; each candidate's authority admits them against HOST-known
+    // Distributed Deposit: sender ships stacks; each candidate's authority admits them against HOST-known
     // free capacity across its own chests (no slot map, no cross-host merge math).
     public sealed record Deposit(long RequestId, IReadOnlyList<ItemStack> Stacks, IReadOnlyList<byte[]>? Items = null) : CreditMessage
     {
