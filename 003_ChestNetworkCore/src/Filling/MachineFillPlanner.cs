@@ -131,7 +131,7 @@ public sealed class MachineFillPlanner
         // Keyed by source, then quality. Withdrawals therefore come out in source order, and
         // repeated takes from one source and quality merge into one.
         var taken = new SortedDictionary<(int Source, int Quality), long>();
-        var left = Internal.SourceDraw.Draw(
+        var drawn = Internal.SourceDraw.Draw(
             room, sources.Count, i => sources[i], item, _keepOnePerContainer,
             source =>
             {
@@ -151,6 +151,6 @@ public sealed class MachineFillPlanner
             });
         foreach (var (key, n) in taken)
             withdrawals.Add(new Withdrawal(sources[key.Source].ContainerId, item, key.Quality, n));
-        return left;
+        return drawn;
     }
 }
