@@ -41,15 +41,15 @@ public static class ChestKeeping
 	{
 		// Widen before Abs: Math.Abs on int.MinValue as an int throws, while as a long it gives
 		// 2147483648.
-		long giveX = Math.Abs((long)zoneDx);
-		long giveZ = Math.Abs((long)zoneDz);
+		long offsetX = Math.Abs((long)zoneDx);
+		long offsetZ = Math.Abs((long)zoneDz);
 		// Both offsets are at most near from here on, so the squares below cannot overflow a long.
-		if (giveX > near || giveZ > near)
+		if (offsetX > near || offsetZ > near)
 			return false;
 		// Example: near 2 gives a limit of 2.5, squared 6.25. Offset (2,1) has 5 and stays; offset
 		// (2,2) has 8 and is dropped.
 		var limit = near + 0.5;
-		return classic || giveX * giveX + giveZ * giveZ < limit * limit;
+		return classic || offsetX * offsetX + offsetZ * offsetZ < limit * limit;
 	}
 
 	/// <summary>
