@@ -17,14 +17,14 @@ public static class ChestAccess
 {
     public static bool IsAccessible(ChestPrivacy privacy, long creator, long playerId, bool checksWards, Vector3 position, IEnumerable<WardSnapshot> wards)
     {
-        var isPublic = privacy switch
+        var allowed = privacy switch
         {
             ChestPrivacy.Public => true,
             ChestPrivacy.Private => creator == playerId,
             _ => false
         };
         // Denied chests, and calls that skip wards, return here without enumerating wards.
-        if (!isPublic || !checksWards) return isPublic;
+        if (!allowed || !checksWards) return allowed;
 
         var blocked = false;
         foreach (var ward in wards)
