@@ -60,7 +60,7 @@ public sealed class KeptEffects
 	/// </summary>
 	public List<ObjectId> Alive(double now, Func<ObjectId, bool> exists)
 	{
-		List<ObjectId> due = [];
+		List<ObjectId> alive = [];
 		// The copy lets ids be removed while iterating; a SortedDictionary throws if it is changed
 		// during enumeration.
 		foreach (var (id, deadline) in _deadlines.ToList())
@@ -68,11 +68,11 @@ public sealed class KeptEffects
 			// The deadline is exclusive. exists is called only for ids still before their
 			// deadline.
 			if (now < deadline && exists(id))
-				due.Add(id);
+				alive.Add(id);
 			else
 				_deadlines.Remove(id);
 		}
-		return due;
+		return alive;
 	}
 
 	public void Clear() => _deadlines.Clear();
