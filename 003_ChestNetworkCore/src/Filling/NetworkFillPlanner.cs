@@ -102,7 +102,7 @@ public sealed class NetworkFillPlanner
     {
         if (network == null) throw new ArgumentNullException(nameof(network));
 
-        var slotIndices = new List<int>();
+        var nearby = new List<int>();
         var inRange = new List<KeyValuePair<double, FillTarget>>();
         // Machine id and slot together form the key. Slots of one machine stay separate, while a
         // repeated slot is dropped.
@@ -111,7 +111,7 @@ public sealed class NetworkFillPlanner
             // The aimed machine bypasses the boundary check. It is kept even outside the network
             // or when the network is empty.
             var held = aimedMachineId != null && string.Equals(target.MachineId, aimedMachineId, StringComparison.Ordinal);
-            if (!held && !(!network.IsEmpty && network.Contains(target.Position, _config.InclusiveBoundaries, slotIndices))) continue;
+            if (!held && !(!network.IsEmpty && network.Contains(target.Position, _config.InclusiveBoundaries, nearby))) continue;
             // Squared distance gives the same order as distance, without a square root.
             inRange.Add(new KeyValuePair<double, FillTarget>(Internal.Geometry.DistanceSquared(player, target.Position), target));
         }
