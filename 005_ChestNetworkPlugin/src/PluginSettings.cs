@@ -96,11 +96,11 @@ internal sealed class PluginSettings
 
         // Supplies only the two defaults, 50 and 1000; the values read later come from the
         // entries.
-        var refundCap = new ActionCreditCap(50, 1000);
-        _actionCreditMinimum = parasite.Section("Containers").FileOnly("ActionCreditMinimum", refundCap.Minimum,
+        var defaultCap = new ActionCreditCap(50, 1000);
+        _actionCreditMinimum = parasite.Section("Containers").FileOnly("ActionCreditMinimum", defaultCap.Minimum,
             "Read on the server: an action that takes from the chests (machine fill, Shift + A) may get half the network's stock of an item, but never less than this, nor less than what its nearest machine needs, nor more than the stock.",
             new AcceptableValueRange<int>(0, 1000000));
-        _actionCreditMaximum = parasite.Section("Containers").FileOnly("ActionCreditMaximum", refundCap.Maximum,
+        _actionCreditMaximum = parasite.Section("Containers").FileOnly("ActionCreditMaximum", defaultCap.Maximum,
             "Read on the server: the most an action may get of an item at once, whatever half the network's stock is (never less than ActionCreditMinimum, nor than what its nearest machine needs).",
             new AcceptableValueRange<int>(0, 1000000));
 
