@@ -331,8 +331,7 @@ internal sealed class PluginSettings
         // changes nothing. Only an explicit false carries over, and only as TakeFromHotbar = true;
         // an existing true in TakeFromHotbar is never turned back to false.
         var old = new ConfigDefinition("ArmorStand", "ProtectHotbar");
-        var value = config.Bind(old, true).Value;
-        if (!value) _armorTakeFromHotbar.Value = true;
+        if (!config.Bind(old, true).Value) _armorTakeFromHotbar.Value = true;
         // The entry is bound again on every start and removed at once, so after the first save it
         // only ever reads its default and has no effect.
         config.Remove(old);
