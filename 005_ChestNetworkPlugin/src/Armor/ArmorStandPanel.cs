@@ -76,9 +76,9 @@ namespace ChestNetwork.Plugin.Armor
             if (stand == null || !ArmorStandView.HasAccess(stand, flash: false)) return null;
 
             // Where the hover has no take line, the open line is appended instead of replaced.
-            var left = Interaction.AltInteraction.Line("$KEY_Use", "$piece_itemstand_take");
+            var take = Interaction.AltInteraction.Line("$KEY_Use", "$piece_itemstand_take");
             var opens = Interaction.AltInteraction.Line("$KEY_Use", "$piece_container_open");
-            return text.Contains(left) ? text.Replace(left, opens) : text + opens;
+            return text.Contains(take) ? text.Replace(take, opens) : text + opens;
         }
 
         static internal void Show(Player player, ArmorStand stand)
