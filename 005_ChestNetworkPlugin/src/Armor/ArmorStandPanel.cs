@@ -153,13 +153,13 @@ namespace ChestNetwork.Plugin.Armor
         {
             // SlotAt is negative for cells without a slot; drops there are ignored. Writable
             // closes the panel when writes are no longer allowed.
-            var row = s_layout.SlotAt(pos.x, pos.y);
-            if (row < 0 || !Writable()) return;
+            var slot = s_layout.SlotAt(pos.x, pos.y);
+            if (slot < 0 || !Writable()) return;
 
             // A piece dragged within the stand is never treated as placeable; the rules decide
             // what that drop does.
-            var accepted = !fromStand && Accepts(row, item);
-            var target = new StandSlotState(row, accepted, s_view.Has(row));
+            var accepted = !fromStand && Accepts(slot, item);
+            var target = new StandSlotState(slot, accepted, s_view.Has(slot));
 
             Execute(player, StandPanelRules.DropOnStand(fromStand, target, SourceFreed(item), Free(player)), item, null);
         }
@@ -167,12 +167,12 @@ namespace ChestNetwork.Plugin.Armor
         /// <summary>Dropped from the stand copy onto the player's inventory.</summary>
         static internal void DropOnInventory(Player player, ItemDrop.ItemData standCopy, Vector2i pos)
         {
-            var stand = SlotOf(standCopy);
-            if (stand < 0 || !Writable()) return;
+            var slot = SlotOf(standCopy);
+            if (slot < 0 || !Writable()) return;
 
             var occupant = player.GetInventory().GetItemAt(pos.x, pos.y);
             // A swap is offered only with a single-item occupant that the slot accepts.
-            var accepted = occupant != null && occupant.m_stack == 1 && Accepts(stand, occupant);
+            var accepted = occupant != null && occupant.m_stack == 1 && Accepts(slot, occupant);
 
             var decision = StandPanelRules.DropOnInventory(occupant != null, accepted, Free(player));
             // Handled here rather than in Execute. Execute's swap would place the stand copy
@@ -180,7 +180,7 @@ namespace ChestNetwork.Plugin.Armor
             // placed and the stand's piece goes to pos.
             if (decision.Move == PanelMove.Swap)
             {
-                Swap(player, stand, occupant, pos);
+                Swap(player, slot, occupant, pos);
                 return;
             }
             Execute(player, decision, standCopy, pos);
@@ -197,8 +197,8 @@ namespace ChestNetwork.Plugin.Armor
         /// <summary>Takes the piece into the player's inventory; with equip set it is used right after.</summary>
         static internal void MoveToInventory(Player player, ItemDrop.ItemData standCopy, bool equip)
         {
-            var stand = SlotOf(standCopy);
-            if (stand < 0 || !Writable()) return;
+            var slot = SlotOf(standCopy);
+            if (slot < 0 || !Writable()) return;
 
             // The stand is left untouched when the rules find no room for the piece.
             if (StandPanelRules.Detach(Free(player)).Move == PanelMove.InventoryFull)
@@ -206,7 +206,7 @@ namespace ChestNetwork.Plugin.Armor
                 player.Message(MessageHud.MessageType.Center, InventoryFull);
                 return;
             }
-            var removed = Detach(player, stand, null);
+            var removed = Detach(player, slot, null);
 
             // The piece is equipped only if it actually landed in the player's inventory.
             if (equip && removed != null && player.GetInventory().ContainsItem(removed))
@@ -215,10 +215,10 @@ namespace ChestNetwork.Plugin.Armor
 
         static internal void DropToGround(ItemDrop.ItemData standCopy)
         {
-            var stand = SlotOf(standCopy);
-            if (stand < 0 || !Writable()) return;
+            var slot = SlotOf(standCopy);
+            if (slot < 0 || !Writable()) return;
 
-            s_stand.DropItem(stand);
+            s_stand.DropItem(slot);
             // Forced so the copy disappears now, whatever the revision says.
             Refresh(force: true);
         }
