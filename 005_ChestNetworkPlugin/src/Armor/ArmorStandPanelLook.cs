@@ -78,18 +78,18 @@ namespace ChestNetwork.Plugin.Armor
                 var element = grid.m_elements[i];
                 // Elements run in rows of four, matching the 4-column inventory. Element 6 is
                 // column 2, row 1.
-                var occupant = layout.SlotAt(i % 4, i / 4);
+                var slot = layout.SlotAt(i % 4, i / 4);
 
                 // Columns step by space and rows by the taller cell, so Left 1 and Top 2 with a
                 // space of 70 lands at (70, −176) from the origin.
-                ContainerPanelLook.Place(element, occupant < 0 ? (Vector2?)null : origin + new Vector2(layout.Cells[occupant].Value.Left * space, -layout.Cells[occupant].Value.Top * cell));
-                if (occupant < 0) continue;
+                ContainerPanelLook.Place(element, slot < 0 ? (Vector2?)null : origin + new Vector2(layout.Cells[slot].Value.Left * space, -layout.Cells[slot].Value.Top * cell));
+                if (slot < 0) continue;
 
-                var place = PlaceOf(stand, occupant);
+                var place = PlaceOf(stand, slot);
                 Label(element, space).text = Caption(place);
 
                 // Only for empty cells.
-                if (!element.m_used) Draw(element.m_icon, GhostOf(GhostItem(stand.m_slots[occupant].m_supportedTypes, place)));
+                if (!element.m_used) Draw(element.m_icon, GhostOf(GhostItem(stand.m_slots[slot].m_supportedTypes, place)));
             }
 
             // With a DrawnHeight of 3 and a space of 70, the root is 264 high. A 200-high frame
