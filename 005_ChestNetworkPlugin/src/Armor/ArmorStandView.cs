@@ -118,10 +118,10 @@ internal sealed class ArmorStandView(ArmorStand stand)
         copy.m_equipped = false;
 
         // The prefab is stored as the stable hash of its name.
-        var prefab = StringExtensionMethods.GetStableHashCode(item.m_dropPrefab.name);
+        var hash = StringExtensionMethods.GetStableHashCode(item.m_dropPrefab.name);
 
         var zdo = View.GetZDO();
-        zdo.Set(ArmorStand.s_itemKeyHashes[index], prefab);
+        zdo.Set(ArmorStand.s_itemKeyHashes[index], hash);
         zdo.Set(ArmorStand.s_variantKeyHashes[index], copy.m_variant);
         ItemDrop.SaveToZDO(copy, zdo, index);
 
@@ -129,7 +129,7 @@ internal sealed class ArmorStandView(ArmorStand stand)
         View.InvokeRPC(
             ZNetView.Everybody,
             "RPC_SetVisualItem",
-            index, prefab, copy.m_variant);
+            index, hash, copy.m_variant);
     }
 
     /// <summary>
