@@ -196,12 +196,12 @@ internal sealed class ArmorStandView(ArmorStand stand)
                 return true;
         }
 
-        var attach = item.m_dropPrefab.transform;
+        var prefab = item.m_dropPrefab.transform;
 
         // Only direct children named attach or attach_skin count.
-        for (var i = 0; i < attach.childCount; i++)
+        for (var i = 0; i < prefab.childCount; i++)
         {
-            var part = attach.GetChild(i).gameObject.name;
+            var part = prefab.GetChild(i).gameObject.name;
             if (part == "attach" || part == "attach_skin")
                 return true;
         }
