@@ -82,9 +82,9 @@ internal static class CreditSession
         string kind = player.InPlaceMode() && !InventoryGui.IsVisible() ? "build" : "craft";
         ModTelemetry.Record((requirements, kind),
             (metrics, use) => ModTelemetry.RecordConsumptionWait(metrics, use.Item1, use.Item2));
-        bool riding = NetworkSession.Config.AllowEquippedItems;
-        foreach (Withdrawal leg in spending.FromInventory)
-            InventoryOps.Remove(player.GetInventory(), leg.ItemId, leg.Quality, leg.Amount, riding);
+        bool includeEquipped = NetworkSession.Config.AllowEquippedItems;
+        foreach (Withdrawal withdrawal in spending.FromInventory)
+            InventoryOps.Remove(player.GetInventory(), withdrawal.ItemId, withdrawal.Quality, withdrawal.Amount, includeEquipped);
         return true;
     }
 
