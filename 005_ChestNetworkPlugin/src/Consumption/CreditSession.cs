@@ -156,10 +156,10 @@ internal static class CreditSession
             if (message is not CreditMessage.Reclaim reclaim) continue;
             // Action credits are tried first, then the client's own. Each reclaim gets exactly one
             // answer.
-            Returned? wanted = ActionCredits.Reclaimed(reclaim.CreditId, reclaim.Units)
+            Returned? returned = ActionCredits.Reclaimed(reclaim.CreditId, reclaim.Units)
                 ?? client.Reclaimed(reclaim.CreditId, reclaim.Units);
-            returns.Add(new CreditMessage.Answer(wanted));
-            ModTelemetry.Credit("client", "reclaimed", wanted.Given);
+            returns.Add(new CreditMessage.Answer(returned));
+            ModTelemetry.Credit("client", "reclaimed", returned.Given);
         }
         CreditRpc.ToServer(returns);
     }
