@@ -294,18 +294,18 @@ namespace ChestNetwork.Plugin.Keeping
             Vector3 position = zdo.GetPosition();
             // Also set when any connected peer is near, so it means "some player is near", not
             // only the host.
-            bool hostNear = NearPlayer(position, ZNet.instance.GetReferencePosition(), ZDOMan.GetSessionID());
+            bool nearPlayer = NearPlayer(position, ZNet.instance.GetReferencePosition(), ZDOMan.GetSessionID());
 
             foreach (ZDOMan.ZDOPeer peer in ZDOMan.instance.m_peers)
             {
                 if (NearPlayer(position, peer.m_peer.m_refPos, peer.m_peer.m_uid))
                 {
-                    hostNear = true;
+                    nearPlayer = true;
                     break;
                 }
             }
 
-            return new PinnedState(hostNear, OwnerOf(zdo, position), CreditServer.Engages(zdo.m_uid.ToString()));
+            return new PinnedState(nearPlayer, OwnerOf(zdo, position), CreditServer.Engages(zdo.m_uid.ToString()));
         }
 
         private static SimulationDistance DistanceOf(long uid)
