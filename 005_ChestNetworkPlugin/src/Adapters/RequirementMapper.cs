@@ -23,10 +23,10 @@ internal static class RequirementMapper
         {
             // With a station, keep only entries whose upgrader flag equals the station's. Without
             // one, keep only non-upgrader entries.
-            bool upgraderOnly = station != null
+            bool skip = station != null
                 ? station.m_upgrader != requirement.m_upgraderResource
                 : requirement.m_upgraderResource;
-            if (upgraderOnly || requirement.m_resItem == null) continue;
+            if (skip || requirement.m_resItem == null) continue;
 
             // The multiplier scales the level amount, so 3 at this level times 2 gives 6. A
             // multiplier of zero or less drops every entry at the check below.
