@@ -226,8 +226,7 @@ internal static class KeptChestWear
     if (!ChestKeeper.Keeps)
       return "off";
 
-    ZDOMan zdoMan = ZDOMan.instance;
-    ZDO? zdo = zdoMan.GetZDO(new ZDOID(report.Chest.UserId, report.Chest.Id));
+    ZDO? zdo = ZDOMan.instance.GetZDO(new ZDOID(report.Chest.UserId, report.Chest.Id));
     if (zdo is null || !ChestKeeper.IsKept(zdo))
       return "notKept";
 
