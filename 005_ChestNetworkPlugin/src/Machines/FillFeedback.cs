@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ChestNetwork.Core;
-using Chest = ChestNetwork.Core.Filling;
+using Filling = ChestNetwork.Core.Filling;
 
 namespace ChestNetwork.Plugin.Machines;
 
@@ -16,20 +16,20 @@ internal static class FillFeedback
     public const string HoverAction = "$chestnetwork_fill_hover";
     public const string AllHoverAction = "$chestnetwork_fill_all_hover";
 
-    public static void Show(Player player, Chest.FillStatus status, IReadOnlyList<Withdrawal> inserted)
+    public static void Show(Player player, Filling.FillStatus status, IReadOnlyList<Withdrawal> inserted)
     {
         // Inserted items take precedence over the status. With nothing inserted, only NothingAvailable
         // and AlreadyFull produce a message, and every other status shows nothing.
         string key = inserted.Count > 0 ? Added(inserted)
-            : status == Chest.FillStatus.NothingAvailable ? NothingToAdd
-            : status == Chest.FillStatus.AlreadyFull ? AlreadyFull
+            : status == Filling.FillStatus.NothingAvailable ? NothingToAdd
+            : status == Filling.FillStatus.AlreadyFull ? AlreadyFull
             : null;
         if (key != null) player.Message(MessageHud.MessageType.Center, key);
     }
 
     /// <summary>One line for what was added, plus one each for machines left short and machines found
     /// busy.</summary>
-    public static void ShowAll(Player player, Chest.NetworkFillPlan plan, IReadOnlyList<Withdrawal> inserted,
+    public static void ShowAll(Player player, Filling.NetworkFillPlan plan, IReadOnlyList<Withdrawal> inserted,
         int filled, int busy)
     {
         var lines = new List<string>();
@@ -43,7 +43,7 @@ internal static class FillFeedback
             if (shortage > 0) lines.Add(Localization.instance.Localize("$chestnetwork_fill_all_short", Count(shortage)));
         }
         else if (shortage > 0) lines.Add(Localization.instance.Localize(NothingToAdd));
-        else if (plan.Slots.Any(slot => slot.Plan.Status == Chest.FillStatus.AlreadyFull)) lines.Add(Localization.instance.Localize(AlreadyFull));
+        else if (plan.Slots.Any(slot => slot.Plan.Status == Filling.FillStatus.AlreadyFull)) lines.Add(Localization.instance.Localize(AlreadyFull));
 
         // The busy line is added in every case, so a fill that found only busy machines shows just
         // this line.
