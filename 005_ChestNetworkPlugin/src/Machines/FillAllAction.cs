@@ -50,7 +50,7 @@ internal sealed class FillAllAction : NetworkAction<NetworkFillPlan>
         // while unlocked plus 1 wide target not committable while locked gives 3.
         _busy = _refused;
         var targets = new List<FillTarget>();
-        var ore = ChestNetworkPlugin.Settings.FillOrePriority;
+        var priority = ChestNetworkPlugin.Settings.FillOrePriority;
         foreach (var machine in Machine.OfFamily(_family))
         {
             var id = machine.Id;
@@ -79,7 +79,7 @@ internal sealed class FillAllAction : NetworkAction<NetworkFillPlan>
                 // A NaN capacity marks a slot that cannot be filled. The loop index is still used
                 // as the slot number, so FillTarget.Slot always matches machine.Slots.
                 if (double.IsNaN(remaining)) continue;
-                targets.Add(new FillTarget(id, index, position, remaining, slot.AcceptedItems(ore)));
+                targets.Add(new FillTarget(id, index, position, remaining, slot.AcceptedItems(priority)));
             }
         }
 
