@@ -73,16 +73,16 @@ internal abstract class NetworkAction<TPlan> : INetworkActionHost<TPlan> where T
             var reserve = NetworkSession.Config.ChestReserve;
             // The reserve is taken out of each chest before planning, so the credit never counts
             // items the player keeps back.
-            var plannedSnapshots = Plan(Player, wide, wide.Selected
+            var plan = Plan(Player, wide, wide.Selected
                 .Select(chest => chest with { Items = ChestReserve.Usable(chest.Items, reserve) })
                 .ToList());
             // Only a withdrawing plan asks for chest credit; any other plan asks for none.
-            ActionCredits.Ask(plannedSnapshots is IWithdrawingPlan withdrawing
+            ActionCredits.Ask(plan is IWithdrawingPlan withdrawing
                     ? ActionCredit.FromChests(
                         withdrawing.Withdrawals,
                         withdrawing.FirstUse)
                     : [],
-                plannedSnapshots is null ? [] : CreditPieces(plannedSnapshots, wide),
+                plan is null ? [] : CreditPieces(plan, wide),
                 credit =>
                 {
                     _credit = credit;
