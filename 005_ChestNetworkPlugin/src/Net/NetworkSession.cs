@@ -37,7 +37,7 @@ internal static class NetworkSession
     // through core.container_parts' own packing RPC -- which this mod takes
     // over by design. A client pack would then drain the part's chest into the
     // shared pool while the server's own verbatim unpacking handed the items
-    // back in: the same round, placed twice (memo Log 11). The announced
+    // back in: the same round, placed twice. The announced
     // setting closes that loop at its one source.
     private static ModConfig? s_serverConfig;
 

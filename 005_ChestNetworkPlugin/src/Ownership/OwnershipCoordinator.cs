@@ -105,7 +105,7 @@ internal static class OwnershipCoordinator
     /// generator at that moment, and what we see of their chest is what they are
     /// carrying. Requesting it answers another question -- whether it is free --
     /// and grabs it even though nothing here wants it. That is the trap this
-    /// replaces (Log 10).
+    /// replaces.
     ///
     /// A set counts as owned once the request has been answered and its data
     /// has arrived, so the importer knows exactly what will be committed back.
@@ -206,7 +206,7 @@ internal static class OwnershipCoordinator
     /// <summary>
     /// Whether this client is about to move something itself. If it is, the
     /// server's answer stopped mattering: refusing only costs a transaction's
-    /// worth of retries (Logs 10 and 11). Placing an object is committed the
+    /// worth of retries. Placing an object is committed the
     /// moment it is built, so a busy client could take it away from the server
     /// again before the dwell elapsed.
     /// </summary>
@@ -231,7 +231,7 @@ internal static class OwnershipCoordinator
         ReservedUntil.TryGetValue(id, out var reservedUntil);
 
         // A client still deciding what it wants cannot be served at once: it
-        // would take the intact set and stop there, with a fee on top (Log 10).
+        // would take the intact set and stop there, with a fee on top.
         // The next tick hands it over after a breath -- long enough for a
         // shelf's accept-or-refuse decision, far less than a second.
         var decision = OwnershipGrantPolicy.Decide(
@@ -369,7 +369,7 @@ internal static class OwnershipCoordinator
 
     /// <remarks>
     /// Deliberately not "re-request quietly": a refusal is what kept feeding the
-    /// client who was disputing the same set (Log 11), and a silent re-request
+    /// client who was disputing the same set, and a silent re-request
     /// names no client any longer. The set is given back to the server's own
     /// management -- which is what the player who owns it may be relying on --
     /// and a disputed set goes back to its last recognised state.
@@ -410,7 +410,7 @@ internal static class OwnershipCoordinator
 
             // Handed back, not left disputed: the set is this client's, and
             // marking it unavailable would keep the client's own menu resolving
-            // the client's own data (Log 10). The request's cooldown stands.
+            // the client's own data. The request's cooldown stands.
             case ExpiredGrantAction.HandBack:
                 // Ownership returns to the peer that granted it.
                 view!.GetZDO().SetOwner(grantedBy);
@@ -444,7 +444,7 @@ internal static class OwnershipCoordinator
         ModTelemetry.OwnershipAcquired(id, "machine");
         // A set that is not in use leaves at once, which would put this
         // client's own state straight back; but this client has only just had
-        // its say (Log 11) -- as ContainerClose ducking it already pushes it to.
+        // its say -- as ContainerClose ducking it already pushes it to.
         ReservedUntil[id] = Now + ReservationDuration;
 
         NetworkContext.Invalidate();
