@@ -46,7 +46,7 @@ namespace ChestNetwork.Plugin.Panel
         /// </summary>
         private static float s_capturedAt = float.NaN;
         private static NetworkPanelLayout s_layout;
-        private static int s_width = 8;
+        private static int s_width = NormalWidth;
         private static int s_rows;
         private static int s_chests;
         private static bool s_dirty;
