@@ -285,7 +285,7 @@ namespace ChestNetwork.Plugin.Panel
             }
             // Items that stack to one are taken singly. Other amounts are clamped to between 1 and
             // Units: with 30 units shown, 50 takes 30 and 0 takes 1.
-            int auto = item.MaxStack <= 1 ? 1 : (int)System.Math.Min((long)System.Math.Max(1, amount), item.Units);
+            int wanted = item.MaxStack <= 1 ? 1 : (int)System.Math.Min((long)System.Math.Max(1, amount), item.Units);
             Inventory inventory = player.GetInventory();
             // A copy of what is shown, with the levels the game would stamp on a pick-up here.
             ItemDrop.ItemData taken = copy.Clone();
@@ -293,13 +293,13 @@ namespace ChestNetwork.Plugin.Panel
             ItemDrop.ItemData slot = cell.HasValue ? inventory.GetItemAt(cell.Value.x, cell.Value.y) : null;
             // A target cell must be empty or hold the same type, and CanAddItem must still find
             // room. Otherwise only the message is shown and no take starts.
-            bool room = (slot == null ? inventory.CanAddItem(taken, auto) : slot.IsSameType(taken) && inventory.CanAddItem(taken, auto));
+            bool room = (slot == null ? inventory.CanAddItem(taken, wanted) : slot.IsSameType(taken) && inventory.CanAddItem(taken, wanted));
             if (!room)
             {
                 player.Message(MessageHud.MessageType.Center, InventoryFull);
                 return;
             }
-            new PanelTakeAction(player, item, auto, cell).Start();
+            new PanelTakeAction(player, item, wanted, cell).Start();
         }
 
         private static PanelItem Find(ItemDrop.ItemData copy)
