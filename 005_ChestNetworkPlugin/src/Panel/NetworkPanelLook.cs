@@ -529,7 +529,7 @@ internal static class NetworkPanelLook
 
         // The distance is in world units. Dividing by the panel's scale puts it in panel units:
         // 900 at scale 1.5 is 600. The game's panel width and the 90 margin then come off that.
-        var scale = ((Transform)gui.m_container).lossyScale.x;
+        var scale = gui.m_container.lossyScale.x;
         // This also catches a NaN scale. No usable scale reports no spare room.
         if (!(scale > 0f))
         {
