@@ -145,7 +145,7 @@ namespace ChestNetwork.Plugin.Patches
         private static bool WaitsForContainers(Player player, Piece.Requirement[] requirements)
         {
             ResourceCount wide = WideStock(player);
-            ResourceCount inventory = CommitStock();
+            ResourceCount committable = CommitStock();
             foreach (Piece.Requirement requirement in requirements)
             {
                 if (requirement.m_resItem == null)
@@ -155,7 +155,7 @@ namespace ChestNetwork.Plugin.Patches
                 string item = requirement.m_resItem.m_itemData.m_shared.m_name;
                 // Compared by shared name across all qualities. With 10 wood in the chests and 4
                 // in the commit stock, this returns true.
-                if (wide.GetTotal(item) > inventory.GetTotal(item))
+                if (wide.GetTotal(item) > committable.GetTotal(item))
                 {
                     return true;
                 }
