@@ -94,14 +94,14 @@ internal static class ServerRefuel
             Look();
         }
 
-        int asked = AsksPerFrame;
+        int asksLeft = AsksPerFrame;
         // Only asks that started something use up the per-frame allowance. Ids with nothing to do
         // are dropped from the queue without counting.
-        while (asked > 0 && HandOvers.HasRoom && Queue.TryDequeue(out string id))
+        while (asksLeft > 0 && HandOvers.HasRoom && Queue.TryDequeue(out string id))
         {
             if (Ask(id))
             {
-                asked--;
+                asksLeft--;
             }
         }
     }
