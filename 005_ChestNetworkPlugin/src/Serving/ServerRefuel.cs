@@ -219,21 +219,21 @@ internal static class ServerRefuel
         try
         {
             // The level is read before drawing, so the added fuel is computed from it.
-            float heat = zdo.GetFloat(ZDOVars.s_fuel, 0);
+            float level = zdo.GetFloat(ZDOVars.s_fuel, 0);
             var (plan, network) = Plan(zdo, fuel, playerId);
             long moved = plan.TotalInserted > 0 ? CreditServer.Take(network, plan.Withdrawals).Values.Sum() : 0;
             if (moved > 0)
             {
-                float yield = (float)fuel.Rule.Added(heat, moved);
-                zdo.Set(ZDOVars.s_fuel, yield);
+                float newLevel = (float)fuel.Rule.Added(level, moved);
+                zdo.Set(ZDOVars.s_fuel, newLevel);
                 // The watch is given the new level so it does not report the machine ready again
                 // at once.
-                Watch.Observe(id, yield);
+                Watch.Observe(id, newLevel);
                 Done++;
                 ModTelemetry.Credit("server", "refuel", moved);
                 ChestNetworkPlugin.Log.LogInfo(
                     $"Refuel of {fuel.Name} {id}: +{moved} {fuel.FuelItem}"
-                    + $" ({heat:0.##} -> {yield:0.##}), {(giveBackTo is null ? "the host's own" : $"handed back to peer {giveBackTo}")}.");
+                    + $" ({level:0.##} -> {newLevel:0.##}), {(giveBackTo is null ? "the host's own" : $"handed back to peer {giveBackTo}")}.");
             }
         }
         catch (System.Exception e)
