@@ -330,7 +330,7 @@ internal static class ServerRefuel
             var zdoId = ServerChests.ParseId(id);
             var zdo = zdoId is { } known ? ZDOMan.instance.GetZDO(known) : null;
             // Served only once this session owns the ZDO and the hand-over is still awaited.
-            if (zdo is null || zdo.GetOwner() != ZDOMan.GetSessionID() || !HandOvers.Arrived(id, out long playerId))
+            if (zdo is null || zdo.GetOwner() != ZDOMan.GetSessionID() || !HandOvers.Arrived(id, out long owner))
             {
                 continue;
             }
@@ -338,10 +338,10 @@ internal static class ServerRefuel
             // The id from Arrived is the owner's session id. It finds the peer and is where the
             // machine is handed back, while chests are planned for the peer's player ID. If that
             // peer is gone, nothing is refuelled.
-            var peer = ZNet.instance.GetPeer(playerId);
+            var peer = ZNet.instance.GetPeer(owner);
             if (peer is not null)
             {
-                Refuel(id, zdo, peer.m_playerID, playerId);
+                Refuel(id, zdo, peer.m_playerID, owner);
             }
         }
     }
