@@ -9,7 +9,6 @@ using ChestNetwork.Plugin.Net;
 using ChestNetwork.Plugin.Telemetry;
 using HarmonyLib;
 using UnityEngine;
-using ReturnedItems = ChestNetwork.Plugin.Adapters.ItemReturn;
 
 namespace ChestNetwork.Plugin.Storage;
 
@@ -191,7 +190,7 @@ internal static class ServerDeposit
 
         // If the old slot is taken or the add fails, any remaining count goes through the general
         // give-back path.
-        if (item.m_stack > 0) ReturnedItems.GiveBack(player, item, inventory);
+        if (item.m_stack > 0) ItemReturn.GiveBack(player, item, inventory);
     }
 
     private static IReadOnlyList<ItemStack> Movable(Player player)
