@@ -203,11 +203,11 @@ internal static class ServerDeposit
     private static void Report(Player player, IReadOnlyList<DepositRemainder> noRoom,
         IReadOnlyList<DepositRemainder> noTarget, long stored, int chests)
     {
-        ModTelemetry.Record((noRoom, noTarget, stored), (metrics, stored) =>
+        ModTelemetry.Record((noRoom, noTarget, stored), (metrics, counts) =>
         {
-            metrics.StoredUnits.Add(stored.stored, "stored");
-            metrics.StoredUnits.Add(stored.noRoom.Sum(remainder => remainder.Amount), "no_room");
-            metrics.StoredUnits.Add(stored.noTarget.Sum(remainder => remainder.Amount), "no_target");
+            metrics.StoredUnits.Add(counts.stored, "stored");
+            metrics.StoredUnits.Add(counts.noRoom.Sum(remainder => remainder.Amount), "no_room");
+            metrics.StoredUnits.Add(counts.noTarget.Sum(remainder => remainder.Amount), "no_target");
         });
         // Each item with no room gets its own top-left line, and the centre summary follows.
         foreach (var remainder in noRoom)
