@@ -57,8 +57,7 @@ public class Object
     public static T Instantiate<T>(T original, Transform? parent, bool worldPositionStays) where T : Object
     {
         var source = original as GameObject ?? ((Component)(object)original).gameObject;
-        var map = Cloner.Clone(source, parent);
-        return (T)map[original];
+        return (T)Cloner.Clone(source, parent)[original];
     }
 
     public static T Instantiate<T>(T original, Transform? parent) where T : Object => Instantiate(original, parent, false);
