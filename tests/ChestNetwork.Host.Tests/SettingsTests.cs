@@ -89,8 +89,7 @@ public class SettingsTests
 
         public Collector()
         {
-            var host = Path.GetDirectoryName(typeof(Collector).Assembly.Location)!;
-            var tfm = new DirectoryInfo(host);
+            var tfm = new DirectoryInfo(Path.GetDirectoryName(typeof(Collector).Assembly.Location)!);
             var root = tfm.Parent!;
             while (!File.Exists(Path.Combine(root.FullName, "ChestNetwork.sln"))) root = root.Parent!;
             var dll = Path.Combine(root.FullName, "stubs", "TelemetryCollector", "bin", tfm.Parent!.Name, tfm.Name, "TelemetryCollector.dll");
