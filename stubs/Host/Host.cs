@@ -112,7 +112,7 @@ internal static class Host
         for (var i = 0; i < n && !Quitting; i++) EngineLoop.Tick(seconds);
     }
 
-    /// <summary>Frames run after a key press, so that what it started has a moment (a quarter
+    /// <summary>Frames run after a key press, so that what it started has a moment (a fifth
     /// of a second) to show, as it would on screen.</summary>
     public const int SettleFrames = 4;
 
